@@ -1,0 +1,12 @@
+/*
+ * Applications that can use the connector; NotDefined is the default value.
+ */
+namespace TORLENIX.QuariLia.Common.Enums
+{
+  public enum MCApplicationId
+  {
+    NotDefined = 0,
+    Early = 1,
+    LCA = 2,
+  }
+}

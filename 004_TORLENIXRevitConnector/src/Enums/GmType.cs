@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+
+namespace TORLENIX.RevitConnector.Enums;
+
+public enum GmType
+{
+    /// <summary>
+    /// The JSON text for TriangleMesh is TRMESH.
+    /// </summary>
+    [JsonProperty("TRMESH")]
+    TriangleMesh
+}

@@ -1,0 +1,9 @@
+using Autodesk.Revit.Attributes;
+
+namespace TORLENIX.RevitConnector.Commands
+{
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    [Journaling(JournalingMode.NoCommandData)]
+    public class SettingsCommand_Loader : SettingsCommand { }
+}
