@@ -15,6 +15,10 @@ namespace BelviLix.Authentication.Enums
         /// Session refresh is based on OAuth code grant
         /// Refresh token is used and no iframe or additional window is opened
         /// </summary>
-        Explicit
+        Explicit,
+        /// <summary>
+        /// No refresh by the timer; the stored session is restored on the next sign in
+        /// </summary>
+        RestoreSession
     }
 }

@@ -25,8 +25,8 @@ namespace BelviLix.Authentication.Models
 
         static AuthConfig()
         {
-            // The path is the calling assembly's directory, a backslash and the fixed file name.
-            string configPath = System.IO.Path.GetDirectoryName(Assembly.GetCallingAssembly().Location) + "\\" + ConfigFileDefault;
+            // The path is the calling assembly's directory and the fixed file name.
+            string configPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetCallingAssembly().Location), ConfigFileDefault);
 
             try
             {   

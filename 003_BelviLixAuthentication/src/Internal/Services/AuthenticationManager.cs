@@ -41,7 +41,7 @@ namespace BelviLix.Authentication.Internal.Services
 
             // The browser scope takes the port from this connection info, and the redirect URI
             // below must use that same port.
-            ConnectionInfo connectionInfo = new ConnectionInfo(timeoutInSeconds: Config.AuthConnection.TimeOutSecs);
+            ConnectionInfo connectionInfo = new ConnectionInfo(port: null, timeoutSecs: Config.AuthConnection.TimeOutSecs);
             using (BrowserResponseScope browserScope = _browser.BeginScope(connectionInfo))
             {
                 Log.Debug<AuthenticationManager>("Begin browser scope");
