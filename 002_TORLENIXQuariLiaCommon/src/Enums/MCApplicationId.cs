@@ -8,5 +8,12 @@ namespace TORLENIX.QuariLia.Common.Enums
     NotDefined = 0,
     Early = 1,
     LCA = 2,
+    None = NotDefined,
+    EcoDesign = Early,
+    BelviLixEarly = Early,
+    Pipe = Early,
+    LCALighting = LCA,
+    BelviLixCloud = LCA,
+    Vent = LCA,
   }
 }

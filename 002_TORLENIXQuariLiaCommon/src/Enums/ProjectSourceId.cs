@@ -8,5 +8,8 @@ namespace TORLENIX.QuariLia.Common.Enums
     NotDefined = 0,
     ProjectOnline = 1,
     TORLENIX = 2,
+    Cloud = ProjectOnline,
+    EcoDesign = ProjectOnline,
+    Early = TORLENIX,
   }
 }

@@ -136,12 +136,12 @@ namespace TORLENIX.QuariLia.Common.Services
             return false;
         }
 
-        public bool GetDesignModels(string projectId, out List<DesignModelInfo> designModels, string teamId, string dcId, OperationResult operationResult)
+        public bool GetDesignModels(string projectId, out List<DesignModelInfo> designModels, string teamId = null, string disciplineId = null, OperationResult operationResult = null)
         {
             designModels = new List<DesignModelInfo>();
             try
             {
-                ApiResponse<List<DesignModelInfo>> modelsResponse = AsyncHelpers.RunSync(() => ApiClient.GetDesignModelsAsync(projectId, teamId, dcId));
+                ApiResponse<List<DesignModelInfo>> modelsResponse = AsyncHelpers.RunSync(() => ApiClient.GetDesignModelsAsync(projectId, teamId, disciplineId));
                 return CheckApiResponse(modelsResponse, out designModels, operationResult);
             }
             catch (Exception e)
@@ -253,7 +253,7 @@ namespace TORLENIX.QuariLia.Common.Services
             return ExecuteGetEntityArray(designModelId, new List<string> { "mcServiceUnit" }, "{\"fncId\":\"SU_CUNIT\"}", revisionNumber, out units, operationResult);
         }
 
-        public bool GetServiceComponents(string designModelId, int? revisionNumber, out List<McServiceComponent> components, OperationResult operationResult)
+        public bool GetServiceComponents(string designModelId, int? revisionNumber, ref List<McServiceComponent> components, OperationResult operationResult)
         {
             return ExecuteGetEntityArray(designModelId, new List<string> { "mcServiceUnit" }, "{\"fncId\":\"SU_COM\"}", revisionNumber, out components, operationResult);
         }
@@ -560,7 +560,7 @@ namespace TORLENIX.QuariLia.Common.Services
         /// <summary>
         /// Complete the BSTR upload-process
         /// </summary>
-        public bool MarkAsReady(string projectId, string containerId, string rvtFileName, DateTime revitFileSaveTime, EntityTypeSummary entityTypeSummary, OperationResult operationResult)
+        public bool MarkAsReady(string projectId, string containerId, string rvtFileName, DateTime revitFileSaveTime, EntityTypeSummary entityTypeSummary, OperationResult operationResult = null)
         {
             try
             {
@@ -578,7 +578,7 @@ namespace TORLENIX.QuariLia.Common.Services
             return false;
         }
 
-        public bool UploadExportStatistics(Statistics statistics, OperationResult operationResult)
+        public bool UploadExportStatistics(Statistics statistics, OperationResult operationResult = null)
         {
             try
             {

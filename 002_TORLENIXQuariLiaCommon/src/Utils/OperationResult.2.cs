@@ -93,6 +93,19 @@ namespace TORLENIX.QuariLia.Common.Utils
             return rmsg;
         }
 
+        public ResultMessage AddResultMessage(string msg, int msgCode, ResultType res, object refObj)
+        {
+            return AddResultMessage(new ResultMessage(msg, msgCode, res, refObj));
+        }
+
+        /// <summary>
+        /// True when some message refers to one of the given objects.
+        /// </summary>
+        public bool ContainsReferences<T>(List<T> references) where T : class
+        {
+            return this.Any(msg => msg != null && msg.FindReferences<T>(references.Contains).Count > 0);
+        }
+
         public ResultMessage AddResultMessage(ResultMessage msg)
         {
             Add(msg);
