@@ -68,6 +68,23 @@ public static class ConnectorSetExtensions
             .ToList();
     }
 
+    /// <summary>
+    /// End and Curve connectors in the HVAC and piping domains, ordered by Id.
+    /// </summary>
+    public static List<Connector> ConnectorsMechanical(this ConnectorSet connectorSet)
+    {
+        if (connectorSet == null)
+        {
+            throw new ArgumentNullException(nameof(connectorSet));
+        }
+
+        return connectorSet.Cast<Connector>()
+            .Where(c => (c.ConnectorType == ConnectorType.End || c.ConnectorType == ConnectorType.Curve) &&
+                        (c.Domain == Domain.DomainHvac || c.Domain == Domain.DomainPiping))
+            .OrderBy(c => c.Id)
+            .ToList();
+    }
+
 
     /// <summary>
     /// Keeps only End connectors, so Curve connectors are always left out, unlike Connectors.

@@ -104,7 +104,7 @@ namespace TORLENIX.RevitConnector.Utils
         /// <param name="parameter"></param>
         /// <param name="defaultValue"></param>
         /// <returns>parameter value</returns>
-        public static int GetIntegerParameter(Element element, string parameter, int defaultValue)
+        public static int GetIntegerParameter(Element element, string parameter, int defaultValue = 0)
         {
             var elementParameter = element.LookupParameter(parameter);
             // Check if the parameter exists and has a valid value
@@ -123,7 +123,7 @@ namespace TORLENIX.RevitConnector.Utils
         /// <param name="parameter"></param>
         /// <param name="defaultValue"></param>
         /// <returns>parameter value</returns>
-        public static string GetStringParameter(Element element, BuiltInParameter parameter, string defaultValue)
+        public static string GetStringParameter(Element element, BuiltInParameter parameter, string defaultValue = "")
         {
             var elementParameter = element.get_Parameter(parameter);
             // Check if the parameter exists and has a valid value
@@ -143,7 +143,7 @@ namespace TORLENIX.RevitConnector.Utils
         /// <param name="parameter"></param>
         /// <param name="defaultValue"></param>
         /// <returns>parameter value</returns>
-        public static string GetStringParameter(Element element, Guid parameter, string defaultValue)
+        public static string GetStringParameter(Element element, Guid parameter, string defaultValue = "")
         {
             var elementParameter = element.get_Parameter(parameter);
             // Check if the parameter exists and has a valid value
@@ -161,7 +161,7 @@ namespace TORLENIX.RevitConnector.Utils
         /// <param name="parameter"></param>
         /// <param name="defaultValue"></param>
         /// <returns>parameter value</returns>
-        public static string GetStringParameter(Element element, string parameter, string defaultValue)
+        public static string GetStringParameter(Element element, string parameter, string defaultValue = "")
         {
             // A name lookup hits the first parameter with this name, so a duplicate name can
             // return a different parameter than the GUID overload would.
@@ -262,7 +262,7 @@ namespace TORLENIX.RevitConnector.Utils
         /// <param name="unitTypeId"></param>
         /// <param name="defaultValue"></param>
         /// <returns>converted value</returns>
-        public static double GetDoubleParameter(Element element, Guid parameter, ForgeTypeId unitTypeId, double defaultValue)
+        public static double GetDoubleParameter(Element element, Guid parameter, ForgeTypeId unitTypeId, double defaultValue = 0)
         {
             var elementParameter = element.get_Parameter(parameter);
             // Check if the parameter exists and has a valid value
@@ -281,7 +281,7 @@ namespace TORLENIX.RevitConnector.Utils
         /// <param name="parameter"></param>
         /// <param name="defaultValue"></param>
         /// <returns>converted value</returns>
-        public static double GetDoubleLengthParameterMm(Element element, BuiltInParameter parameter, double defaultValue)
+        public static double GetDoubleLengthParameterMm(Element element, BuiltInParameter parameter, double defaultValue = 0)
         {
             var elementParameter = element.get_Parameter(parameter);
             // Check if the parameter exists and has a valid value

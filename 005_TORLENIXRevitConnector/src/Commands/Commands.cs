@@ -11,6 +11,7 @@ using Autodesk.Revit.UI;
 
 namespace TORLENIX.RevitConnector.Commands
 {
+#if COMMANDS_REPEATS // repeats of the per-file *_Loader.cs classes: kept out of the build
     /// <summary>
     /// With manual transaction mode, Revit opens no transaction around the command, so any model
     /// change made by the inherited code must run inside a transaction that code starts itself.
@@ -35,6 +36,7 @@ namespace TORLENIX.RevitConnector.Commands
     [Regeneration(RegenerationOption.Manual)]
     [Journaling(JournalingMode.UsingCommandData)]
     public class ImportAhusCommand_Loader : ImportAhusCommand { }
+#endif
 
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
@@ -46,6 +48,7 @@ namespace TORLENIX.RevitConnector.Commands
     [Journaling(JournalingMode.UsingCommandData)]
     public class ImportSwitchboardsCommand_Loader : ImportSwitchboardsCommand { }
 
+#if COMMANDS_REPEATS
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
     [Journaling(JournalingMode.UsingCommandData)]
@@ -60,6 +63,7 @@ namespace TORLENIX.RevitConnector.Commands
     [Regeneration(RegenerationOption.Manual)]
     [Journaling(JournalingMode.UsingCommandData)]
     public class ImportPipeRisersCommand_Loader : ImportPipeRisersCommand { }
+#endif
 
     /// <summary>
     /// The attributes are the same on every class, so each command, whether it imports, exports or
@@ -70,6 +74,7 @@ namespace TORLENIX.RevitConnector.Commands
     [Journaling(JournalingMode.UsingCommandData)]
     public class ImportCableTraysCommand_Loader : ImportCableTraysCommand { }
 
+#if COMMANDS_REPEATS
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
     [Journaling(JournalingMode.UsingCommandData)]
@@ -142,5 +147,6 @@ namespace TORLENIX.RevitConnector.Commands
     [Regeneration(RegenerationOption.Manual)]
     [Journaling(JournalingMode.UsingCommandData)]
     public class UploadIfcFileCommand_Loader : UploadIfcFileCommand { }
+#endif
 
 }

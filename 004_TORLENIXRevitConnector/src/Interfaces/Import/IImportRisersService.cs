@@ -10,5 +10,6 @@ namespace TORLENIX.RevitConnector.Interfaces.Import
     public interface IImportRisersService
     {
         public bool ImportRisers( Document document, DisciplineId disciplineId );
+        public bool ImportCableTrays( Document document );
     }
 }

@@ -10,5 +10,7 @@ namespace TORLENIX.RevitConnector.Interfaces.Import
     {
         public bool ImportAhus( Document document );
         public bool ImportComponents( Document document );
+        public bool ImportPipingUnits( Document document );
+        public bool ImportSwitchboards( Document document );
     }
 }

@@ -1,5 +1,6 @@
 using TORLENIX.RevitConnector.Models.MEP;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using System.Collections.Generic;
@@ -47,6 +48,12 @@ namespace TORLENIX.RevitConnector.Interfaces.Revit
         /// Returns the pipe insulation types of the document.
         /// </summary>
         public List<PipeInsulationType> GetRevitPipeInsulationSeries( Document document );
+        #endregion
+
+        #region Cable trays
+        public List<CableTray> GetRevitCableTrays( Document document );
+        public List<FamilyInstance> GetRevitCableTrayFittings( Document document );
+        public void GetRevitCableTraySeries( Document document, out List<MepCurveSerieData> cableTraySeries );
         #endregion
 
         /// <summary>

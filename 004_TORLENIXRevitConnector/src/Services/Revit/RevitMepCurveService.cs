@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using TORLENIX.RevitConnector.Exceptions;
@@ -116,6 +117,27 @@ namespace TORLENIX.RevitConnector.Services.Revit
                 .Cast<PipeInsulationType>()
                 .ToList();
             return result ?? new List<PipeInsulationType>();
+        }
+
+        public List<CableTray> GetRevitCableTrays(Document document)
+        {
+            var collector = new FilteredElementCollector(document);
+            collector.WhereElementIsNotElementType().WherePasses(new ElementCategoryFilter(BuiltInCategory.OST_CableTray));
+            return collector.Cast<CableTray>().ToList();
+        }
+
+        public List<FamilyInstance> GetRevitCableTrayFittings(Document document)
+        {
+            var collector = new FilteredElementCollector(document);
+            collector.WhereElementIsNotElementType().WherePasses(new ElementCategoryFilter(BuiltInCategory.OST_CableTrayFitting));
+            return collector.Cast<FamilyInstance>().ToList();
+        }
+
+        public void GetRevitCableTraySeries(Document document, out List<MepCurveSerieData> cableTraySeries)
+        {
+            var collector = new FilteredElementCollector(document);
+            collector.WhereElementIsElementType().WherePasses(new ElementCategoryFilter(BuiltInCategory.OST_CableTray));
+            cableTraySeries = collector.Cast<MEPCurveType>().Select(x => new MepCurveSerieData(x)).ToList();
         }
 
         /// <summary>

@@ -1,0 +1,11 @@
+using BrivoLin.Views.Utils;
+
+namespace TORLENIX.RevitConnector.UI.Views;
+
+public partial class ImportCableTraysWindow : WindowBase
+{
+    public ImportCableTraysWindow()
+    {
+        InitializeComponent();
+    }
+}

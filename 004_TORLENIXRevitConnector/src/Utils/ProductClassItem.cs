@@ -1,0 +1,21 @@
+using TORLENIX.RevitConnector.Enums;
+
+namespace TORLENIX.RevitConnector.Utils
+{
+    /// <summary>
+    /// One row of ProductClassMap: a part class and its entity type and service function codes.
+    /// </summary>
+    public class ProductClassItem
+    {
+        public ProductClassItem(PartClassId partClassId, string entityTypeId, string serviceFunctionId)
+        {
+            PartClassId = partClassId;
+            EntityTypeId = entityTypeId;
+            ServiceFunctionId = serviceFunctionId;
+        }
+
+        public PartClassId PartClassId { get; }
+        public string EntityTypeId { get; }
+        public string ServiceFunctionId { get; }
+    }
+}
