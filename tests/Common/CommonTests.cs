@@ -48,6 +48,7 @@ namespace TORLENIX.RevitConnector.Tests.Common
         public void Dispose() => CloudApp.StopAsync(App).GetAwaiter().GetResult();
     }
 
+    [Collection("ConfigManager")]
     public class CommonTests(CloudFixture cloud) : IClassFixture<CloudFixture>
     {
         private MC3ApiService Api(ProjectSourceId source, string token = null) => new(cloud.Url + "/api", token ?? cloud.Token, source);
