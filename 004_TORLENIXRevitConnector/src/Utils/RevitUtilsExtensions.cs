@@ -1,7 +1,7 @@
 /*
  * Extension forms of the static helpers in RevitParameterUtils, RevitUnitUtils, RevitGeometryUtils
  * and RevitUtils, as the services call them on elements, points, numbers and point lists. Each one
- * passes its receiver on as the helper's first argument.
+ * passes its receiver on as the helper's first argument; a mesh's points come back as vertices.
  */
 using Autodesk.Revit.DB;
 using TORLENIX.QuariLia.ApiClient.Model.Geometry;
@@ -90,6 +90,9 @@ namespace TORLENIX.RevitConnector.Utils
 
         public static TriangleMesh CreateTriangleMesh(this List<XYZ> vertices, List<int> triangleIndices, Rgb color = null) =>
             RevitGeometryUtils.CreateTriangleMesh(vertices, triangleIndices, color);
+
+        public static List<XYZ> GetTriangleMeshCoordinatesAsVertices(this TriangleMesh triangleMesh) =>
+            triangleMesh.Points.Chunk(3).Select(coordinates => new XYZ(coordinates[0], coordinates[1], coordinates[2])).ToList();
 
         public static List<XYZ> TransformGlobalToLocalCoordinatesWithOriginAndAngle(this List<XYZ> globalPoints, XYZ localOrigin, double localAngleRadians) =>
             RevitGeometryUtils.TransformGlobalToLocalCoordinatesWithOriginAndAngle(globalPoints, localOrigin, localAngleRadians);
