@@ -5,3 +5,5 @@ namespace TORLENIX.RevitConnector.Exceptions { internal static class NamespaceMa
 namespace TORLENIX.RevitConnector.Properties { internal static class NamespaceMarker { } }
 namespace TORLENIX.RevitConnector.DataContexts { internal static class NamespaceMarker { } }
 namespace TORLENIX.RevitConnector.Models.Other.RoomHeight { internal static class NamespaceMarker { } }
+namespace TORLENIX.QuariLia.Common.Interfaces { internal static class NamespaceMarker { } }
+namespace BelviLix.Common3.UI.Utils { internal static class NamespaceMarker { } }

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
+using TaskDialog = Autodesk.Revit.UI.TaskDialog;
 using TORLENIX.QuariLia.Common.Services;
 using TORLENIX.RevitConnector.Interfaces.Revit;
 using TORLENIX.RevitConnector.Models.Other;

@@ -8,5 +8,6 @@ public enum DisciplineId
     NotDefined = 0,
     Structural = 1,
     Ventilation = 2,
-    Piping = 3
+    Piping = 3,
+    Electrical = 4
 }

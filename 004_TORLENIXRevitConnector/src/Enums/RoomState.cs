@@ -9,5 +9,6 @@ public enum RoomState
     Placed,
     NotPlaced,
     NotEnclosed,
-    Redundant
+    Redundant,
+    Invalid
 }

@@ -236,12 +236,13 @@ namespace TORLENIX.RevitConnector.Utils
             double? length = null;
             XYZ center = null;
 
-            if (element.Location is LocationCurve locationCurve)
+            LocationCurve locationCurve = element.Location as LocationCurve;
+            if (locationCurve != null)
             {
                 curve = locationCurve?.Curve;
                 
                 // straight beam
-                if (curve is Line line)
+                if (curve is Autodesk.Revit.DB.Line line)
                 {
                     var origin = line.GetEndPoint(0);
                     beamDirection = line.Direction;

@@ -13,7 +13,7 @@ namespace TORLENIX.RevitConnector.Interfaces.Geometry
         /// <summary>
         /// The level of detail is handed on to the faceting of the given solid.
         /// </summary>
-        FacetedBRepResult ExtractAsFacetedBRep( Solid solid, double levelOfDetail );
+        FacetedBRepResult ExtractAsFacetedBRep( Solid solid, double levelOfDetail = 0 );
         bool SolidCanBeFaceted( Solid solid );
         /// <summary>
         /// Both lists are passed by reference, so the caller's face index lists and point list may

@@ -15,7 +15,7 @@ namespace TORLENIX.RevitConnector.Interfaces.Geometry
         /// When subtractMinZ is true the mesh is lowered by its smallest Z; localCoordinates
         /// selects the instance's own frame.
         /// </summary>
-        TriangleMesh GetTriangleMesh( FamilyInstance familyInstance, StructureType structureType, bool localCoordinates, bool subtractMinZ = false );
+        TriangleMesh GetTriangleMesh( FamilyInstance familyInstance, StructureType structureType, bool localCoordinates = false, bool subtractMinZ = false );
         (List<XYZ> Vertices, List<int> Indices) GetTriangulationGeometry( GeometryElement geometry );
         (List<XYZ> Vertices, List<int> Indices) GetTriangulationGeometry( GeometryElement geometry, bool localCoordinates, Transform totalTransform = null );
     }

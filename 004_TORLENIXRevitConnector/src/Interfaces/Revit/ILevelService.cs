@@ -47,7 +47,7 @@ namespace TORLENIX.RevitConnector.Interfaces.Revit
         /// If the level id is empty and a single level is within 0.012 ft of the given position, it is assigned to the element.
         /// Otherwise <see langword="null"/> is returned.</param>
         /// <returns>The <see cref="BuildingStoreyQueryResult"/> of the query.</returns>
-        BuildingStoreyQueryResult GetBuildingStoryByElementParametersOrPosition( Element element, List<BuiltInParameter> levelIdParameters, double? levelZ );
+        BuildingStoreyQueryResult GetBuildingStoryByElementParametersOrPosition( Element element, List<BuiltInParameter> levelIdParameters, double? levelZ = null );
 
         /// <summary>
         /// Validates if the model storeys match with the design model storeys.

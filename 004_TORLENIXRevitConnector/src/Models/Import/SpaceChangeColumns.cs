@@ -1,6 +1,6 @@
 /*
  * Records which properties of a space differ, one flag per property, as a value type whose flags
- * all start false. IsFull is true only when all fourteen flags are set and HasSome when at least
+ * all start false. IsFull is true only when all twenty-one flags are set and HasSome when at least
  * one is, so a default instance has neither.
  */
 using Autodesk.Revit.DB;
@@ -30,6 +30,13 @@ public struct SpaceChangeColumns
     public bool ChangedSpaceType { get; set; }
     public bool ChangedHeatingTemperature { get; set; }
     public bool ChangedCoolingTemperature { get; set; }
+    public bool ChangedComments { get; set; }
+    public bool ChangedEstimatedLoad { get; set; }
+    public bool ChangedEstimatedLoadStandby { get; set; }
+    public bool ChangedEstimatedLoadUps { get; set; }
+    public bool ChangedMainServiceArea { get; set; }
+    public bool ChangedStandbyServiceArea { get; set; }
+    public bool ChangedUpsServiceArea { get; set; }
 
     /// <summary>
     /// A new flag must be added both here and to HasSome, or neither property will take it into
@@ -50,6 +57,13 @@ public struct SpaceChangeColumns
         && ChangedSpaceType
         && ChangedHeatingTemperature
         && ChangedCoolingTemperature
+        && ChangedComments
+        && ChangedEstimatedLoad
+        && ChangedEstimatedLoadStandby
+        && ChangedEstimatedLoadUps
+        && ChangedMainServiceArea
+        && ChangedStandbyServiceArea
+        && ChangedUpsServiceArea
         ;
 
     public bool HasSome =>
@@ -67,5 +81,12 @@ public struct SpaceChangeColumns
         || ChangedSpaceType
         || ChangedHeatingTemperature
         || ChangedCoolingTemperature
+        || ChangedComments
+        || ChangedEstimatedLoad
+        || ChangedEstimatedLoadStandby
+        || ChangedEstimatedLoadUps
+        || ChangedMainServiceArea
+        || ChangedStandbyServiceArea
+        || ChangedUpsServiceArea
         ;
 }

@@ -1,3 +1,4 @@
+using Autodesk.Revit.DB.Architecture;
 using TORLENIX.RevitConnector.Interfaces.Rooms;
 using TORLENIX.RevitConnector.Models.Geometry;
 using TORLENIX.RevitConnector.Utils;

@@ -120,7 +120,7 @@ public class SolidTriangulatorService(ISettingsService settingsService) : ISolid
         return triangleMesh;
     }
     
-    public (List<XYZ> vertices, List<int> triangleIndices) GetTriangulationGeometry(GeometryElement geometry)
+    public (List<XYZ> Vertices, List<int> Indices) GetTriangulationGeometry(GeometryElement geometry)
     {
         List<XYZ> vertices = new();
         List<int> triangleIndices = new();
@@ -151,7 +151,7 @@ public class SolidTriangulatorService(ISettingsService settingsService) : ISolid
      * - Triangle data will be returned in millimeters by default
      * - Symbol Instance Geometry does not contain any information about Style TransformMatrix or UpDirection 
     */
-    public (List<XYZ> vertices, List<int> triangleIndices) GetTriangulationGeometry(GeometryElement geometry, bool localCoordinates, Transform? totalTransform = null)
+    public (List<XYZ> Vertices, List<int> Indices) GetTriangulationGeometry(GeometryElement geometry, bool localCoordinates, Transform? totalTransform = null)
     {
         // Recursion starts from the identity transform; with no totalTransform, the first nested
         // instance's transform becomes the local reference frame.

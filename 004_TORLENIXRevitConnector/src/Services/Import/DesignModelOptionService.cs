@@ -89,7 +89,7 @@ public class DesignModelOptionService : IDesignModelOptionService
         return int.Parse(optionsVM.SelectedRevision1.Text1);
     }
 
-    public (int? SelectedRevisionIndex1, int? SelectedRevisionIndex2) ShowRevisionSelection(string ventDesignModelId, string pipeDesignModelId, bool onlyPublicRevisions)
+    public (int? ventRevision, int? pipeRevision) ShowRevisionSelection(string ventDesignModelId, string pipeDesignModelId, bool onlyPublicRevisions)
     {
         // One result object collects messages from every lookup and from the later architectural
         // checks, so a later Append also carries any earlier revision-lookup errors.
@@ -143,7 +143,7 @@ public class DesignModelOptionService : IDesignModelOptionService
     }
 
 	
-    public (int? SelectedRevisionIndex1, int? SelectedRevisionIndex2, int? SelectedRevisionIndex3) ShowRevisionSelection(string ventDesignModelId, string pipeDesignModelId, string electricalDesignModelId, bool onlyPublicRevisions)
+    public (int? ventRevision, int? pipeRevision, int? energyRevision) ShowRevisionSelection(string ventDesignModelId, string pipeDesignModelId, string electricalDesignModelId, bool onlyPublicRevisions)
     {
         var result = new OperationResult();
         // Same loading rules as the two-model overload, extended to the electrical model in the
@@ -328,7 +328,7 @@ public class DesignModelOptionService : IDesignModelOptionService
 	/// Reuses the four-slot optional dialog with no electrical model, so that slot is empty. The
 	/// energy result, fourth slot, is returned as the third tuple element.
 	/// </summary>
-	public (int? SelectedRevisionIndex1, int? SelectedRevisionIndex2, int? SelectedRevisionIndex3) ShowOptionalRevisionSelection(string ventDesignModelId, string pipeDesignModelId, string energyDesignModelId, bool onlyPublicRevisions)
+	public (int? ventRevision, int? pipeRevision, int? energyRevision) ShowOptionalRevisionSelection(string ventDesignModelId, string pipeDesignModelId, string energyDesignModelId, bool onlyPublicRevisions)
 	{
 		var result = ShowOptionalRevisionSelection(ventDesignModelId, pipeDesignModelId, null, energyDesignModelId, onlyPublicRevisions);
 		return (result.SelectedRevisionIndex1, result.SelectedRevisionIndex2, result.SelectedRevisionIndex4);
@@ -366,7 +366,7 @@ public class DesignModelOptionService : IDesignModelOptionService
 			revisionVMs2 ?? new List<SimpleItemVM>(), 
 			revisionVMs3 ?? new List<SimpleItemVM>(), 
 			revisionVMs4 ?? new List<SimpleItemVM>(), 
-			isOptional: true);
+			useRadioButtons: true);
         
         var configuration = WindowConfiguration.Create(optionsVM, vmId, WindowConfigurationFLags.Lite);
         var dialogResult = WindowManager.Instance.ShowWindow(choiceWindow, configuration);

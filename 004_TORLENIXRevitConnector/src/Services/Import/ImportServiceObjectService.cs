@@ -456,7 +456,7 @@ public class ImportServiceObjectService : IImportServiceObjectService {
                     instance.MoveTo(newPosition);
                 } else {
                     // Create a new element with the correct level and offset
-                    instance = document.NewFamilyInstance(position, symbol, storey.Level);
+                    instance = document.NewFamilyInstance(position, symbol, storey.Level, StructuralType.NonStructural);
                     
                     // A null instance fails the object just like a missing level.
                     if (instance == null) {
@@ -599,10 +599,10 @@ public class ImportServiceObjectService : IImportServiceObjectService {
                     // Service ids are matched exactly and case-sensitively; an AHU with neither id
                     // leaves both fan flow parameters unchanged.
                     if (service.ServiceId.Equals("HVAC_V_SA", StringComparison.Ordinal)) {
-                        service.TryGetSumPropertyValue<double>("qvAirS_ls", ref supplyFlow);
+                        service.TryGetSumPropertyValue<double>("qvAirS_ls", out supplyFlow);
                         instance.SetDoubleFamilyParameter("fan_flow_supply", supplyFlow, UnitTypeId.LitersPerSecond);
                     } else if (service.ServiceId.Equals("HVAC_V_EA", StringComparison.Ordinal)) {
-                        service.TryGetSumPropertyValue<double>("qvAirE_ls", ref extractFlow);
+                        service.TryGetSumPropertyValue<double>("qvAirE_ls", out extractFlow);
                         instance.SetDoubleFamilyParameter("fan_flow_exhaust", extractFlow, UnitTypeId.LitersPerSecond);
                     }
                 } else if (serviceObject is McServiceSwitchboard) {
@@ -618,7 +618,7 @@ public class ImportServiceObjectService : IImportServiceObjectService {
                 } else if (serviceObject is McServiceElecComponent) {
                     // Active power is written once per service that has PEle_W, so with several
                     // such services the last write remains.
-                    if (service.TryGetSumPropertyValue<double>("PEle_W", ref activePower)) {
+                    if (service.TryGetSumPropertyValue<double>("PEle_W", out activePower)) {
                         instance.SetDoubleParameter(ParameterId.ActivePower, activePower, UnitTypeId.Watts);
                     }
                     

@@ -70,9 +70,9 @@ public class LevelService : ILevelService
             return new BuildingStoreyData(
                 buildingStorey,
                 level,
-                isBuildingStory: RevitParameterUtils.GetBooleanParameter(level, BuiltInParameter.LEVEL_IS_BUILDING_STORY, true),
+                isBuildingStorey: RevitParameterUtils.GetBooleanParameter(level, BuiltInParameter.LEVEL_IS_BUILDING_STORY, true),
                 isStructural: RevitParameterUtils.GetBooleanParameter(level, BuiltInParameter.LEVEL_IS_STRUCTURAL, false),
-                height: buildingStorey.RoomHeightM * 1000
+                storeyHeight_mm: buildingStorey.RoomHeightM * 1000
             );
         }).ToList();
 

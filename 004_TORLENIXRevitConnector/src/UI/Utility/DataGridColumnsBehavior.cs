@@ -314,7 +314,7 @@ public class DataGridColumnsBehavior
                 colDef.CellColor1,
                 colDef.Source2,
                 colDef.CellColor2,
-                checkstatusvalue: "black");
+                col2foreGroundColor: "black");
             gridView.Columns[i].HeaderContainerStyle = headerStyle;
         }
 

@@ -12,6 +12,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Media;
+using Color = System.Windows.Media.Color;
 using BrivoLin.Converters;
 using TORLENIX.RevitConnector.UI.Resources;
 using System.Windows.Controls;

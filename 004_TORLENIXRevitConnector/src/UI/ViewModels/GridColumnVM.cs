@@ -7,6 +7,7 @@
  */
 using BrivoLin.ViewModels;
 using System.Windows.Media;
+using Color = System.Windows.Media.Color;
 
 namespace TORLENIX.RevitConnector.UI.ViewModels
 {

@@ -1027,7 +1027,7 @@ public class ImportSpacesWindowVM : WindowVM
         row["commentsNew"] = sri.comments;
         // changes is set only here: true when any compared property differs or the entry is a new
         // space. Rows without room information leave it DBNull.
-        row["changes"] = sc.HasSome || newSpace;
+        row["changes"] = sc.Value.HasSome || newSpace;
       }
       else
       {

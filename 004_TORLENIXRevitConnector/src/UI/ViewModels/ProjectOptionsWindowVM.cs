@@ -356,7 +356,7 @@ namespace TORLENIX.RevitConnector.UI.ViewModels
         // createDesignModelFunc.
         if (modelNames.Contains(this.createDesignModelVM.Name))
         {
-          MessageBox.Show(Resources.Localizations.Error_NameInUse, Resources.Localizations.AppName);
+          MessageBox.Show(TORLENIX.RevitConnector.Resources.Localizations.Error_NameInUse, TORLENIX.RevitConnector.Resources.Localizations.AppName);
           return;
         }
 
@@ -365,7 +365,7 @@ namespace TORLENIX.RevitConnector.UI.ViewModels
 
         if (item == null)
         {
-          MessageBox.Show(Resources.Localizations.Error_CreateModelFailed, Resources.Localizations.AppName);
+          MessageBox.Show(TORLENIX.RevitConnector.Resources.Localizations.Error_CreateModelFailed, TORLENIX.RevitConnector.Resources.Localizations.AppName);
           return;
         }
 

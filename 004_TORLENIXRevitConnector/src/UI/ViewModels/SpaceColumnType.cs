@@ -22,6 +22,13 @@ namespace TORLENIX.RevitConnector.UI.ViewModels
         eColPeople = 10,
         eColSpaceType = 11,
         eColHeatingTemperature = 12,
-        eColCoolingTemperature = 13
+        eColCoolingTemperature = 13,
+        eColComments = 14,
+        eColMainServiceArea = 15,
+        eColStandbyServiceArea = 16,
+        eColUpsServiceArea = 17,
+        eColEstimatedLoad = 18,
+        eColEstimatedLoadStandby = 19,
+        eColEstimatedLoadUps = 20
     }
 }

@@ -10,6 +10,6 @@ namespace TORLENIX.RevitConnector.Interfaces.Extract.Structure
     /// </summary>
     public interface IRoomExtractorService
     {
-        public (List<SpaceData> RoomData, double ModelHeight) ExtractRooms( Document document, bool forCheck );
+        public (List<SpaceData> Rooms, double Seconds) ExtractRooms( Document document, bool forCheck = false );
     }
 }

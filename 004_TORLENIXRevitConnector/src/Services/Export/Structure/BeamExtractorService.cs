@@ -59,7 +59,7 @@ public class BeamExtractorService : IBeamExtractorService
     /// <returns></returns>
     public List<McBeam> ExtractBeamGeometries(Document document)
     {
-        using var collector = _filteredElementCollectorFactory.CreateElementCollector(document, includeDocumentLinks: true);
+        using var collector = _filteredElementCollectorFactory.CreateElementCollector(document, true);
 
         var beams = collector.OfCategory(BuiltInCategory.OST_StructuralFraming).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
 

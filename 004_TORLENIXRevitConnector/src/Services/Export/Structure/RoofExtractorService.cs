@@ -50,6 +50,20 @@ public class RoofExtractorService : IRoofExtractorService
         _reportService = reportService;
     }
 
+    public List<McRoof> ExtractRoofGeometries(Document document)
+    {
+        using var roofsCollector = _filteredElementCollectorFactory
+            .CreateElementCollector(document, true, BuiltInParameter.ELEM_CATEGORY_PARAM_MT);
+        var roofs = roofsCollector
+            .WherePasses(new ElementCategoryFilter(BuiltInCategory.OST_Roofs))
+            .WhereElementIsNotElementType()
+            .ToList();
+
+        return roofs.Select((roof, index) => GetCeilingElementGeometry(roof, index, roofs.Count))
+            .OfType<McRoof>()
+            .ToList();
+    }
+
     /// <summary>
     /// Index and count are accepted but not used here. Returns null, after reporting the element,
     /// when no storey is found.

@@ -31,7 +31,7 @@ public class RoomExtractorService : IRoomExtractorService
     public (List<SpaceData> Rooms, double Seconds) ExtractRooms(Document document, bool forCheck)
     {
         Stopwatch stopwatch = Stopwatch.StartNew();
-        using var collectorRoomTags = _filteredElementCollectorFactory.CreateElementCollector(document, strictElementFilter: false,
+        using var collectorRoomTags = _filteredElementCollectorFactory.CreateElementCollector(document, false,
             BuiltInParameter.ELEM_CATEGORY_PARAM_MT);
         // Tags are collected once and shared by every room extraction instead of being queried per
         // room.

@@ -76,7 +76,7 @@ public class MEPCurveExtractorService : IMEPCurveExtractorService
         BuildingStoreyData? storeyData = _levelService.GetDesignModelStoreyOfElement(duct);
         if (storeyData == null)
         {
-            _reportService.AddMessage(Common.Utils.ResultType.Error, Localizations.Error_ElementsStoreyMissing, duct);
+            _reportService.AddMessage(QuariLia.Common.Utils.ResultType.Error, Localizations.Error_ElementsStoreyMissing, duct);
             return null;
         }
 
@@ -84,7 +84,7 @@ public class MEPCurveExtractorService : IMEPCurveExtractorService
         // reported and skipped.
         if (duct.MEPSystem == null)
         {
-            _reportService.AddMessage(Common.Utils.ResultType.Error, Localizations.Error_NoSystem, duct);
+            _reportService.AddMessage(QuariLia.Common.Utils.ResultType.Error, Localizations.Error_NoSystem, duct);
             return null;
         }
 
@@ -120,13 +120,13 @@ public class MEPCurveExtractorService : IMEPCurveExtractorService
         BuildingStoreyData? storeyData = _levelService.GetDesignModelStoreyOfElement(pipe);
         if (storeyData == null)
         {
-            _reportService.AddMessage(Common.Utils.ResultType.Error, Localizations.Error_ElementsStoreyMissing, pipe);
+            _reportService.AddMessage(QuariLia.Common.Utils.ResultType.Error, Localizations.Error_ElementsStoreyMissing, pipe);
             return null;
         }
 
         if (pipe.MEPSystem == null)
         {
-            _reportService.AddMessage(Common.Utils.ResultType.Error, Localizations.Error_NoSystem, pipe);
+            _reportService.AddMessage(QuariLia.Common.Utils.ResultType.Error, Localizations.Error_NoSystem, pipe);
             return null;
         }
 
