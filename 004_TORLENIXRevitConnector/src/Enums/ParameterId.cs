@@ -31,6 +31,7 @@ public static class ParameterId
     public static readonly Guid PowerSystemType = new("71d8ab4d-778c-5ac5-8962-0164ef8e0fbd");
     public static readonly Guid ProtectiveDeviceRating = new("4f082a1f-c301-575f-bdc6-cda9e58b1f46");
     public static readonly Guid CableDescription = new("38558df8-5b90-56b9-8d66-65359d5cc2ab");
+    public static readonly Guid MC3Guid = new("65a6e7d0-75ae-5fd1-9670-d343c64d85f1");
 
     public static readonly Guid WeightInstance = new("e2c8ba71-b094-53db-9033-47c8ad2183fd");
     public static readonly Guid ProductCodeInstance = new("5e1153e6-d056-5d24-8e5a-deba8e53a865");

@@ -33,8 +33,8 @@ public class StructuresSerializationService : IStructuresSerializationService
         };
 
         // The order is very importance due to the fact that Building Storeys, Spaces, Services have to be before Structures
-        mc3Objects.AddRange(storeys);
-        mc3Objects.AddRange(rooms);
+        mc3Objects.AddRange(storeys.Select(x => x.BuildingStorey));
+        mc3Objects.AddRange(rooms.Select(x => x.McSpace));
         mc3Objects.AddRange(structures.Walls);
         mc3Objects.AddRange(structures.WindowsAndDoors);
         mc3Objects.AddRange(structures.Columns);
