@@ -11,7 +11,8 @@ using TORLENIX.RevitConnector.Interfaces.Import;
 using TORLENIX.RevitConnector.Interfaces.MEP;
 using TORLENIX.RevitConnector.Interfaces.Revit;
 using TORLENIX.RevitConnector.Models.Other;
-using TORLENIX.RevitConnector.Tests.Jobs;
+using Connector = TORLENIX.RevitConnector.Tests.Jobs.Connector;
+using Xunit;
 
 namespace TORLENIX.RevitConnector.Tests.MEP
 {

@@ -317,6 +317,8 @@ namespace TORLENIX.QuariLia.ApiClient.Model.MEP
     {
         public string EntityId { get; set; }
         public string EntityType { get; set; } = "mcSrvRoute";
+        public string StoreyId { get; set; }
+        public List<ServiceNetworkPart> Parts { get; set; }
     }
 
     [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]

@@ -32,6 +32,7 @@ namespace TORLENIX.QuariLia.Common.Services
         bool GetEntitiesFromDesignModel(string designModelId, List<string> entityTypes, int? revisionNumber, out List<IMC3Entity> entities, OperationResult operationResult);
         bool GetSpaces(string designModelId, int? revisionNumber, out List<McSpace> spaces, OperationResult operationResult);
         bool GetRisers(string designModelId, int? revisionNumber, out List<McRiser> risers, OperationResult operationResult);
+        bool GetServiceRoutes(string designModelId, int? revisionNumber, out List<McServiceRoute> routes, OperationResult operationResult);
         bool GetServiceAhus(string designModelId, int? revisionNumber, out List<McServiceAhu> ahus, OperationResult operationResult);
         bool GetServiceHeatingUnits(string designModelId, int? revisionNumber, out List<McServiceHeatingUnit> units, OperationResult operationResult);
         bool GetServiceCoolingUnits(string designModelId, int? revisionNumber, out List<McServiceCoolingUnit> units, OperationResult operationResult);

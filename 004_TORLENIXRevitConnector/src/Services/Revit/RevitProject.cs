@@ -33,6 +33,7 @@ namespace TORLENIX.RevitConnector.Services.Revit
                     ProjectName = projectInfoStorage.ProjectName,
                     VentDesignModelId = projectInfoStorage.VentDesignModelId,
                     PipeDesignModelId = projectInfoStorage.PipeDesignModelId,
+                    ElectricalDesignModelId = projectInfoStorage.ElectricalDesignModelId,
                     EnergyDesignModelId = projectInfoStorage.EnergyDesignModelId,
                     ProjectCoordinateSystem = projectInfoStorage.ProjectCoordinateSystem,
                     UseTrueNorth = projectInfoStorage.UseTrueNorth,
@@ -42,7 +43,8 @@ namespace TORLENIX.RevitConnector.Services.Revit
                     DuctInsulationTypes = StringToDictionary(projectInfoStorage.DuctInsulationTypes),
                     PipeSystems = StringToDictionary(projectInfoStorage.PipeSystems),
                     PipeTypes = StringToDictionary(projectInfoStorage.PipeTypes),
-                    PipeInsulationTypes = StringToDictionary(projectInfoStorage.PipeInsulationTypes)
+                    PipeInsulationTypes = StringToDictionary(projectInfoStorage.PipeInsulationTypes),
+                    CableTrayTypes = StringToDictionary(projectInfoStorage.CableTrayTypes)
                 };
             }
             else
@@ -85,6 +87,7 @@ namespace TORLENIX.RevitConnector.Services.Revit
                         ProjectName = revitProjectInfo.ProjectName ?? string.Empty,
                         VentDesignModelId = revitProjectInfo.VentDesignModelId ?? string.Empty,
                         PipeDesignModelId = revitProjectInfo.PipeDesignModelId ?? string.Empty,
+                        ElectricalDesignModelId = revitProjectInfo.ElectricalDesignModelId ?? string.Empty,
                         EnergyDesignModelId = revitProjectInfo.EnergyDesignModelId ?? string.Empty,
                         ProjectCoordinateSystem = revitProjectInfo.ProjectCoordinateSystem,
                         UseTrueNorth = revitProjectInfo.UseTrueNorth,
@@ -94,7 +97,8 @@ namespace TORLENIX.RevitConnector.Services.Revit
                         DuctInsulationTypes = DictionaryToString(revitProjectInfo.DuctInsulationTypes),
                         PipeSystems = DictionaryToString(revitProjectInfo.PipeSystems),
                         PipeTypes = DictionaryToString(revitProjectInfo.PipeTypes),
-                        PipeInsulationTypes = DictionaryToString(revitProjectInfo.PipeInsulationTypes)
+                        PipeInsulationTypes = DictionaryToString(revitProjectInfo.PipeInsulationTypes),
+                        CableTrayTypes = DictionaryToString(revitProjectInfo.CableTrayTypes)
                     };
                     projectInfoStorage.SaveSettings();
                     t.Commit();
