@@ -1,0 +1,185 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.UI;
+using CloudStub;
+using Microsoft.Extensions.DependencyInjection;
+using TORLENIX.QuariLia.ApiClient.Model.Common;
+using TORLENIX.QuariLia.ApiClient.Model.MEP;
+using TORLENIX.QuariLia.Common.Enums;
+using TORLENIX.QuariLia.Common.Services;
+using TORLENIX.QuariLia.Common.Utils;
+using TORLENIX.RevitConnector.Commands;
+using TORLENIX.RevitConnector.Enums;
+using TORLENIX.RevitConnector.Interfaces.MEP;
+using TORLENIX.RevitConnector.Models.Other;
+using TORLENIX.RevitConnector.Resources;
+using TORLENIX.RevitConnector.Utils;
+using Xunit;
+
+namespace TORLENIX.RevitConnector.Tests.Jobs
+{
+    // Jobs that talk to the cloud: sign in/out, IFC upload/download, create project, delete MEP elements, download from MC3.
+    [Collection("ConfigManager")]
+    public class CloudJobTests : IDisposable
+    {
+        private readonly Connector connector = new();
+        public void Dispose() => connector.Dispose();
+
+        private IMC3ApiService Api => connector.Service<IMC3ApiService>();
+
+        private CloudStore Store => connector.App.Services.GetRequiredService<CloudStore>();
+
+        // What LogInOutCommand does after the sign-in (the harness signs in and calls InitApplicationInfo) and after the sign-out.
+        [Fact]
+        public void SignInSetsUserAndDefaultSubscription_SignOutClearsTheSelection()
+        {
+            Assert.Equal("aino.designer@example.com", connector.Program.UserInformation.Email);
+            Assert.Equal("sub-design-office", connector.Program.Subscription.EntityId);
+            var document = new Document();
+            var info = connector.Link(document);
+            connector.Program.ResetProjectInfo();
+            connector.Program.LoggedIn(document);
+            Assert.Equal(info.ProjectId, connector.Program.SelectedProjectEntityId);
+
+            connector.Program.SetAuthSession(null);
+            connector.Program.LoggedOut(document);
+            Assert.Null(connector.Program.SelectedProjectEntityId);
+            Assert.False(connector.Program.ProjectIsSelected);
+        }
+
+        [Fact]
+        public void InitApplicationInfoRefusedByTheCloudGivesFalseAndResetsTheProjectInfo()
+        {
+            connector.Link(new Document());
+            connector.Program.SetAuthSession(null);
+            Assert.False(connector.Program.InitApplicationInfo(MCApplicationId.EcoDesign, out var result));
+            Assert.Contains(result, m => m.Code == 401);
+            Assert.Equal(MCApplicationId.None, connector.Program.CurrentApplicationId);
+            Assert.Null(connector.Program.UserInformation);
+            Assert.False(connector.Program.ProjectIsSelected);
+        }
+
+        // What UploadIfcFileCommand does after its file dialog: upload the bytes, then poll the import until it is ready.
+        private ImportInfo UploadIfc(string projectId, byte[] bytes)
+        {
+            Assert.True(Api.UploadImportFile(projectId, "ifc", bytes.Length.ToString(), "house.ifc", bytes, out var import, new OperationResult()));
+            for (var polls = 0; import.Status != "ready" && polls < 120; polls++)
+                Assert.True(Api.GetImportInfo(projectId, import.EntityId, out import, new OperationResult()));
+            Assert.Equal("ready", import.Status);
+            return import;
+        }
+
+        private static readonly byte[] Ifc = "ISO-10303-21;\nHEADER;ENDSEC;\nDATA;ENDSEC;\nEND-ISO-10303-21;"u8.ToArray();
+
+        [Fact]
+        public void UploadIfcFileLeavesTheFileInTheProjectReady()
+        {
+            var info = connector.Link(new Document());
+            var import = UploadIfc(info.ProjectId, Ifc);
+            Assert.Equal("house.ifc", import.OriginalFileName);
+            Assert.Equal(Ifc, Store.Files[import.EntityId]);
+        }
+
+        [Fact]
+        public void UploadIfcFileToAProjectTheCloudDoesNotKnowFailsWithItsMessage()
+        {
+            var result = new OperationResult();
+            Assert.False(Api.UploadImportFile("no-such-project", "ifc", "3", "a.ifc", new byte[3], out var import, result));
+            Assert.Null(import);
+            Assert.Contains(result, m => m.Code == 404);
+            Assert.Empty(Store.Imports);
+        }
+
+        [Fact]
+        public void DownloadIfcFileGivesTheUploadedBytes()
+        {
+            var info = connector.Link(new Document());
+            var import = UploadIfc(info.ProjectId, Ifc);
+            Assert.True(Api.DownloadFile(info.ProjectId, import.EntityId, out var bytes, new OperationResult()));
+            Assert.Equal(Ifc, bytes);
+        }
+
+        [Fact]
+        public void DownloadIfcFileOfAnUnknownImportFailsWithItsMessage()
+        {
+            var info = connector.Link(new Document());
+            var result = new OperationResult();
+            Assert.False(Api.DownloadFile(info.ProjectId, "no-such-import", out var bytes, result));
+            Assert.Null(bytes);
+            Assert.Contains(result, m => m.Code == 404);
+        }
+
+        [Fact]
+        public void CreateProjectNamesTheProjectAfterTheDocument()
+        {
+            var document = new Document { PathName = "/tmp/models/Harbour House.rvt" };
+            Assert.Equal(Result.Succeeded, connector.Run(new CreateProjectCommand(), document));
+            Assert.True(Api.GetMC3Projects(out var projects, new OperationResult()));
+            var project = Assert.Single(projects, p => p.Name == "Harbour House");
+            Assert.True(connector.Report.Has($"Project created: Harbour House ({project.EntityId})"));
+            Assert.Equal(1, connector.Report.Shown);
+        }
+
+        [Fact]
+        public void CreateProjectInASubscriptionTheCloudDoesNotKnowReportsItsMessage()
+        {
+            connector.Program.SetUserAndSubscription(connector.Program.UserInformation, new Subscription { EntityId = "sub-gone" });
+            var document = new Document { PathName = "/tmp/models/Harbour House.rvt" };
+            Assert.Equal(Result.Failed, connector.Run(new CreateProjectCommand(), document));
+            Assert.True(connector.Report.Has("sub-gone"));
+            Assert.Empty(Store.Projects);
+        }
+
+        // A linked document with one supply duct, exported to its ventilation design model as the export MEP job does.
+        private (Document, RevitProjectInfo, Duct) ExportDuct()
+        {
+            var document = new Document { PathName = "/tmp/models/Plant.rvt" };
+            using (var transaction = new Transaction(document, "duct"))
+            {
+                transaction.Start();
+                var level = new Level(document, 0);
+                var systemType = new MechanicalSystemType(document, MEPSystemClassification.SupplyAir);
+                var ductType = new DuctType(document, ConnectorProfileType.Round);
+                var duct = Duct.Create(document, systemType.Id, ductType.Id, level.Id, new XYZ(0, 0, 3), new XYZ(10, 0, 3));
+                duct.Diameter = 0.5;
+                transaction.Commit();
+            }
+            var info = connector.Link(document, "vent");
+            var options = new ExportToMC3Options { DisciplineId = DisciplineId.Ventilation, DesignModelId = info.VentDesignModelId, RevisionDescription = "r1" };
+            var data = connector.Service<IExtractMEPDataForMC3Service>().ExtractExportData(document, options, true);
+            Assert.NotNull(connector.Service<IExportMEPToMC3Service>().ExportToTORLENIX(document, data));
+            return (document, info, new FilteredElementCollector(document).OfClass(typeof(Duct)).Cast<Duct>().Single());
+        }
+
+        [Fact]
+        public void DeleteMepElementsRemovesTheExportedDuctAtANewRevision()
+        {
+            var (document, info, duct) = ExportDuct();
+            Assert.Equal(Result.Succeeded, connector.Run(new DeleteMEPElementsCommand(), document));
+            Assert.True(connector.Report.Has("Deleted elements: 2"));
+            Assert.True(Api.GetEntitiesFromDesignModel(info.VentDesignModelId, null, null, out var now, new OperationResult()));
+            Assert.Empty(now);
+            Assert.True(Api.GetEntitiesFromDesignModel(info.VentDesignModelId, null, 1, out var before, new OperationResult()));
+            Assert.Contains(before, e => e.EntityId == duct.GetElementExportId());
+        }
+
+        [Fact]
+        public void DeleteMepElementsWithoutLinkedProjectSaysSo()
+        {
+            Assert.Equal(Result.Failed, connector.Run(new DeleteMEPElementsCommand(), new Document()));
+            Assert.True(connector.Report.Has(Localizations.Error_DesignModelNotSelected));
+            Assert.Equal(1, connector.Report.Shown);
+        }
+
+        // DownloadFromMC3Command names its save dialog, so it is tested from the read it makes before the dialog.
+        [Fact]
+        public void DownloadFromMc3GivesTheExportedEntities()
+        {
+            var (document, info, duct) = ExportDuct();
+            Assert.True(Api.GetEntitiesFromDesignModel(info.VentDesignModelId, null, null, out var entities, new OperationResult()));
+            var segment = Assert.IsType<McVentSegment>(Assert.Single(entities, e => e.EntityId == duct.GetElementExportId()));
+            Assert.Equal(duct.MEPSystem.GetElementExportId(), segment.NetworkId);
+            Assert.Equal(3048, segment.Dimensions.Length.Value, 3);
+        }
+    }
+}
