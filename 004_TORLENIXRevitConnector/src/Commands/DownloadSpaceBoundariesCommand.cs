@@ -12,6 +12,7 @@ using TORLENIX.QuariLia.Common.Utils;
 using TORLENIX.RevitConnector.Interfaces.Common;
 using TORLENIX.RevitConnector.Interfaces.Revit;
 using TORLENIX.RevitConnector.Models.Import;
+using TORLENIX.RevitConnector.Models.TORLENIX;
 using TORLENIX.RevitConnector.Resources;
 
 namespace TORLENIX.RevitConnector.Commands
@@ -36,6 +37,12 @@ namespace TORLENIX.RevitConnector.Commands
             else if (!GetService<IMC3ApiService>().GetSpaces(designModelId, null, out var spaces, operationResult) || spaces.Count == 0)
             {
                 reportService.AddMessage(ResultType.Error, Localizations.Error_NoSpaces);
+                reportService.Append(operationResult);
+            }
+            // The spaces name the design model's storeys, which are matched to the levels by elevation first.
+            else if (!GetService<IMC3ApiService>().GetStoreysFromDesignModel(designModelId, out var storeys, null, operationResult)
+                || !GetService<ILevelService>().ValidateDesignModelStories(ActiveDocument, storeys.Select(x => new BuildingStoreyData(x)).ToList()))
+            {
                 reportService.Append(operationResult);
             }
             else
