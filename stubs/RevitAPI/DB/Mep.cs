@@ -309,7 +309,7 @@ namespace Autodesk.Revit.DB.Mechanical
 
     public class DuctType : MEPCurveType
     {
-        public DuctType(Document document, ConnectorProfileType shape) : base(document, shape) { }
+        public DuctType(Document document, ConnectorProfileType shape) : base(document, shape) => Category = Category.Of(BuiltInCategory.OST_DuctCurves);
     }
 
     public class Duct : MEPCurve
@@ -389,7 +389,7 @@ namespace Autodesk.Revit.DB.Plumbing
 
     public class PipeType : MEPCurveType
     {
-        public PipeType(Document document) : base(document, ConnectorProfileType.Round) { }
+        public PipeType(Document document) : base(document, ConnectorProfileType.Round) => Category = Category.Of(BuiltInCategory.OST_PipeCurves);
     }
 
     public class Pipe : MEPCurve
@@ -438,7 +438,7 @@ namespace Autodesk.Revit.DB.Electrical
 {
     public class CableTrayType : MEPCurveType
     {
-        public CableTrayType(Document document) : base(document, ConnectorProfileType.Rectangular) { }
+        public CableTrayType(Document document) : base(document, ConnectorProfileType.Rectangular) => Category = Category.Of(BuiltInCategory.OST_CableTray);
     }
 
     public abstract class CableTrayConduitBase : MEPCurve
