@@ -113,9 +113,12 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             var result = new OperationResult();
             Assert.True(api.CreateProject(Program.Subscription.EntityId, "P" + Guid.NewGuid().ToString("N")[..6], "", null, Program.UserInformation.Id, out var project, result));
             var info = new RevitProjectInfo { ApplicationId = (int)Program.CurrentApplicationId, ProjectId = project.EntityId, ProjectName = project.Name };
+            var client = new TORLENIX.QuariLia.ApiClient.Client.MC3ApiClient(ConfigManager.Instance.MC3ApiUrl, Session.GetAccessToken(), true);
             foreach (var discipline in disciplines)
             {
-                Assert.True(api.CreateDesignModel(project.EntityId, null, discipline, discipline, Program.UserInformation.Email, out var model, result));
+                // The cloud creates a design model under a team (as ProjectOptions does); one team per discipline, owned by the project.
+                var team = client.PostTeamAsync(project.EntityId, discipline, discipline, "", Program.UserInformation.Email).GetAwaiter().GetResult().Data;
+                Assert.True(api.CreateDesignModel(project.EntityId, team.TeamId, discipline, discipline, Program.UserInformation.Email, out var model, result));
                 if (discipline == "vent") info.VentDesignModelId = model.EntityId;
                 if (discipline == "pipe") info.PipeDesignModelId = model.EntityId;
                 if (discipline == "elec") info.ElectricalDesignModelId = model.EntityId;
