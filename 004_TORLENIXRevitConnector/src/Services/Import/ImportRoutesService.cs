@@ -107,7 +107,7 @@ public class ImportRoutesService : IImportRoutesService {
     /// instance cannot be created; parts of invalid size and reserved elements only add a message.
     /// </summary>
     private bool CreateAndUpdateRoutes(Document document, Dictionary<string, List<McServiceRoute>> routesByModel) {
-        var family = GetFamily(document, FamilyNames.ServiceRouteFamily);
+        var family = ImportServiceObjectService.GetFamily(document, FamilyNames.ServiceRouteFamily);
         if (family == null) {
             _reportService.AddMessage(ResultType.MC3Error, Localizations.Error_RouteFamilyLoad);
             return false;
@@ -241,27 +241,5 @@ public class ImportRoutesService : IImportRoutesService {
         }
 
         return existingRoutes;
-    }
-
-    /// <summary>
-    /// Returns the family with this name or loads it from the connector's data folder; null when
-    /// loading fails.
-    /// </summary>
-    private Family? GetFamily(Document document, string familyName) {
-        var family = new FilteredElementCollector(document).OfClass(typeof(Family))
-            .Cast<Family>()
-            .FirstOrDefault(x => x.Name.Equals(familyName, StringComparison.OrdinalIgnoreCase));
-
-        if (family == null) {
-            try {
-                if (!document.LoadFamily(Path.Combine(RevitConnector.Instance.DataFolderPath, $"{familyName}.rfa"), new AutomaticFamilyLoadOptions(), out family)) {
-                    return null;
-                }
-            } catch (Exception) {
-                return null;
-            }
-        }
-
-        return family;
     }
 }

@@ -703,7 +703,7 @@ public class ImportServiceObjectService : IImportServiceObjectService {
     /// after it with an .rfa extension from the connector's data folder. A failed load or any
     /// exception yields null, which the caller reports as a family load failure.
     /// </summary>
-    private Family? GetFamily(Document document, string familyName) {
+    internal static Family? GetFamily(Document document, string familyName) {
         var family = new FilteredElementCollector(document).OfClass(typeof(Family))
             .Cast<Family>()
             .Where(x => x.Name.Equals(familyName, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
