@@ -1,5 +1,9 @@
 using Autodesk.Revit.DB;
+using Newtonsoft.Json;
 using TORLENIX.QuariLia.ApiClient.Model.Geometry;
+using TORLENIX.QuariLia.ApiClient.Model.MEP;
+using TORLENIX.QuariLia.ApiClient.Serialization;
+using TORLENIX.RevitConnector.Enums;
 using TORLENIX.QuariLia.Common.Utils;
 using TORLENIX.RevitConnector.Services.Common;
 using TORLENIX.RevitConnector.Utils;
@@ -30,6 +34,27 @@ namespace TORLENIX.RevitConnector.Tests.Rules
             Assert.Equal(1000, back.Point.X, 6);
             Assert.Equal(304.8, back.Point.Z, 6);
             Assert.Null(back.UpDirection);
+        }
+
+        [Fact]
+        public void ProductClassMapLooksUpBothWaysAndMissesAreEmpty()
+        {
+            Assert.True(ProductClassMap.Instance.GetMC3Classification(PartClassId.pcpElbow, out var entityType, out var serviceFunction));
+            Assert.True(ProductClassMap.Instance.GetPartClassId(entityType, serviceFunction, out var partClass));
+            Assert.Equal(PartClassId.pcpElbow, partClass);
+            Assert.False(ProductClassMap.Instance.GetPartClassId("none", "none", out partClass));
+            Assert.Equal(PartClassId.pcNone, partClass);
+        }
+
+        [Fact]
+        public void ServiceObjectUnitPropsReadAsObjectOrList()
+        {
+            var converter = new McServiceObjectConverter();
+            var asObject = JsonConvert.DeserializeObject<McServiceAhu>("{\"entityId\":\"a\",\"unitProps\":{\"W_mm\":500}}", converter);
+            Assert.Equal(500, asObject.UnitProperties.Width_mm);
+            var asList = JsonConvert.DeserializeObject<McServiceAhu>("{\"entityId\":\"b\",\"unitProps\":[{\"id\":\"W_mm\",\"v\":400}]}", converter);
+            Assert.Equal("W_mm", Assert.Single(asList.UnitProps).Id);
+            Assert.Contains("\"unitProps\"", JsonConvert.SerializeObject(asList, converter));
         }
 
         [Fact]
