@@ -2,6 +2,8 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using CloudStub;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 using Newtonsoft.Json.Linq;
 using TORLENIX.QuariLia.ApiClient.Model.Common;
@@ -69,6 +71,20 @@ namespace TORLENIX.RevitConnector.Tests.Common
             Assert.True(config.FetchUserData(cloud.Token));
             Assert.True(config.IsApplicationAllowed(MCApplicationId.BelviLixEarly) && config.IsApplicationAllowed(MCApplicationId.Vent));
             Assert.False(config.IsApplicationAllowed(MCApplicationId.None));
+        }
+
+        [Fact]
+        public async Task SuccessWithoutDataIsAFailureWithItsStatus()
+        {
+            var builder = WebApplication.CreateBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            await using var empty = builder.Build();
+            empty.MapGet("/api/mc3/user", () => Results.Content("null", "application/json"));
+            await empty.StartAsync();
+            var result = new OperationResult();
+            Assert.False(new MC3ApiService(empty.Urls.First() + "/api", "token", ProjectSourceId.Early).GetMC3User(out var user, result));
+            Assert.Null(user);
+            Assert.Equal(200, result.Single().Code);
         }
 
         [Fact]
