@@ -85,22 +85,22 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             Program = new RevitConnector();
             typeof(RevitConnector).GetProperty(nameof(RevitConnector.Instance)).SetValue(null, Program);
             typeof(RevitConnector).GetMethod("RegisterServices", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Program, null);
-            Replace<IReportService>(Report);
-            Replace<IDesignModelOptionService>(Revisions);
+            Replace(ServiceDescriptor.Singleton<IReportService>(Report));
+            Replace(ServiceDescriptor.Singleton<IDesignModelOptionService>(Revisions));
             Program.SetAuthSession(Session);
             Assert.True(Program.InitApplicationInfo(applicationId, out _));
         }
 
         // Swaps one registration of the container RegisterServices built for a double.
-        private static void Replace<T>(T instance) where T : class
+        public void Replace(ServiceDescriptor replacement)
         {
             var provider = RevitConnector.ServiceProvider;
             var factory = typeof(ServiceProvider).GetProperty("CallSiteFactory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(provider);
             var descriptors = (ServiceDescriptor[])factory.GetType().GetField("_descriptors", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(factory);
             var services = new ServiceCollection();
-            foreach (var d in descriptors.Where(d => d.ServiceType != typeof(T)))
+            foreach (var d in descriptors.Where(d => d.ServiceType != replacement.ServiceType))
                 ((ICollection<ServiceDescriptor>)services).Add(d);
-            services.AddSingleton(instance);
+            ((ICollection<ServiceDescriptor>)services).Add(replacement);
             typeof(RevitConnector).GetProperty(nameof(RevitConnector.ServiceProvider)).SetValue(null, services.BuildServiceProvider());
         }
 

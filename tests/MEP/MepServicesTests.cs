@@ -1,16 +1,19 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
 using TORLENIX.QuariLia.ApiClient.Model.Common;
 using TORLENIX.QuariLia.ApiClient.Model.Geometry;
 using TORLENIX.QuariLia.ApiClient.Model.MEP;
 using TORLENIX.QuariLia.Common.Services;
 using TORLENIX.QuariLia.Common.Utils;
+using TORLENIX.RevitConnector.Commands;
 using TORLENIX.RevitConnector.Enums;
 using TORLENIX.RevitConnector.Interfaces.Import;
 using TORLENIX.RevitConnector.Interfaces.MEP;
 using TORLENIX.RevitConnector.Interfaces.Revit;
 using TORLENIX.RevitConnector.Models.Other;
+using TORLENIX.RevitConnector.Resources;
 using Connector = TORLENIX.RevitConnector.Tests.Jobs.Connector;
 using Xunit;
 
@@ -88,6 +91,11 @@ namespace TORLENIX.RevitConnector.Tests.MEP
                 new FamilySymbol(document, family) { Name = "Route" };
                 transaction.Commit();
             }
+            // Not linked to a project yet: the route job says so and places nothing.
+            Assert.Equal(Result.Failed, connector.Run(new ImportServiceRoutesCommand(), document));
+            Assert.True(connector.Report.Has(Localizations.Error_MissingProjectInfo));
+            Assert.Empty(new FilteredElementCollector(document).OfClass(typeof(FamilyInstance)));
+
             var info = connector.Link(document, "vent");
             ServiceNetworkPart Part(int id, GmPoint start, GmPoint end, int? startNode, int? endNode) => new()
             {
@@ -109,7 +117,7 @@ namespace TORLENIX.RevitConnector.Tests.MEP
             // An L-turn at node 10: the first part runs on past the corner, the second starts at its side.
             var along = Part(1, new GmPoint(0, 0, 500), new GmPoint(3000, 0, 500), null, 10);
             Upload(along, Part(2, new GmPoint(3000, 0, 500), new GmPoint(3000, 2000, 500), 10, null));
-            Assert.True(connector.Service<IImportRoutesService>().ImportRoutes(document));
+            Assert.Equal(Result.Succeeded, connector.Run(new ImportServiceRoutesCommand(), document));
 
             var routes = Routes();
             Assert.Equal(2, routes.Count);

@@ -129,13 +129,29 @@ namespace TORLENIX.RevitConnector.Tests.Spatial
         public void ImportSpacesCreatesTheSpaceAndWritesOnlyTheAcceptedColumns()
         {
             Upload();
-            using var scope = RevitConnector.ServiceProvider.CreateScope();
-            Assert.True(ActivatorUtilities.CreateInstance<AcceptingReview>(scope.ServiceProvider).ImportSpaces(document));
+            connector.Replace(ServiceDescriptor.Scoped<IImportSpatialElementService, AcceptingReview>());
+            Assert.Equal(Result.Succeeded, connector.Run(new ImportSpacesCommand(), document));
 
             var space = Assert.Single(Service<IRevitSpaceService>().GetRevitSpaces(document));
             Assert.True(Service<IRevitSpaceService>().GetMC3Guid(space, out var guid) && guid == "SP1");
             Assert.Equal(30, UnitUtils.ConvertFromInternalUnits(space.DesignSupplyAirflow, UnitTypeId.LitersPerSecond), 6);
             Assert.Equal(0, space.DesignReturnAirflow);
+        }
+
+        [Fact]
+        public void ImportsOfRoomsAndSpacesWithoutProjectOrSpacesSayWhyAndChangeNothing()
+        {
+            connector.Replace(ServiceDescriptor.Scoped<IImportSpatialElementService, AcceptingReview>());
+            Assert.Equal(Result.Failed, connector.Run(new ImportSpacesCommand(), document));
+            Assert.True(connector.Report.Has(Localizations.Error_MissingProjectInfo));
+
+            var info = connector.Link(document, "vent");
+            var storey = new McBuildingStorey { EntityId = "ST", EntityName = "1", Position = new GmPoint(0, 0, 0) };
+            Assert.True(Service<IMC3ApiService>().UploadMEPElements(info.VentDesignModelId, "spaces", true, [storey], "u", out _, new OperationResult()));
+            Assert.Equal(Result.Failed, connector.Run(new ImportRoomsCommand(), document));
+            Assert.True(connector.Report.Has(Localizations.Error_NoSpaces));
+            Assert.Empty(Service<IRevitSpaceService>().GetRevitRooms(document));
+            Assert.Empty(Service<IRevitSpaceService>().GetRevitSpaces(document));
         }
     }
 }
