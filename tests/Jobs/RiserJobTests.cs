@@ -1,5 +1,7 @@
 using System.Reflection;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.DB.Mechanical;
 using TORLENIX.QuariLia.ApiClient.Client;
 using TORLENIX.QuariLia.ApiClient.Model.Common;
 using TORLENIX.QuariLia.ApiClient.Model.Geometry;
@@ -8,14 +10,19 @@ using TORLENIX.QuariLia.Common.Configuration;
 using TORLENIX.QuariLia.Common.Services;
 using TORLENIX.QuariLia.Common.Utils;
 using TORLENIX.RevitConnector.Enums;
+using TORLENIX.RevitConnector.Extensions;
 using TORLENIX.RevitConnector.Interfaces.Import;
+using TORLENIX.RevitConnector.Models.MEP;
 using TORLENIX.RevitConnector.Resources;
+using TORLENIX.RevitConnector.Utils;
 using Xunit;
 
 namespace TORLENIX.RevitConnector.Tests.Jobs
 {
     // Jobs 14-16. ImportRisers and ImportCableTrays create their WPF windows in their own bodies, so neither method can be
-    // JIT-ed here; what runs is the step both make first, before the window: GetDesignModel (design model, revision, storeys).
+    // JIT-ed here; what runs is the step both make first, before the window: GetDesignModel (design model, revision, storeys),
+    // and the step they make per riser or tray after it, CreateAndUpdateMepCurve. The steps reading the window's choices take
+    // its view model, whose collection views are WPF, and are not run.
     [Collection("ConfigManager")]
     public class RiserJobTests : IDisposable
     {
@@ -50,9 +57,9 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
         }
 
         // The service's first step, as ImportRisers(document, discipline) / ImportCableTrays(document) make it.
-        private bool GetDesignModel(Document document, DisciplineId discipline, out string designModelId, out int? revision)
+        private bool GetDesignModel(Document document, DisciplineId discipline, out string designModelId, out int? revision, IImportRisersService service = null)
         {
-            var service = connector.Service<IImportRisersService>();
+            service ??= connector.Service<IImportRisersService>();
             var args = new object[] { document, discipline, null, null };
             var done = (bool)service.GetType().GetMethod("GetDesignModel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
             (designModelId, revision) = ((string)args[2], (int?)args[3]);
@@ -111,6 +118,57 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             Check(document, DisciplineId.Piping, Localizations.Error_DesignModelNotSelected);
             Commit(info.ElectricalDesignModelId, new object[] { new McCableTraySeries { EntityId = "CT", EntityName = "Ladder" } });
             Check(document, DisciplineId.Electrical, Localizations.Error_NoStoreys);
+        }
+    
+
+        // What both imports do for each riser or tray once the window is confirmed (CreateAndUpdateMepCurve): a curve of the
+        // chosen series and size, in its system, insulated and linked to its entity; found again, it is moved in place.
+        [Fact]
+        public void RiserCurveIsMadeOfTheChosenSeriesAndMovedInPlaceNextTime_AnUnlistedSizeIsRefused()
+        {
+            var document = Building();
+            var info = connector.Link(document, "vent", "elec");
+            Commit(info.VentDesignModelId, Storeys);
+            Commit(info.ElectricalDesignModelId, Storeys);
+            var service = connector.Service<IImportRisersService>();
+            var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().Single(x => x.Name == "00").Id;
+            using var transaction = new Transaction(document, "risers");
+            transaction.Start();
+            var round = new DuctType(document, ConnectorProfileType.Round) { Name = "Round" }.Id;
+            var system = new MechanicalSystemType(document, MEPSystemClassification.SupplyAir).Id;
+            var insulation = new DuctInsulationType(document).Id;
+            var tray = new CableTrayType(document).Id;
+            DuctSizeSettings.GetDuctSizeSettings(document).AddSize(DuctShape.Round, new MEPSize(250 / 304.8, 0, 0, true, true));
+            foreach (var size in new[] { 100, 300 }) CableTraySizes.GetCableTraySizes(document).AddSize(new MEPSize(size / 304.8, 0, 0, true, true));
+            var updated = new Dictionary<ElementId, string>();
+            MEPCurve Make(string id, ElementId serie, PortSize size, XYZ start, MEPCurve existing = null)
+            {
+                var data = new MepCurveData { EntityId = id, Size = size, StartPoint = start, EndPoint = start + new XYZ(0, 0, 10), LevelId = level, SerieId = serie,
+                    SystemTypeId = system, InsulationSerieId = insulation, InsulationThickness = 50 / 304.8, ExistingCurve = existing };
+                var args = new object[] { document, data, updated, null };
+                return (bool)service.GetType().GetMethod("CreateAndUpdateMepCurve", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args) ? (MEPCurve)args[3] : null;
+            }
+            static double Mm(Parameter parameter) => Math.Round(UnitUtils.ConvertFromInternalUnits(parameter.AsDouble(), UnitTypeId.Millimeters));
+
+            Assert.True(GetDesignModel(document, DisciplineId.Ventilation, out _, out _, service));
+            var duct = Assert.IsType<Duct>(Make("R1", round, new PortSize { Diameter = 250 }, new XYZ(1, 2, 0)));
+            Assert.Equal((round, system, 250.0), (duct.GetTypeId(), duct.MEPSystem.GetTypeId(), Mm(duct.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM))));
+            var lining = (InsulationLiningBase)document.GetElement(Assert.Single(InsulationLiningBase.GetInsulationIds(document, duct.Id)));
+            Assert.Equal((insulation, 50.0), (lining.GetTypeId(), Math.Round(UnitUtils.ConvertFromInternalUnits(lining.Thickness, UnitTypeId.Millimeters))));
+            Assert.Equal(("R1", "R1"), (new MC3DataStorage(duct).MC3Guid, updated[duct.Id]));
+
+            Assert.Same(duct, Make("R1", round, new PortSize { Diameter = 250 }, new XYZ(5, 2, 0), duct));
+            Assert.True(duct.StartConnector().Origin.IsAlmostEqualTo(new XYZ(5, 2, 0)));
+            Assert.Single(InsulationLiningBase.GetInsulationIds(document, duct.Id));
+
+            Assert.Null(Make("R2", round, new PortSize { Diameter = 260 }, new XYZ(9, 2, 0)));
+            Assert.True(connector.Report.Has(Localizations.Error_RiserInvalidDuctSize + ": Round / "));
+            Assert.Single(new FilteredElementCollector(document).OfClass(typeof(Duct)));
+
+            Assert.True(GetDesignModel(document, DisciplineId.Electrical, out _, out _, service));
+            var cableTray = Assert.IsType<CableTray>(Make("T1", tray, new PortSize { Width = 300, Height = 100 }, new XYZ(0, 0, 0)));
+            Assert.Equal((300.0, 100.0), (Mm(cableTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM)), Mm(cableTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM))));
+            Assert.Empty(InsulationLiningBase.GetInsulationIds(document, cableTray.Id));
         }
     }
 }
