@@ -122,9 +122,10 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
     
 
         // What both imports do for each riser or tray once the window is confirmed (CreateAndUpdateMepCurve): a curve of the
-        // chosen series and size, in its system, insulated and linked to its entity; found again, it is moved in place.
+        // chosen series and size, in its system, insulated and linked to its entity; found again, it is moved in place; linked
+        // risers the run left alone are deleted.
         [Fact]
-        public void RiserCurveIsMadeOfTheChosenSeriesAndMovedInPlaceNextTime_AnUnlistedSizeIsRefused()
+        public void RiserCurveIsMadeOfTheChosenSeriesMovedInPlaceNextTimeAndSweptWhenGone_AnUnlistedSizeIsRefused()
         {
             var document = Building();
             var info = connector.Link(document, "vent", "elec");
@@ -164,6 +165,12 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             Assert.Null(Make("R2", round, new PortSize { Diameter = 260 }, new XYZ(9, 2, 0)));
             Assert.True(connector.Report.Has(Localizations.Error_RiserInvalidDuctSize + ": Round / "));
             Assert.Single(new FilteredElementCollector(document).OfClass(typeof(Duct)));
+
+            // The sweep after the run (DeleteObsoleteElements) deletes a linked riser this run did not make or update.
+            var old = Make("OLD", round, new PortSize { Diameter = 250 }, new XYZ(9, 2, 0));
+            updated.Remove(old.Id);
+            service.GetType().GetMethod("DeleteObsoleteElements", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, [document, updated, false]);
+            Assert.Equal(duct.Id, Assert.Single(new FilteredElementCollector(document).OfClass(typeof(Duct))).Id);
 
             Assert.True(GetDesignModel(document, DisciplineId.Electrical, out _, out _, service));
             var cableTray = Assert.IsType<CableTray>(Make("T1", tray, new PortSize { Width = 300, Height = 100 }, new XYZ(0, 0, 0)));
