@@ -56,12 +56,16 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             Assert.True(client.PostSingleUpsertAsync(designModelId, request).GetAwaiter().GetResult().IsSuccessStatusCode);
         }
 
+        // One of the riser service's private steps, called as its import methods call it.
+        private static object Call(IImportRisersService service, string step, object[] args) =>
+            service.GetType().GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
+
         // The service's first step, as ImportRisers(document, discipline) / ImportCableTrays(document) make it.
         private bool GetDesignModel(Document document, DisciplineId discipline, out string designModelId, out int? revision, IImportRisersService service = null)
         {
             service ??= connector.Service<IImportRisersService>();
             var args = new object[] { document, discipline, null, null };
-            var done = (bool)service.GetType().GetMethod("GetDesignModel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
+            var done = (bool)Call(service, "GetDesignModel", args);
             (designModelId, revision) = ((string)args[2], (int?)args[3]);
             return done;
         }
@@ -119,7 +123,6 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             Commit(info.ElectricalDesignModelId, new object[] { new McCableTraySeries { EntityId = "CT", EntityName = "Ladder" } });
             Check(document, DisciplineId.Electrical, Localizations.Error_NoStoreys);
         }
-    
 
         // What both imports do for each riser or tray once the window is confirmed (CreateAndUpdateMepCurve): a curve of the
         // chosen series and size, in its system, insulated and linked to its entity; found again, it is moved in place; linked
@@ -147,7 +150,7 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
                 var data = new MepCurveData { EntityId = id, Size = size, StartPoint = start, EndPoint = start + new XYZ(0, 0, 10), LevelId = level, SerieId = serie,
                     SystemTypeId = system, InsulationSerieId = insulation, InsulationThickness = 50 / 304.8, ExistingCurve = existing };
                 var args = new object[] { document, data, updated, null };
-                return (bool)service.GetType().GetMethod("CreateAndUpdateMepCurve", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args) ? (MEPCurve)args[3] : null;
+                return (bool)Call(service, "CreateAndUpdateMepCurve", args) ? (MEPCurve)args[3] : null;
             }
             static double Mm(Parameter parameter) => Math.Round(UnitUtils.ConvertFromInternalUnits(parameter.AsDouble(), UnitTypeId.Millimeters));
 
@@ -169,7 +172,7 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             // The sweep after the run (DeleteObsoleteElements) deletes a linked riser this run did not make or update.
             var old = Make("OLD", round, new PortSize { Diameter = 250 }, new XYZ(9, 2, 0));
             updated.Remove(old.Id);
-            service.GetType().GetMethod("DeleteObsoleteElements", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, [document, updated, false]);
+            Call(service, "DeleteObsoleteElements", [document, updated, false]);
             Assert.Equal(duct.Id, Assert.Single(new FilteredElementCollector(document).OfClass(typeof(Duct))).Id);
 
             Assert.True(GetDesignModel(document, DisciplineId.Electrical, out _, out _, service));
