@@ -1,6 +1,11 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.UI;
+using BrivoLin.ViewModels;
+using TORLENIX.RevitConnector.Interfaces.Revit;
+using TORLENIX.RevitConnector.UI.ViewModels;
 using CloudStub;
 using Microsoft.Extensions.DependencyInjection;
 using TORLENIX.QuariLia.ApiClient.Model.Common;
@@ -118,6 +123,79 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             var project = Assert.Single(projects, p => p.Name == "Harbour House");
             Assert.True(connector.Report.Has($"Project created: Harbour House ({project.EntityId})"));
             Assert.Equal(1, connector.Report.Shown);
+        }
+
+        // A sign-in on a document linked to no project sets no user nor subscription (LogInOutCommand.InitApplicationInfo).
+        [Fact]
+        public void CreateProjectRightAfterAPlainSignInFetchesTheSubscription_WithoutSignInItSaysSo()
+        {
+            connector.Program.SetUserAndSubscription(null, null);
+            connector.Program.CurrentApplicationId = MCApplicationId.None;
+            var document = new Document { PathName = "/tmp/models/Harbour House.rvt" };
+            connector.Program.SetAuthSession(null);
+            Assert.Equal(Result.Failed, connector.Run(new CreateProjectCommand(), document));
+            Assert.True(connector.Report.Has(Localizations.Error_UserInfoMissing));
+            Assert.Empty(Store.Projects);
+
+            connector.Program.SetAuthSession(connector.Session);
+            Assert.Equal(Result.Succeeded, connector.Run(new CreateProjectCommand(), document));
+            var project = Assert.Single(Store.Projects);
+            Assert.Equal("Harbour House", (string)project["name"]);
+            Assert.Equal(connector.Program.Subscription.EntityId, (string)project["subscriptionId"]);
+        }
+
+        // ProjectOptionsCommand opens its window (WPF) in ExecuteCommand: its callbacks and the step after OK run as the window calls them.
+        private ProjectOptionsCommand OptionsCommand(Document document, object selection = null)
+        {
+            var command = new ProjectOptionsCommand();
+            foreach (var (name, value) in new (string, object)[] { ("MC3Service", Api), ("revitProjectService", connector.Service<IRevitProject>()),
+                         ("reportService", connector.Report), ("mainVM", selection) })
+                typeof(ProjectOptionsCommand).GetField(name, Private).SetValue(command, value);
+            typeof(BaseCommand).GetProperty("ActiveDocument", Private | BindingFlags.Public).SetValue(command, document);
+            return command;
+        }
+
+        private static object Step(object command, string name, params object[] args) => command.GetType().GetMethod(name, Private).Invoke(command, args);
+
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+        // The window's choices; its constructor builds WPF collection views, so only the values the command reads are set.
+        private static ProjectOptionsWindowVM Choices(Dictionary<string, object> values)
+        {
+            var vm = (ProjectOptionsWindowVM)RuntimeHelpers.GetUninitializedObject(typeof(ProjectOptionsWindowVM));
+            typeof(VMBase).GetField("values", Private).SetValue(vm, values);
+            return vm;
+        }
+
+        [Fact]
+        public void ProjectOptionsListsTheElectricalDesignModelAndStoresTheChosenOne()
+        {
+            var document = new Document();
+            var info = connector.Link(document, "vent", "elec");
+            var models = (List<SimpleItemVM>)Step(OptionsCommand(document), "GetDesignModels", info.ProjectId, "ELEC");
+            var electrical = Assert.Single(models);
+            Assert.Equal(info.ElectricalDesignModelId, electrical.Text2);
+            Assert.True(electrical.IsSelected);
+
+            connector.Service<IRevitProject>().RemoveProjectInfo(document);
+            Step(OptionsCommand(document, Choices(new()
+            {
+                ["SelectedProject"] = new SimpleItemVM(info.ProjectName, info.ProjectId) { Role = (int)MCApplicationId.BelviLixEarly },
+                ["SelectedElectricalDesignModel"] = electrical, ["SelectedOrigin"] = new SimpleItemVM("shared", 0)
+            })), "ConnectToMC3Project");
+            Assert.Equal(info.ElectricalDesignModelId, connector.Service<IRevitProject>().GetProjectInfo(document).ElectricalDesignModelId);
+        }
+
+        // Picking a cloud project points the dialog's own calls at the cloud API, as the program's (CurrentProjectSource).
+        [Fact]
+        public void ProjectOptionsPickingACloudProjectSendsTheDialogsCallsToTheCloud()
+        {
+            var command = OptionsCommand(new Document());
+            Assert.True((bool)Step(command, "UpdateApplicationInfo", MCApplicationId.BelviLixCloud));
+            var service = (IMC3ApiService)typeof(ProjectOptionsCommand).GetField("MC3Service", Private).GetValue(command);
+            Assert.True(service.GetDefaultSubscription(out var subscription, new OperationResult()));
+            Assert.Equal("4711", subscription.EntityId);
+            Assert.Equal(connector.Program.Subscription.EntityId, subscription.EntityId);
         }
 
         [Fact]

@@ -117,7 +117,7 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             foreach (var discipline in disciplines)
             {
                 // The cloud creates a design model under a team (as ProjectOptions does); one team per discipline, owned by the project.
-                var team = client.PostTeamAsync(project.EntityId, discipline, discipline, "", Program.UserInformation.Email).GetAwaiter().GetResult().Data;
+                var team = client.PostTeamAsync(project.EntityId, discipline.ToUpperInvariant(), discipline, "", Program.UserInformation.Email).GetAwaiter().GetResult().Data;
                 Assert.True(api.CreateDesignModel(project.EntityId, team.TeamId, discipline, discipline, Program.UserInformation.Email, out var model, result));
                 if (discipline == "vent") info.VentDesignModelId = model.EntityId;
                 if (discipline == "pipe") info.PipeDesignModelId = model.EntityId;

@@ -7,6 +7,7 @@ using Autodesk.Revit.UI;
 using TORLENIX.QuariLia.Common.Services;
 using TORLENIX.QuariLia.Common.Utils;
 using TORLENIX.RevitConnector.Interfaces.Common;
+using TORLENIX.RevitConnector.Resources;
 using System.IO;
 
 namespace TORLENIX.RevitConnector.Commands
@@ -23,9 +24,20 @@ namespace TORLENIX.RevitConnector.Commands
 
             var name = Path.GetFileNameWithoutExtension(ActiveDocument.PathName);
             var operationResult = new OperationResult();
+            var connector = RevitConnector.Instance;
+            // A sign-in on a document linked to no project leaves the user and subscription unset: they
+            // are fetched as the program does; without them (not signed in) the report says why.
+            if ((connector.UserInformation is null || connector.Subscription is null)
+                && !(connector.InitApplicationInfo(connector.CurrentApplicationId, out operationResult) && connector.Subscription is not null))
+            {
+                reportService.AddMessage(ResultType.Error, Localizations.Error_UserInfoMissing);
+                reportService.Append(operationResult);
+                reportService.ShowReport(ActiveDocument, false);
+                return Result.Failed;
+            }
             // A null id lets the service choose the new project's id.
-            var result = GetService<IMC3ApiService>().CreateProject(RevitConnector.Instance.Subscription.EntityId,
-                name, string.Empty, null, RevitConnector.Instance.UserInformation.Id, out var projectInfo, operationResult)
+            var result = GetService<IMC3ApiService>().CreateProject(connector.Subscription.EntityId,
+                name, string.Empty, null, connector.UserInformation.Id, out var projectInfo, operationResult)
                 && projectInfo is not null;
             if (result)
             {

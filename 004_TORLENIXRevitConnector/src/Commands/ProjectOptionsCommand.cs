@@ -116,12 +116,12 @@ public class ProjectOptionsCommand: BaseCommand
     #region private methods
     
     /// <summary>
-    /// Callback for the window: Cloud projects use the Early source and Early projects use the
-    /// Cloud source, matching how GetProjects tags them.
+    /// Callback for the window: Cloud projects use the Cloud source and Early projects use the
+    /// Early source, matching how GetProjects tags them.
     /// </summary>
     private bool UpdateApplicationInfo(MCApplicationId applicationId)
     {
-        MC3Service.SetProjectSource(applicationId == MCApplicationId.BelviLixCloud ? ProjectSourceId.Early : ProjectSourceId.Cloud);
+        MC3Service.SetProjectSource(applicationId == MCApplicationId.BelviLixCloud ? ProjectSourceId.Cloud : ProjectSourceId.Early);
         return RevitConnector.Instance.InitApplicationInfo(applicationId, out _);
     }
 
@@ -200,11 +200,14 @@ public class ProjectOptionsCommand: BaseCommand
             case "PIPE":
                 selectedDesignModelId = projectInfo?.PipeDesignModelId ?? string.Empty;
                 break;
+            case "ELEC":
+                selectedDesignModelId = projectInfo?.ElectricalDesignModelId ?? string.Empty;
+                break;
             case "EGY":
                 selectedDesignModelId = projectInfo?.EnergyDesignModelId ?? string.Empty;
                 break;
             default:
-                // Only the VENT, PIPE and EGY codes are handled; any other code gives an empty
+                // Only the VENT, PIPE, ELEC and EGY codes are handled; any other code gives an empty
                 // list without calling the service.
                 return vms; // No design models can be used with structural or internal disciplines.
         }
@@ -328,6 +331,7 @@ public class ProjectOptionsCommand: BaseCommand
         info.ProjectName = mainVM.SelectedProject?.Text1 ?? string.Empty;
         info.VentDesignModelId = mainVM.SelectedVentDesignModel?.Text2 ?? string.Empty;
         info.PipeDesignModelId = mainVM.SelectedPipeDesignModel?.Text2 ?? string.Empty;
+        info.ElectricalDesignModelId = mainVM.SelectedElectricalDesignModel?.Text2 ?? string.Empty;
         info.EnergyDesignModelId = mainVM.SelectedEnergyDesignModel?.Text2 ?? string.Empty;
         info.ProjectCoordinateSystem = (int)mainVM.SelectedOrigin.Id;
         info.UseTrueNorth = mainVM.UseTrueNorth;
