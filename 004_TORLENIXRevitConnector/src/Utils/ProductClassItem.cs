@@ -3,11 +3,11 @@ using TORLENIX.RevitConnector.Enums;
 namespace TORLENIX.RevitConnector.Utils
 {
     /// <summary>
-    /// One row of ProductClassMap: a part class and its entity type and service function codes.
+    /// One row of ProductClassMap: a part class and its service function and entity type codes.
     /// </summary>
     public class ProductClassItem
     {
-        public ProductClassItem(PartClassId partClassId, string entityTypeId, string serviceFunctionId)
+        public ProductClassItem(PartClassId partClassId, string serviceFunctionId, string entityTypeId)
         {
             PartClassId = partClassId;
             EntityTypeId = entityTypeId;

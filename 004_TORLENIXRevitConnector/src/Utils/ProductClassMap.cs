@@ -49,7 +49,7 @@ namespace TORLENIX.RevitConnector.Utils
 
         /// <summary>
         /// A part class with several rows yields the first one added. For pcpElbow the result is
-        /// NWP_BEND with mcPipeFit. For pcdDuct it is an empty entity type with mcVentSeg, and the
+        /// NWP_BEND with mcPipeFit. For pcdDuct it is mcVentSeg with an empty service function, and the
         /// method still returns true.
         /// </summary>
         public bool GetMC3Classification(PartClassId partClassId, out string entityTypeId, out string serviceFunctionId)
@@ -76,8 +76,8 @@ namespace TORLENIX.RevitConnector.Utils
 
         /// <summary>
         /// Throws if either code is null, before any lookup is built. The pair is matched as one
-        /// joined string: NWP_BEND with mcDrgeFit becomes NWP_BENDmcDrgeFit and finds pcsElbow,
-        /// while an empty entity type with mcPipeSeg becomes mcPipeSeg and finds pcpPipe.
+        /// joined string: mcDrgeFit with NWP_BEND becomes mcDrgeFitNWP_BEND and finds pcsElbow,
+        /// while mcPipeSeg with an empty service function becomes mcPipeSeg and finds pcpPipe.
         /// </summary>
         public bool GetPartClassId(string entityTypeId, string serviceFunctionId, out PartClassId partClassId)
         {
@@ -115,9 +115,9 @@ namespace TORLENIX.RevitConnector.Utils
 
         /// <summary>
         /// Rows are grouped by duct, pipe and drainage. Fitting codes such as NWP_BEND repeat
-        /// across the groups, so only the service function code tells the domains apart in a
-        /// reverse lookup. Segment rows carry an empty entity type, which leaves their service
-        /// function code alone as the reverse key.
+        /// across the groups, so only the entity type code tells the domains apart in a
+        /// reverse lookup. Segment rows carry an empty service function code, which leaves their
+        /// entity type code alone as the reverse key.
         /// </summary>
         private void Init()
         {
