@@ -1,4 +1,6 @@
 // Stand-in for Revit's API (Autodesk.Revit.Creation): the creation calls add real elements, with connectors and parameters, to the in-memory document.
+// NewFamilyInstance(XYZ, FamilySymbol, Level, StructuralType) takes the location's Z from the level, as Revit does: the instance
+// stands at the level's elevation plus that Z (the other overloads, MoveTo and Location are in model coordinates).
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
@@ -26,7 +28,7 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType)
         {
             CheckSymbol(symbol);
-            return new FamilyInstance(Doc, symbol, location, level, structuralType);
+            return new FamilyInstance(Doc, symbol, new XYZ(location.X, location.Y, location.Z + (level?.ProjectElevation ?? 0)), level, structuralType);
         }
         public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType)
         {

@@ -101,7 +101,8 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             Assert.Equal(2, Placed(document, "AHU").Count);
             var placed = Placed(document, "AHU").Single(x => LinkOf(x) == ("AHU1", info.VentDesignModelId));
             Assert.Equal("01", LevelOf(placed));
-            Assert.True(At(placed).IsAlmostEqualTo(new XYZ(Mm(1000), Mm(2000), At(placed).Z)), At(placed).ToString());
+            // A new unit stands at its storey's height plus the design z.
+            Assert.True(At(placed).IsAlmostEqualTo(new XYZ(Mm(1000), Mm(2000), Mm(3500))), At(placed).ToString());
             Assert.Equal((800.0, 2400.0, 350.0), (InMm(placed, ParameterId.WidthInstance), InMm(placed, ParameterId.LengthInstance), placed.get_Parameter(ParameterId.Weight).AsDouble()));
             Assert.Equal("Size 4", placed.LookupParameter("Unit Size Name").AsString());
             Assert.Equal(1, placed.LookupParameter("Maintenance Zone Visibility").AsInteger());

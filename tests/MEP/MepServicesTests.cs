@@ -84,7 +84,7 @@ namespace TORLENIX.RevitConnector.Tests.MEP
             using (var transaction = new Transaction(document, "setup"))
             {
                 transaction.Start();
-                new Level(document, 0);
+                new Level(document, 3000 / 304.8);
                 var family = new Family(document) { Name = FamilyNames.ServiceRouteFamily };
                 foreach (var (name, id) in new[] { ("L", ParameterId.LengthInstance), ("W", ParameterId.WidthInstance), ("H", ParameterId.HeightInstance) })
                     family.InstanceParameters.Add(new ExternalDefinition(name, id, StorageType.Double));
@@ -106,7 +106,7 @@ namespace TORLENIX.RevitConnector.Tests.MEP
             {
                 var entities = new List<IMC3Entity>
                 {
-                    new McBuildingStorey { EntityId = "S1", EntityName = "1", Position = new GmPoint(0, 0, 0) },
+                    new McBuildingStorey { EntityId = "S1", EntityName = "1", Position = new GmPoint(0, 0, 3000) },
                     new McServiceRoute { EntityId = "R1", StoreyId = "S1", Parts = parts.ToList() }
                 };
                 Assert.True(connector.Service<IMC3ApiService>().UploadMEPElements(info.VentDesignModelId, "routes", true, entities, "u", out _, new OperationResult()));
@@ -126,7 +126,7 @@ namespace TORLENIX.RevitConnector.Tests.MEP
             Assert.Equal(400, Mm(routes[1].get_Parameter(ParameterId.WidthInstance).AsDouble()), 3);
             Assert.Equal(200, Mm(routes[1].get_Parameter(ParameterId.HeightInstance).AsDouble()), 3);
             var start = ((LocationPoint)routes[1].Location).Point;
-            Assert.Equal((3000.0, 200.0, 500.0), (Math.Round(Mm(start.X), 3), Math.Round(Mm(start.Y), 3), Math.Round(Mm(start.Z), 3)));
+            Assert.Equal((3000.0, 200.0, 3500.0), (Math.Round(Mm(start.X), 3), Math.Round(Mm(start.Y), 3), Math.Round(Mm(start.Z), 3)));
             Assert.True(routes[1].HandOrientation.IsAlmostEqualTo(XYZ.BasisY));
 
             Upload(along);

@@ -149,7 +149,8 @@ public class ImportRoutesService : IImportRoutesService {
                         continue;
                     }
 
-                    // Points are relative to the storey, so the level elevation is added.
+                    // Points are relative to the storey: a new part gets the level's elevation from
+                    // its level, a moved one gets it added.
                     var startPoint = new XYZ(segment.StartPoint.X, segment.StartPoint.Y, segment.StartPoint.Z + level.ProjectElevation);
 
                     if (existingRoutes.TryGetValue(partKey, out var instance)) {
@@ -161,7 +162,7 @@ public class ImportRoutesService : IImportRoutesService {
                         document.Regenerate();
                         instance.MoveTo(startPoint);
                     } else {
-                        instance = document.NewFamilyInstance(startPoint, symbol, level, StructuralType.NonStructural);
+                        instance = document.NewFamilyInstance(segment.StartPoint, symbol, level, StructuralType.NonStructural);
                         if (instance == null) {
                             _reportService.AddMessage(ResultType.MC3Error, $"{Localizations.Error_RouteCreateFailed} ({route.EntityId}_{segment.Id})");
                             success = false;
