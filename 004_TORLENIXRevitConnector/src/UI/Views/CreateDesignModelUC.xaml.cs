@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using TORLENIX.RevitConnector.Resources;
 
 namespace TORLENIX.RevitConnector.UI.Views
 {
@@ -10,6 +11,7 @@ namespace TORLENIX.RevitConnector.UI.Views
         public CreateDesignModelUC()
         {
             InitializeComponent();
+            NameLabel.Text = Localizations.SpaceDialog_Name;
         }
     }
 }

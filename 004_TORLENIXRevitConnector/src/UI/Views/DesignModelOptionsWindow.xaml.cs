@@ -1,4 +1,5 @@
 using Autodesk.Revit.UI;
+using TORLENIX.RevitConnector.Resources;
 
 namespace TORLENIX.RevitConnector.UI.Views
 {
@@ -15,6 +16,9 @@ namespace TORLENIX.RevitConnector.UI.Views
             // The Click handler named in the XAML must exist in this class or in WindowBase, or
             // the window fails to build.
             InitializeComponent();
+            Revision1Selector.Content = Localizations.Discipline_Vent;
+            Revision2Selector.Content = Localizations.Discipline_Pipe;
+            Revision3Selector.Content = Localizations.Discipline_Elec;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using BrivoLin.Lang;
+using TORLENIX.RevitConnector.Resources;
 
 namespace TORLENIX.RevitConnector.UI.Views {
     //------------------------------------------------------------------------
@@ -15,6 +16,9 @@ namespace TORLENIX.RevitConnector.UI.Views {
             // The Click handler named in the XAML must exist in this class or in WindowBase, or
             // the window fails to build.
             InitializeComponent();
+            Title = Localizations.Ribbon_ButtonExportMEP;
+            VentCheckBox.Content = Localizations.Discipline_Vent;
+            PipeCheckBox.Content = Localizations.Discipline_Pipe;
         }
     }
 }

@@ -14,6 +14,7 @@ using System.Windows.Documents;
 using TORLENIX.RevitConnector.Enums;
 using TORLENIX.RevitConnector.Utils;
 using TORLENIX.RevitConnector.Properties;
+using TORLENIX.RevitConnector.Resources;
 
 namespace TORLENIX.RevitConnector.UI.Views
 {
@@ -42,6 +43,7 @@ namespace TORLENIX.RevitConnector.UI.Views
         public LocalExportOptionsWindow(List<string> projectPhases)
         {
             InitializeComponent();
+            Title = Localizations.Ribbon_ButtonExportStructures;
 
             Enum.GetNames(typeof(StructureType))
                 .Where(x => x != StructureType.Doors.ToString() && x != StructureType.Windows.ToString())

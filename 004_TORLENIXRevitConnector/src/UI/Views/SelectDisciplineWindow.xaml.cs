@@ -2,6 +2,7 @@
  * Lets the user pick a discipline from a combo box in a window owned by Revit's main window, and
  * hands the choice back as an integer taken from the selected item's Tag.
  */
+using TORLENIX.RevitConnector.Resources;
 using TORLENIX.RevitConnector.Utils;
 using System;
 using System.Windows;
@@ -20,6 +21,8 @@ namespace TORLENIX.RevitConnector.UI.Views
         public SelectDisciplineWindow()
         {
             InitializeComponent();
+            VentItem.Content = Localizations.Discipline_Vent;
+            PipeItem.Content = Localizations.Discipline_Pipe;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             WindowInteropHelper helper = new WindowInteropHelper(this);
             // The interop helper accepts a native window handle as owner, which the Window.Owner
