@@ -52,6 +52,8 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             (Pick(ventDesignModelId), Pick(pipeDesignModelId), Pick(energyDesignModelId));
         public (int? ventRevision, int? pipeRevision, int? energyRevision) ShowOptionalRevisionSelection(string ventDesignModelId, string pipeDesignModelId, string energyDesignModelId, bool onlyPublicRevisions) =>
             ShowRevisionSelection(ventDesignModelId, pipeDesignModelId, energyDesignModelId, onlyPublicRevisions);
+        public (int? SelectedRevisionIndex1, int? SelectedRevisionIndex2, int? SelectedRevisionIndex3, int? SelectedRevisionIndex4) ShowOptionalRevisionSelection(string ventDesignModelId, string pipeDesignModelId, string electricalDesignModelId, string energyDesignModelId, bool onlyPublicRevisions) =>
+            (Pick(ventDesignModelId), Pick(pipeDesignModelId), Pick(electricalDesignModelId), Pick(energyDesignModelId));
     }
 
     // The program as Revit starts it, signed in through the sign-in stand-in against the cloud stand-in.

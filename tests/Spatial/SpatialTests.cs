@@ -22,11 +22,11 @@ using Xunit;
 
 namespace TORLENIX.RevitConnector.Tests.Spatial
 {
-    // The spaces review is the one WPF step of ImportSpaces; here the user accepts only the supply airflow column.
+    // The spaces review is the one WPF step of ImportSpaces; here the user accepts only the supply airflow and estimated load columns.
     public class AcceptingReview(IRevitProject p, IMC3ApiService m, ILevelService l, IDesignModelOptionService d, IReportService r, IRevitSpaceService s)
         : ImportSpatialElementService(p, m, l, d, r, s)
     {
-        protected override List<SpaceColumnType> ShowImportSpacesWindow(SpaceParameterUpdateModel model) => [SpaceColumnType.eColSupplyFlow];
+        protected override List<SpaceColumnType> ShowImportSpacesWindow(SpaceParameterUpdateModel model) => [SpaceColumnType.eColSupplyFlow, SpaceColumnType.eColEstimatedLoad];
     }
 
     [Collection("ConfigManager")]
@@ -72,11 +72,17 @@ namespace TORLENIX.RevitConnector.Tests.Spatial
             ]
         };
 
-        private void Upload()
+        private void Upload(params string[] disciplines)
         {
-            var info = connector.Link(document, "vent");
+            var info = connector.Link(document, ["vent", .. disciplines]);
             var entities = new List<IMC3Entity> { new McBuildingStorey { EntityId = "ST", EntityName = "1", Position = new GmPoint(0, 0, 0) }, Square("ST", 0) };
             Assert.True(connector.Service<IMC3ApiService>().UploadMEPElements(info.VentDesignModelId, "spaces", true, entities, "u", out _, new OperationResult()));
+            if (disciplines.Contains("elec"))
+            {
+                // The electrical model's copy of the space carries its loads: 500 W of equipment.
+                ((McSpace)entities[1]).Psets.Add(new() { PSetId = "1417", Props = [new() { Id = "PEleEquips_W", V = 500.0 }] });
+                Assert.True(connector.Service<IMC3ApiService>().UploadMEPElements(info.ElectricalDesignModelId, "spaces", true, entities, "u", out _, new OperationResult()));
+            }
         }
 
         private T Service<T>() => connector.Service<T>();
@@ -136,6 +142,18 @@ namespace TORLENIX.RevitConnector.Tests.Spatial
             Assert.True(Service<IRevitSpaceService>().GetMC3Guid(space, out var guid) && guid == "SP1");
             Assert.Equal(30, UnitUtils.ConvertFromInternalUnits(space.DesignSupplyAirflow, UnitTypeId.LitersPerSecond), 6);
             Assert.Equal(0, space.DesignReturnAirflow);
+        }
+
+        [Fact]
+        public void ImportSpacesWritesTheEstimatedLoadFromTheElectricalDesignModel()
+        {
+            Upload("elec");
+            connector.Replace(ServiceDescriptor.Scoped<IImportSpatialElementService, AcceptingReview>());
+            Assert.Equal(Result.Succeeded, connector.Run(new ImportSpacesCommand(), document));
+
+            var space = Assert.Single(Service<IRevitSpaceService>().GetRevitSpaces(document));
+            Assert.Equal(500, RevitParameterUtils.GetDoubleParameter(space, ParameterId.EstimatedLoad, UnitTypeId.Watts), 6);
+            Assert.Equal(30, UnitUtils.ConvertFromInternalUnits(space.DesignSupplyAirflow, UnitTypeId.LitersPerSecond), 6);
         }
 
         [Fact]

@@ -21,5 +21,10 @@ namespace TORLENIX.RevitConnector.Interfaces.Import
         /// revision.
         /// </summary>
         public ( int? ventRevision, int? pipeRevision, int? energyRevision ) ShowOptionalRevisionSelection( string ventDesignModelId, string pipeDesignModelId, string energyDesignModelId, bool onlyPublicRevisions );
+        /// <summary>
+        /// The optional selection with the electrical model in the third slot and the energy model
+        /// in the fourth.
+        /// </summary>
+        public ( int? SelectedRevisionIndex1, int? SelectedRevisionIndex2, int? SelectedRevisionIndex3, int? SelectedRevisionIndex4 ) ShowOptionalRevisionSelection( string ventDesignModelId, string pipeDesignModelId, string electricalDesignModelId, string energyDesignModelId, bool onlyPublicRevisions );
     }
 }

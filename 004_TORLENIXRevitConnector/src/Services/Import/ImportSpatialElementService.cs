@@ -97,7 +97,7 @@ public class ImportSpatialElementService : IImportSpatialElementService
     }
 
     /// <summary>
-    /// Imports spaces with the values of the ventilation, piping and energy design models, each
+    /// Imports spaces with the values of the ventilation, piping, electrical and energy design models, each
     /// of which may be left out. The first chosen model gives a space its outline and the others
     /// add their property sets to the same record.
     /// </summary>
@@ -110,9 +110,9 @@ public class ImportSpatialElementService : IImportSpatialElementService
             return false;
         }
 
-        var (ventRevision, pipeRevision, energyRevision) = _designModelOptionService.ShowOptionalRevisionSelection(
-            revitProjectInfo.VentDesignModelId, revitProjectInfo.PipeDesignModelId, revitProjectInfo.EnergyDesignModelId, true);
-        if (ventRevision == null && pipeRevision == null && energyRevision == null)
+        var (ventRevision, pipeRevision, electricalRevision, energyRevision) = _designModelOptionService.ShowOptionalRevisionSelection(
+            revitProjectInfo.VentDesignModelId, revitProjectInfo.PipeDesignModelId, revitProjectInfo.ElectricalDesignModelId, revitProjectInfo.EnergyDesignModelId, true);
+        if (ventRevision == null && pipeRevision == null && electricalRevision == null && energyRevision == null)
         {
             return false;
         }
@@ -125,7 +125,7 @@ public class ImportSpatialElementService : IImportSpatialElementService
         var sris = new List<SpaceRoomInformation>();
         var srisByGuid = new Dictionary<string, SpaceRoomInformation>();
         var revisions = new[] { (revitProjectInfo.VentDesignModelId, ventRevision), (revitProjectInfo.PipeDesignModelId, pipeRevision),
-            (revitProjectInfo.EnergyDesignModelId, energyRevision) };
+            (revitProjectInfo.ElectricalDesignModelId, electricalRevision), (revitProjectInfo.EnergyDesignModelId, energyRevision) };
         foreach (var (designModelId, revisionNumber) in revisions.Where(x => x.Item2 != null))
         {
             if (!GetDesignModelSpaces(document, designModelId, revisionNumber, out var spaces))
@@ -155,7 +155,7 @@ public class ImportSpatialElementService : IImportSpatialElementService
         }
 
         var model = new SpaceParameterUpdateModel(document, _revitSpaceService);
-        model.Fill(sris, createdIds, ventRevision != null, pipeRevision != null, false, energyRevision != null);
+        model.Fill(sris, createdIds, ventRevision != null, pipeRevision != null, electricalRevision != null, energyRevision != null);
 
         var columns = ShowImportSpacesWindow(model);
         if (columns == null || !UpdateSpaces(document, model, columns))
