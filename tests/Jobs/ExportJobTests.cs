@@ -141,6 +141,35 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             Assert.True(connector.Report.Has(Localizations.Vent_DuctCount + ": 1"));
         }
 
+        // A 90° round elbow (magiPartTypeId pcdElbow) from the duct's end into a second duct along Y, in the same system.
+        private static void Elbow(Document document)
+        {
+            var duct = new FilteredElementCollector(document).OfClass(typeof(Duct)).Cast<Duct>().Single();
+            var family = new Family(document) { Name = "Elbow", Category = Category.GetCategory(document, BuiltInCategory.OST_DuctFitting) };
+            var symbol = new FamilySymbol(document, family) { Name = "90" };
+            new Parameter(symbol, "magiPartTypeId", StorageType.Integer).Set((int)PartClassId.pcdElbow);
+            foreach (var d in new[] { -XYZ.BasisX, XYZ.BasisY }) symbol.ConnectorElements.Add(new ConnectorElement { Origin = d, Direction = d, Radius = 0.5 });
+            var ends = new FamilyInstance(document, symbol, new XYZ(11, 0, 9), (Level)document.GetElement(duct.LevelId)).MEPModel.ConnectorManager.Connectors.ToList();
+            var next = new Duct(document, duct.MEPSystem.GetTypeId(), duct.GetTypeId(), duct.LevelId, new XYZ(11, 1, 9), new XYZ(11, 10, 9)) { Diameter = 1 };
+            ends[0].ConnectTo(duct.ConnectorManager.Connectors.Last());
+            ends[1].ConnectTo(next.ConnectorManager.Connectors.First());
+        }
+
+        [Fact]
+        public void ExportMEPUploadsTheElbowWithItsBendFunctionAndAngle()
+        {
+            var document = Vent(true, out var project, "vent");
+            Elbow(document);
+
+            Assert.NotNull(ExportVent(document, project.VentDesignModelId));
+
+            Assert.True(connector.Service<IMC3ApiService>().GetEntitiesFromDesignModel(project.VentDesignModelId, new List<string> { "mcVentFit" }, 1, out var entities, new OperationResult()));
+            var elbow = Assert.IsType<McVentFitting>(Assert.Single(entities));
+            Assert.Equal("NWP_BEND", elbow.ServiceFuctionId);
+            Assert.Equal(90.0, elbow.Dimensions.Angle);
+            Assert.Equal(1.0, elbow.Dimensions.Crd);
+        }
+
         [Fact]
         public void ExportMEPWithoutProjectOrDuctsSaysSoAndUploadsNothing()
         {
