@@ -24,7 +24,7 @@ namespace TORLENIX.RevitConnector
         /// Set once by OnStartup; null means startup never created the main object, which
         /// OnShutdown treats as nothing to stop.
         /// </summary>
-        private RevitConnector revitConnector = null;
+        private RevitConnector revitConnector;
         /// <summary>
         /// Holds the isolator whose AssemblyResolve subscription, made in InitIsolator, serves
         /// references this loader cannot otherwise find.

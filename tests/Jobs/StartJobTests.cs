@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.Loader;
+using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
@@ -27,23 +29,29 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
         }
 
         [Fact]
-        public void LoaderServesTheConnectorFolderAndTheContainerResolvesEveryService()
+        public void RevitStartsTheLoaderAndFindsEveryCommandOfTheManifestAndTheContainerResolvesEveryService()
         {
+            // Revit's probing holds its own API and the Loader folder, never the connector: a copy of this assembly beside RevitAPI only.
             var folder = ConnectorFolder();
-            var loaderAssembly = Assembly.LoadFrom(Path.Combine(folder, "Loader", "TORLENIX.RevitConnector.Loader.dll"));
-            var loader = Activator.CreateInstance(loaderAssembly.GetType("TORLENIX.RevitConnector.RevitConnectorLoader"));
-            var isolator = loader.GetType().GetField("asmIsolator", Private).GetValue(loader);
-            var resolve = isolator.GetType().GetMethod("HandleAssemblyResolve", Private);
-            try
-            {
-                foreach (var name in new[] { "TORLENIX.RevitConnector", "TORLENIX.QuariLia.Common" })
-                {
-                    var assembly = (Assembly)resolve.Invoke(isolator, [null, new ResolveEventArgs(name, loaderAssembly)]);
-                    Assert.Equal(Path.Combine(folder, name + ".dll"), assembly.Location);
-                    Assert.Equal("RevitConnector_AsmLoadCtx", AssemblyLoadContext.GetLoadContext(assembly).Name);
-                }
-            }
-            finally { isolator.GetType().GetMethod("Close").Invoke(isolator, null); }
+            var revit = Directory.CreateTempSubdirectory("revit").FullName;
+            foreach (var file in new[] { "TORLENIX.RevitConnector.Tests.dll", "TORLENIX.RevitConnector.Tests.runtimeconfig.json", "RevitAPI.dll" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(revit, file));
+            var manifest = Path.Combine(AppContext.BaseDirectory, "../../../../005_TORLENIXRevitConnector/TORLENIX.RevitConnector.addin");
+            var run = Process.Start(new ProcessStartInfo("dotnet", ["exec", Path.Combine(revit, "TORLENIX.RevitConnector.Tests.dll"), folder, manifest]) { RedirectStandardOutput = true, RedirectStandardError = true });
+            var output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
+            run.WaitForExit();
+            Directory.Delete(revit, true);
+            Assert.True(run.ExitCode == 0, output);
+            var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line.Split(", Version")[0]).ToList();
+            Assert.Equal(["Application TORLENIX.RevitConnector.RevitConnectorLoader",
+                // the connector's OnStartup names WPF, which does not run here
+                "OnStartup: Could not load file or assembly 'PresentationFramework",
+                .. "ExportToLocalFile UploadIfcFile DownloadIFCFile CreateProject DeleteMEPElements DownloadFromMC3 DownloadSpaceBoundaries ImportCableTrays ImportPipingUnits ImportSwitchboards"
+                    .Split(' ').Select(c => $"Command TORLENIX.RevitConnector.Commands.{c}Command_Loader"),
+                // Revit loads the loader; the loader's resolver serves the connector and its libraries from the folder above
+                "Default " + Path.Combine(folder, "Loader", "TORLENIX.RevitConnector.Loader.dll"),
+                "RevitConnector_AsmLoadCtx " + Path.Combine(folder, "TORLENIX.RevitConnector.dll")], lines.Take(14));
+            Assert.All(lines.Skip(14), line => Assert.StartsWith("RevitConnector_AsmLoadCtx ", line));
 
             typeof(RevitConnector).GetMethod("RegisterServices", Private).Invoke(connector.Program, null);
             var provider = RevitConnector.ServiceProvider;
@@ -107,6 +115,30 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             int before = TaskDialog.Shown.Count(d => d == about);
             Assert.Equal(Result.Succeeded, connector.Run(new AboutCommand(), new Document()));
             Assert.Equal(before + 1, TaskDialog.Shown.Count(d => d == about));
+        }
+    }
+
+    // Plays Revit in a process of its own: reads the manifest, constructs and starts the application, finds each command.
+    public static class RevitHost
+    {
+        public static void Main(string[] args)
+        {
+            foreach (var addIn in XDocument.Load(args[1]).Root.Elements("AddIn"))
+            {
+                var kind = addIn.Attribute("Type").Value;
+                var path = Path.Combine(args[0], string.Join('/', addIn.Element("Assembly").Value.Split('\\').Skip(1)));
+                var type = Assembly.LoadFrom(path).GetType(addIn.Element("FullClassName").Value, true);
+                if (type.GetInterface("Autodesk.Revit.UI.IExternal" + kind) != null)
+                    Console.WriteLine(kind + " " + type.FullName);
+                if (kind != "Application")
+                    continue;
+                var application = (IExternalApplication)Activator.CreateInstance(type);
+                try { application.OnStartup(new UIControlledApplication(new Autodesk.Revit.ApplicationServices.ControlledApplication(null))); }
+                catch (Exception e) { Console.WriteLine("OnStartup: " + e.Message); }
+            }
+            foreach (var context in AssemblyLoadContext.All)
+                foreach (var assembly in context.Assemblies.Where(a => a.Location.StartsWith(args[0])))
+                    Console.WriteLine(context.Name + " " + assembly.Location);
         }
     }
 }
