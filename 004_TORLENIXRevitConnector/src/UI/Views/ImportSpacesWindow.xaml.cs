@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
+using TORLENIX.RevitConnector.Resources;
 using TORLENIX.RevitConnector.Utils;
 
 namespace TORLENIX.RevitConnector.UI.Views
@@ -21,6 +22,7 @@ namespace TORLENIX.RevitConnector.UI.Views
         public ImportSpacesWindow()
         {
             InitializeComponent();
+            Title = Localizations.Ribbon_ButtonImportSpaces;
         }
 
         /// <summary>

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using BrivoLin.Utils;
 using BrivoLin.Views.Utils;
+using TORLENIX.RevitConnector.Resources;
 
 
 namespace TORLENIX.RevitConnector.UI.Views
@@ -20,6 +21,7 @@ namespace TORLENIX.RevitConnector.UI.Views
             : base()
         {
             InitializeComponent();
+            Title = Localizations.AppName;
 		}	
 	}
 }
