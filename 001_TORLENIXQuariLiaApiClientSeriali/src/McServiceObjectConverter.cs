@@ -74,7 +74,7 @@ namespace TORLENIX.QuariLia.ApiClient.Serialization
                     // the contract resolver is not consulted.
                     var propName = jsonProperty?.PropertyName ?? prop.Name;
 
-                    jObject.Add(propName, JToken.FromObject(propVal ?? new object(), serializer));
+                    jObject.Add(propName, propVal == null ? JValue.CreateNull() : JToken.FromObject(propVal, serializer));
                 }
             }
 
