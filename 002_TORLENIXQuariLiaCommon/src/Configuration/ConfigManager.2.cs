@@ -40,8 +40,8 @@ namespace TORLENIX.QuariLia.Common.Configuration
         /// </summary>
         private string _platformInfoBase64;
         /// <summary>
-        /// Keys of the enabled applications from the user response; FetchUserAsync only appends to
-        /// it, so keys from earlier calls remain.
+        /// Keys of the enabled applications from the user response; FetchUserAsync replaces its
+        /// contents on each successful reply.
         /// </summary>
         private List<string> UserApplications { get; set; } = new();
 
@@ -303,6 +303,7 @@ namespace TORLENIX.QuariLia.Common.Configuration
             if (result == null)
                 return false;
 
+            UserApplications.Clear();
             //check if applications exist in user data
             if(result.Applications != null)
             {
