@@ -161,12 +161,11 @@ namespace TORLENIX.QuariLia.Common.Configuration
                 bool waitCompleted = false;
                 bool result = false;
 
-                // The continuation records completion and the result, and it is scheduled on the
-                // synchronization context that is current at this call.
+                // The continuation records the result, then completion; it runs on the
+                // synchronization context current at this call, or on the thread pool without one.
                 FetchConfigurationAsync().ContinueWith(task => {
-                    waitCompleted = true;
-                    result = task.Result;
-                }, TaskScheduler.FromCurrentSynchronizationContext());
+                    try { result = task.Result; } finally { waitCompleted = true; }
+                }, System.Threading.SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default);
 
                 // Calls cancelFunc on every pass, with no delay, until the continuation has run.
                 // On cancel it stops waiting and returns result as it stands, which is false
@@ -305,6 +304,8 @@ namespace TORLENIX.QuariLia.Common.Configuration
 
             if (result == null) return false;
 
+            UserApplications.Clear();
+
             if (result.Applications != null)
             {
                 // Example: entries early (enabled) and lca (disabled) give [early], so
@@ -312,7 +313,7 @@ namespace TORLENIX.QuariLia.Common.Configuration
                 var userAppKeys = result.Applications.Where(app => app.Enabled).Select(app => app.Key).ToList();
                 if (userAppKeys != null)
                 {
-                    // Keys are added to those from earlier calls; nothing here clears the list.
+                    // Keys are added to the list, which was cleared above for this reply.
                     UserApplications.AddRange(userAppKeys);
                 }
             }
