@@ -378,6 +378,7 @@ namespace TORLENIX.QuariLia.Common.Services
                     operationResult?.Add(new ResultMessage("Unable to get transaction id for upload", 0, ResultType.Error));
                     return false;
                 }
+                bool transactionAborted = false;
                 try
                 {
                     DeleteRequest delBody = new DeleteRequest(deleteTypes);
@@ -407,14 +408,27 @@ namespace TORLENIX.QuariLia.Common.Services
                             {
                                 operationResult?.Add(new ResultMessage("Unable to upload elements", 0, ResultType.Error));
                                 operationResult?.Add(new ResultMessage(response.StatusDescription, response.StatusCode, ResultType.Error));
+                                transactionAborted = true;
+                                AbortTransaction(designModelId, transactionId, out _, operationResult);
+                                return false;
                             }
+                        }
+                        else
+                        {
+                            operationResult?.Add(new ResultMessage("Unable to upload elements", 0, ResultType.Error));
+                            transactionAborted = true;
+                            AbortTransaction(designModelId, transactionId, out _, operationResult);
+                            return false;
                         }
                     }
                 }
                 finally
                 {
                     // We need to complete the transaction, even if exceptions happen.
-                    EndTransaction(designModelId, transactionId);
+                    if (!transactionAborted)
+                    {
+                        EndTransaction(designModelId, transactionId);
+                    }
                 }
             }
             catch (Exception e)
