@@ -27,15 +27,17 @@ namespace TORLENIX.QuariLia.Common.Utils
             var url = serverUrl + resource;
 
             CancellationToken token = CancellationToken.None;
+            CancellationTokenSource timeoutToken = null;
             // A timeout of zero or less passes no token; a positive value cancels the send after
             // that many milliseconds, and the cancellation reaches the caller as an exception.
             if (timeout > 0)
             {
-                var timeoutToken = new CancellationTokenSource();
+                timeoutToken = new CancellationTokenSource();
                 timeoutToken.CancelAfter(timeout);
                 token = timeoutToken.Token;
             }
 
+            using (timeoutToken)
             using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, url))
             {
                 if (!string.IsNullOrEmpty(accessToken))
