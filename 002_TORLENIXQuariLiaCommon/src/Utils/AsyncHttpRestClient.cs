@@ -37,16 +37,18 @@ namespace TORLENIX.QuariLia.Common.Utils
             // with its leading '/'.
             string url = serverUrl + resource;
 
+            CancellationTokenSource cancellationSource = null;
             var cancellationToken = CancellationToken.None;
             // A zero or negative timeout sets no token-based limit. A value of 30000 cancels the
             // send after 30 seconds, which surfaces as a cancellation exception from SendAsync.
             if (timeout > 0)
             {
-                var cancellationSource = new CancellationTokenSource();
+                cancellationSource = new CancellationTokenSource();
                 cancellationSource.CancelAfter(timeout);
                 cancellationToken = cancellationSource.Token;
             }
             
+            using (cancellationSource)
             using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, url))
             {
                 if (!string.IsNullOrEmpty(accessToken))
