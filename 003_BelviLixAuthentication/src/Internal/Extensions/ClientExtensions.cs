@@ -7,9 +7,9 @@ namespace BelviLix.Authentication.Internal.Extensions
     {
         public static string GetScopesString(this IClient client, string separator = " ")
         {
-            // Counts greater than 1 take this branch. Null Scopes also take it, because null <= 1
-            // is false, and then return null despite the "!".
-            if (!(client.Scopes?.Count() <= 1))
+            // Counts greater than 1 take this branch. Null Scopes do not, because null > 1
+            // is false, so they fall through to the empty-string case.
+            if (client.Scopes?.Count() > 1)
             {
                 // Joins all scopes with the separator, for example ["openid","profile"] becomes
                 // "openid profile".
