@@ -73,7 +73,7 @@ namespace BelviLix.Authentication.Internal.Models
             // 65534.
             while (port < ePortRange)
             {
-                var httpListener = new HttpListener();
+                using var httpListener = new HttpListener();
                 httpListener.Prefixes.Add($"http://{HttpUtils.Localhost}:{port}/");
 
                 try
