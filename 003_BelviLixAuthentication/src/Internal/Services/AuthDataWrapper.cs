@@ -114,7 +114,11 @@ namespace BelviLix.Authentication.Internal.Services
                 byte[] outBuffer;
                 if (stream.CanRead)
                 {
-                    stream.Read(inBuffer, 0, length);
+                    int total = 0, read;
+                    while (total < length && (read = stream.Read(inBuffer, total, length - total)) > 0)
+                    {
+                        total += read;
+                    }
                     outBuffer = ProtectedData.Unprotect(inBuffer, correctedEntropy, scope);
                 }
                 else
