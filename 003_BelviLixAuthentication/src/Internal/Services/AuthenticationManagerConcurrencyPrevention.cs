@@ -23,6 +23,11 @@ namespace BelviLix.Authentication.Internal.Services
         /// </summary>
         private string _activeOperation = string.Empty;
 
+        /// <summary>
+        /// Guards the check and set of <see cref="_activeOperation"/>.
+        /// </summary>
+        private readonly object _activeOperationLock = new object();
+
         public IAuthConfig Config => _authManager.Config;
 
         public AuthenticationManagerConcurrencyPrevention(IAuthenticationManager authManager)
@@ -68,18 +73,20 @@ namespace BelviLix.Authentication.Internal.Services
         {
             Log.Verbose<AuthenticationManagerConcurrencyPrevention>($"{nameof(PerformNonConcurrently)}()");
 
-            // Built before the check, while it still names the operation that was active.
-            string errorMsg = $"Operation \"{_activeOperation}\" was active while trying to invoke \"{operationName}\"";
-
-            // This check-then-set has no lock, so it only guards calls arriving after the previous
-            // one set the flag.
-            if (!string.IsNullOrEmpty(_activeOperation))
+            lock (_activeOperationLock)
             {
-                Log.Error<AuthenticationManagerConcurrencyPrevention>(errorMsg);
-                throw new InvalidOperationException(errorMsg);
-            }
+                // Built before the check, while it still names the operation that was active.
+                string errorMsg = $"Operation \"{_activeOperation}\" was active while trying to invoke \"{operationName}\"";
 
-            _activeOperation = operationName;
+                // This check-then-set runs under a lock, so concurrent calls cannot both pass it.
+                if (!string.IsNullOrEmpty(_activeOperation))
+                {
+                    Log.Error<AuthenticationManagerConcurrencyPrevention>(errorMsg);
+                    throw new InvalidOperationException(errorMsg);
+                }
+
+                _activeOperation = operationName;
+            }
 
             try
             {
