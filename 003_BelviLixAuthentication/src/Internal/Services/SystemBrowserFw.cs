@@ -113,13 +113,13 @@ namespace BelviLix.Authentication.Internal.Services
                 string? response = await _listener!.WaitForCallbackAsync(cancellationToken);
 
                 // This also covers the empty string that WaitForCallbackAsync returns on timeout,
-                // so a timeout is reported as UnknownError rather than Timeout here.
+                // so such a result is reported as Timeout here.
                 if (string.IsNullOrWhiteSpace(response) || string.IsNullOrEmpty(response))
                 {
                     Log.Warning<SystemBrowserFw>("Empty response");
                     return new BrowserResult
                     {
-                        ResultType = BrowserResultType.UnknownError,
+                        ResultType = BrowserResultType.Timeout,
                         Error = "Empty response."
                     };
                 }
@@ -171,17 +171,17 @@ namespace BelviLix.Authentication.Internal.Services
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
                     Log.Debug<SystemBrowserFw>("Hack for Windows");
-                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
                 }
                 else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                 {
                     Log.Debug<SystemBrowserFw>("Hack for Linux");
-                    Process.Start("xdg-open", url);
+                    Process.Start("xdg-open", url)?.Dispose();
                 }
                 else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
                     Log.Debug<SystemBrowserFw>("Hack for OSX");
-                    Process.Start("open", url);
+                    Process.Start("open", url)?.Dispose();
                 }
                 else
                 {
