@@ -71,9 +71,10 @@ namespace BelviLix.Authentication.Internal.Utils
             if (_disposeDelayMs > 0)
             {
                 // The delayed Close runs on the synchronization context of the thread that calls
-                // Dispose; FromCurrentSynchronizationContext throws InvalidOperationException when
-                // that thread has no context.
-                var scope = TaskScheduler.FromCurrentSynchronizationContext();
+                // Dispose; when that thread has no context it runs on the default scheduler.
+                var scope = System.Threading.SynchronizationContext.Current != null
+                    ? TaskScheduler.FromCurrentSynchronizationContext()
+                    : TaskScheduler.Default;
 #pragma warning disable RCS1046 // Asynchronous method name should end with 'Async'.
                 // Dispose returns before the delay ends, so for that time IsDispoing is already
                 // true while IsAlive is still true.
