@@ -32,8 +32,11 @@ namespace BelviLix.Authentication.Internal.Utils
             // date just before the extension.
             var savePath = Settings.Default.LogFileLocation + "\\log_.txt";
             // Collapses a doubled separator, so a configured location that already ends in a
-            // backslash still yields one separator before the file name.
-            string loggerConfigPath = savePath.Replace("\\\\", "\\");
+            // backslash still yields one separator before the file name. A leading double
+            // separator (network share path) is kept.
+            string loggerConfigPath = savePath.StartsWith("\\\\")
+                ? "\\" + savePath.Substring(1).Replace("\\\\", "\\")
+                : savePath.Replace("\\\\", "\\");
 
             // The positional arguments after the template set a file size limit of 1024 * 1024 *
             // 1024 bytes (1 GiB), daily rolling, and the two boolean flags passed as false and
