@@ -32,10 +32,10 @@ namespace BelviLix.Authentication.Models
             {   
                 Default = AuthConfigFactory.CreateFromFile<AuthConfig>(configPath);
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
                 // Any failure to load leaves Default null, and only a warning is logged.
-                Log.Warning<AuthConfig>("Default configuration file (" + configPath + ") wasn't found.");
+                Log.Warning<AuthConfig>("Default configuration file (" + configPath + ") couldn't be loaded: " + ex.GetType().Name + ": " + ex.Message);
             }
         }
 
