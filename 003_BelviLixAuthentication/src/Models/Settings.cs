@@ -51,18 +51,22 @@ namespace BelviLix.Authentication.Models
                     Default = SettingsFactory.CreateFromResource<Settings>("BelviLix.Authentication.BelviLix.Authentication.Settings.json");
                 }
 
-                // This exception is caught by the outer handler, so Default stays null and the
-                // type still initializes.
+                // This exception is caught by the outer handler, which rethrows it because
+                // Default is null.
                 if (Default == null)
                     throw new InvalidOperationException("Fatal error! Settings couldn't be found.");
             }
             catch (Exception e)
             {
-                // Logging happens only when Default is non-null, so the case where no settings
-                // were found is not logged.
+                // Logging happens only when Default is non-null; when no settings were found
+                // the exception is rethrown.
                 if (Default != null)
                 {
                     Log.Fatal<Settings>(e);
+                }
+                else
+                {
+                    throw;
                 }
             }
 
