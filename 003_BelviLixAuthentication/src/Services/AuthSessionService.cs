@@ -57,6 +57,10 @@ namespace BelviLix.Authentication.Services
         /// while RefreshSessionAsync updates the existing one.
         /// </summary>
         private AuthSession                         _activeSession = null;
+        /// <summary>
+        /// Guards _timer and the status changes made by the timer callback.
+        /// </summary>
+        private readonly object                     _timerLock = new object();
 
         #endregion
 
@@ -170,6 +174,7 @@ namespace BelviLix.Authentication.Services
             // The session is created before the error check so that an error result still reaches
             // the caller as a session with status Failed and LastError set; in that case no timer
             // starts and nothing is stored.
+            DisposeTimer();
             _activeSession = new AuthSession(_claimValueService, sessionOpts);
             if (data.IsError)
             {
@@ -271,6 +276,7 @@ namespace BelviLix.Authentication.Services
 
                 _claimValueService.SetClaims(claims.Claims);
 
+                DisposeTimer();
                 _activeSession = new AuthSession(_claimValueService, sessionOpts);
 
                 // Scope comes from the stored record, while the tokens and expiration come from
@@ -335,6 +341,7 @@ namespace BelviLix.Authentication.Services
             _claimValueService.SetClaims(authResult2.Claims);
             var sessionInfo = new AuthSessionInfo(authResult.AccessToken, authResult.IdentityToken,
                                     authResult.RefreshToken, scope, authResult.AccessTokenExpiration);
+            DisposeTimer();
             // Init puts the status back to Authenticated, clearing any Refreshing or Expired state
             // set by the timer.
             _activeSession.Init(sessionInfo);
@@ -361,9 +368,9 @@ namespace BelviLix.Authentication.Services
 
                 DisposeTimer();
 
-                // Sign-out on dispose happens only when the options request it and the session is
-                // currently Authenticated.
-                if (_activeSession?.Options.ImplicitSignOut ?? false)
+                // Sign-out on dispose happens only when Dispose is called directly, the options
+                // request it and the session is currently Authenticated.
+                if (disposing && (_activeSession?.Options.ImplicitSignOut ?? false))
                 {
                     if (_activeSession?.SignedIn ?? false)
                     {
@@ -394,8 +401,8 @@ namespace BelviLix.Authentication.Services
         /// </summary>
         ~AuthSessionService()
         {
-            // Passes false, so SuppressFinalize is skipped, but the timer is still stopped and an
-            // implicit sign-out is still attempted.
+            // Passes false, so SuppressFinalize and the implicit sign-out are skipped, but the
+            // timer is still stopped.
             Dispose(false);
         }
 
@@ -413,13 +420,15 @@ namespace BelviLix.Authentication.Services
             DisposeTimer();
 
             // These locals are captured by this timer's callback alone, so each new countdown
-            // starts with its own flag and lock object.
-            object lockObj = new object();
+            // starts with its own flag; the lock object is shared with DisposeTimer.
+            object lockObj = _timerLock;
             bool expirationHandled = false;
+            Timer timer = null;
 
             // With a due time of zero, the first check runs at once; after that it repeats every
             // ExpireCheckIntervalSecs on thread-pool threads.
-            _timer = new Timer((object state) =>
+            lock (_timerLock)
+            _timer = timer = new Timer((object state) =>
             {
                 Log.Verbose<AuthSessionService>("Expiration count down timer");
 
@@ -441,8 +450,13 @@ namespace BelviLix.Authentication.Services
                 {
                     Log.Debug<AuthSessionService>("timeToExpire < expireThreshold");
 
+                    bool refresh = false, expired = false, expiring = false;
                     lock (lockObj)
                     {
+                        // A tick of a replaced or disposed timer leaves the session alone.
+                        if (!ReferenceEquals(_timer, timer))
+                            return;
+
                         // Less than 0.1 s left, including negative values, counts as expired.
                         if (timeToExpire.TotalSeconds < 0.1)
                         {
@@ -465,10 +479,10 @@ namespace BelviLix.Authentication.Services
                             {
                                 Log.Debug<AuthSessionService>("Refresh method was explicit");
 
-                                // In Explicit mode, SessionExpired is raised here and
-                                // SessionExpiring is raised below on the same tick;
-                                // expirationHandled makes every later tick exit early.
-                                SessionExpired?.Invoke(_activeSession, _activeSession.SessionInfo.RefreshToken);
+                                // In Explicit mode, SessionExpired and then SessionExpiring are
+                                // raised after the lock on the same tick; expirationHandled makes
+                                // every later tick exit early.
+                                expired = true;
                             }
                         }
                         else
@@ -484,7 +498,7 @@ namespace BelviLix.Authentication.Services
                         {
                             Log.Debug<AuthSessionService>("Explicit refresh");
 
-                            SessionExpiring?.Invoke(_activeSession, _activeSession.SessionInfo.RefreshToken);
+                            expiring = true;
                         }
                         else if (_activeSession.Options.RefreshMethod == SessionRefreshMethod.Implicit)
                         {
@@ -496,7 +510,25 @@ namespace BelviLix.Authentication.Services
                             // starts a new countdown.
                             expirationHandled = true;
                             DisposeTimer();
+                            refresh = true;
+                        }
+                    }
+
+                    // The events and the refresh run outside the lock, since a refresh (also one a
+                    // handler waits for) restarts the countdown, which takes the lock.
+                    if (expired)
+                        SessionExpired?.Invoke(_activeSession, _activeSession.SessionInfo.RefreshToken);
+                    if (expiring)
+                        SessionExpiring?.Invoke(_activeSession, _activeSession.SessionInfo.RefreshToken);
+                    if (refresh)
+                    {
+                        try
+                        {
                             Task.Run(RefreshSessionAsync).Wait();
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Error<AuthSessionService>(e);
                         }
                     }
                 }
@@ -510,8 +542,11 @@ namespace BelviLix.Authentication.Services
         /// </summary>
         private void DisposeTimer()
         {
-            _timer?.Dispose();
-            _timer = null;
+            lock (_timerLock)
+            {
+                _timer?.Dispose();
+                _timer = null;
+            }
         }
 
 
