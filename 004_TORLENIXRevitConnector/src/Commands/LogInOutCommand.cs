@@ -181,7 +181,9 @@ namespace TORLENIX.RevitConnector.Commands
             if (!configManager.FetchUserData(RevitConnector.Instance.AccessToken,
                     progressBar.checkIsCanceled, out userCanceled))
             {
+                authManager.Logout(progressBar.checkIsCanceled, out _);
                 progressBar.stop();
+                RevitConnector.Instance.SetAuthSession(null);
                 if (!userCanceled)
                 {
                     MessageBox.Show(Localizations.Error_UserInfoMissing, 
@@ -190,11 +192,13 @@ namespace TORLENIX.RevitConnector.Commands
                 return false;
             }
 
-            // When neither flag is set, the stored session is kept but Login returns false, so
-            // ExecuteCommand does not call LoggedIn.
+            // When neither flag is set, the session is signed out and cleared and Login returns
+            // false, so ExecuteCommand does not call LoggedIn.
             if (!configManager.IsEarlyAllowed && !configManager.IsLcaAllowed)
             {
+                authManager.Logout(progressBar.checkIsCanceled, out _);
                 progressBar.stop();
+                RevitConnector.Instance.SetAuthSession(null);
                 MessageBox.Show(Localizations.Error_AppAccess,
                     Localizations.AppName);
                 return false;
