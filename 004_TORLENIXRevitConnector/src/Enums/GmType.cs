@@ -1,3 +1,4 @@
+using System.Runtime.Serialization;
 using Newtonsoft.Json;
 
 namespace TORLENIX.RevitConnector.Enums;
@@ -7,6 +8,6 @@ public enum GmType
     /// <summary>
     /// The JSON text for TriangleMesh is TRMESH.
     /// </summary>
-    [JsonProperty("TRMESH")]
+    [EnumMember(Value = "TRMESH")]
     TriangleMesh
 }
