@@ -119,7 +119,7 @@ namespace TORLENIX.RevitConnector.Extensions
             // refused.
             if (doc.IsFamilyDocument)
             {
-                throw new ArgumentNullException("This Overload Does not support for Family Document");
+                throw new ArgumentException("This Overload Does not support for Family Document", nameof(doc));
             }
             return doc.Create.NewFamilyInstance(curve, symbol, level, structuralType);
         }
