@@ -20,14 +20,14 @@ namespace TORLENIX.RevitConnector.Extensions
         {
             if (elem == null)
                 throw new ArgumentNullException(nameof(elem));
-            // Types and families are definitions, not placed elements, so they return false; every
-            // other element returns true.
+            // Types and families are definitions, not placed elements, so they return false; an
+            // element with no type that cannot have one assigned also returns false.
             if (elem is ElementType)
                 return false;
             if (elem is Family)
                 return false;
             if (elem.GetTypeId() == ElementId.InvalidElementId)
-                elem.CanHaveTypeAssigned();
+                return elem.CanHaveTypeAssigned();
             return true;
         }
 
