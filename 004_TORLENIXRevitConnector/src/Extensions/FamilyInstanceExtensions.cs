@@ -164,6 +164,8 @@ namespace TORLENIX.RevitConnector.Extensions
                     }
                 }
 
+                instance.Document.Regenerate();
+
                 // The axis matched to normal is computed from the instance's orientations as they
                 // stand after the first turn.
                 XYZ handOrientation = instance.HandOrientation.CrossProduct(instance.FacingOrientation);
