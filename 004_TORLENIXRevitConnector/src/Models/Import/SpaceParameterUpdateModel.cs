@@ -33,7 +33,7 @@ public class SpaceParameterUpdateModel
 {
     private readonly IRevitSpaceService _spaceService;
     /// <summary>
-    /// FindSpaces appends the spaces returned by the space service here, and AnalyzeSpaces walks
+    /// FindSpaces reloads the spaces returned by the space service here, and AnalyzeSpaces walks
     /// them in order, so the first rows of allSpaces follow this order.
     /// </summary>
     private readonly List<Space> modelSpaces;
@@ -264,11 +264,12 @@ public class SpaceParameterUpdateModel
     }
 
     /// <summary>
-    /// Returns true when modelSpaces holds at least one space, counting any added before.
+    /// Returns true when modelSpaces holds at least one space after reloading it.
     /// </summary>
     private bool FindSpaces()
     {
         List<Space> spaces = _spaceService.GetRevitSpaces(document);
+        modelSpaces.Clear();
         modelSpaces.AddRange(spaces);
         return modelSpaces.Any();
     }
