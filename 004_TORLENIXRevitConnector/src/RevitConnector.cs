@@ -702,10 +702,20 @@ public class RevitConnector : IExternalApplication
   private static BitmapSource ConvertToBitmapSource(Bitmap gdiPlusBitmap)
   {
     var hBitmap = gdiPlusBitmap.GetHbitmap();
-    return Imaging.CreateBitmapSourceFromHBitmap(
-      hBitmap,
-      IntPtr.Zero,
-      System.Windows.Int32Rect.Empty,
-      BitmapSizeOptions.FromEmptyOptions());
+    try
+    {
+      return Imaging.CreateBitmapSourceFromHBitmap(
+        hBitmap,
+        IntPtr.Zero,
+        System.Windows.Int32Rect.Empty,
+        BitmapSizeOptions.FromEmptyOptions());
+    }
+    finally
+    {
+      DeleteObject(hBitmap);
+    }
   }
+
+  [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+  private static extern bool DeleteObject(IntPtr hObject);
 }
