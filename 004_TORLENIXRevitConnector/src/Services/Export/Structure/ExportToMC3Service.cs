@@ -87,7 +87,7 @@ public class ExportToMC3Service : IExportToMC3Service
             CurtainWallCount = extractionResult.CurtainWalls.Count,
             ColumnCount = extractionResult.Columns.Count,
             SpaceCount = exportParameters.Rooms.Select(x => x.McSpace).Count(),
-            StoreyCount = exportParameters.Stories.Select(x => x.BuildingStorey).Count(),
+            StoreyCount = storeys.Count,
         };
 
         // The result of marking ready is not checked; the export is reported as finished whatever
