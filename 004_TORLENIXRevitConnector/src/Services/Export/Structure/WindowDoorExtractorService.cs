@@ -169,8 +169,8 @@ namespace TORLENIX.RevitConnector.Services.Export.Structure
                     // Common opening properties
                     Dimensions = new Dimensions
                     {
-                        Width = windowOrDoor.Symbol.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM).AsDouble().ConvertFromInternalUnitsLengthMm(),
-                        Height = windowOrDoor.Symbol.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM).AsDouble().ConvertFromInternalUnitsLengthMm(),
+                        Width = windowOrDoor.Symbol.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM).AsDouble().ConvertFromInternalUnitsLengthMm(),
+                        Height = windowOrDoor.Symbol.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM).AsDouble().ConvertFromInternalUnitsLengthMm(),
                         Thickness = depth
                     },
                     AdvancedGeometryDefinition = triangleMesh,
