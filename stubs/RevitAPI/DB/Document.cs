@@ -102,6 +102,7 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
         public void Dispose() { }
+        public bool Close(bool saveModified) => true;
 
         internal readonly List<(ElementId LevelId, BuiltInCategory Category, List<ModelCurve> Curves)> SeparationLoops = new();
         internal IEnumerable<PlanCircuit> CircuitsOf(Level level, Phase phase, bool spaces) =>

@@ -24,6 +24,7 @@ namespace TORLENIX.RevitConnector.Services.Geometry
 
             if (_extrusionGeometries.TryGetValue(familyInstance.Symbol.Family.Id.Value, out List<ExtrusionGeometry> existingExtrusionGeometries))
             {
+                familyDocument.Close(false);
                 return existingExtrusionGeometries;
             }
 
@@ -33,6 +34,7 @@ namespace TORLENIX.RevitConnector.Services.Geometry
             // Each extrusion can add one geometry per profile loop of its sketch.
             List<ExtrusionGeometry> extrusionGeometries = [.. elements.SelectMany(GetExtrusionGeometries).Where(extrusion => extrusion != null)];
             _extrusionGeometries.Add(familyInstance.Symbol.Family.Id.Value, extrusionGeometries);
+            familyDocument.Close(false);
 
             return extrusionGeometries;
         }
