@@ -193,12 +193,13 @@ public class SolidTriangulatorService(ISettingsService settingsService) : ISolid
                 }
                 var geometries = geometryInstance.GetSymbolGeometry();
                 var (vertices, triangleIndices) = TriangulateGeometryInstance(geometries, newTransform, highestTransform, localCoordinates);
+                var nestedIndexBase = allVertices.Count;
                 allVertices.AddRange(vertices);
-                allTriangleIndices.AddRange(triangleIndices);
+                allTriangleIndices.AddRange(triangleIndices.Select(i => i + nestedIndexBase));
             }
             else if (geometryObject is Solid solid)
             {
-                var triangulationResult = TriangulateWithTransforms(solid, transform, highestTransform, localCoordinates);
+                var triangulationResult = TriangulateWithTransforms(solid, transform, highestTransform ?? transform, localCoordinates);
                 triangulationResult.ForEach(triangulationResult =>
                 {
                     // Offset taken before adding vertices, so indices from each face point into
