@@ -12,9 +12,9 @@ public class WallDirectionService : IWallDirectionService
         {
             throw new InvalidOperationException("Could not get wall direction");
         }
-        // The derivative's BasisX at parameter 0 is the tangent at the curve start, so curved
+        // The derivative's BasisX at normalized parameter 0 is the tangent at the curve start, so curved
         // walls report their starting direction only.
-        var curveTransform = locationCurve.Curve.ComputeDerivatives(0, false);
+        var curveTransform = locationCurve.Curve.ComputeDerivatives(0, true);
         var direction = curveTransform.BasisX.Normalize();
 
         var angle = direction.AngleOnPlaneTo(XYZ.BasisX, XYZ.BasisZ);
