@@ -127,7 +127,7 @@ namespace TORLENIX.RevitConnector.Services.Import
             }
             // A failed call, a null list and an empty list all stop the import. The API result is
             // appended after the generic message so the report keeps the cause.
-            if (!_MC3Service.GetStoreysFromDesignModel(designModel, out List<McBuildingStorey> storeys, versionNro, result) || storeys?.Count == 0)
+            if (!_MC3Service.GetStoreysFromDesignModel(designModel, out List<McBuildingStorey> storeys, versionNro, result) || (storeys?.Count ?? 0) == 0)
             {
                 _reportService.AddMessage(ResultType.Error, Localizations.Error_NoStoreys);
                 _reportService.Append(result);
@@ -143,7 +143,7 @@ namespace TORLENIX.RevitConnector.Services.Import
             }
 
             // Get risers from API
-            if (!_MC3Service.GetRisers(designModel, versionNro, out List<McRiser> allRisers, result) || allRisers?.Count == 0)
+            if (!_MC3Service.GetRisers(designModel, versionNro, out List<McRiser> allRisers, result) || (allRisers?.Count ?? 0) == 0)
             {
                 _reportService.AddMessage(ResultType.Error, Localizations.Error_NoRisers);
                 _reportService.Append(result);
@@ -165,6 +165,7 @@ namespace TORLENIX.RevitConnector.Services.Import
 
 
             // Create risers
+            bool importResult = true;
             using (TransactionGroup transGroup = new TransactionGroup(document, Localizations.Transaction_ImportRisers))
             {
                 transGroup.Start();
@@ -178,7 +179,7 @@ namespace TORLENIX.RevitConnector.Services.Import
                     // there.
                     if (!CreateAndUpdateRisers(document, allRisers, window2VM, mainTransaction, out Dictionary<ElementId, McRiser> updatedElements))
                     {
-                        return false;
+                        importResult = false;
                     }
 
                     // Deletion runs last. An existing element that was not matched to a design
@@ -197,7 +198,7 @@ namespace TORLENIX.RevitConnector.Services.Import
                 transGroup.Assimilate();
             }
 
-            return true;
+            return importResult;
         }
 
         #endregion
@@ -1166,6 +1167,12 @@ namespace TORLENIX.RevitConnector.Services.Import
                         continue;
                     }
 
+                    var result = curve.ConnectorManager.Connectors.OverlappingConnectors(connectors);
+                    if (!result.HasValue)
+                    {
+                        continue;
+                    }
+
                     string user = string.Empty;
                     // A reserved element is reported, but connecting is still attempted. The
                     // fitting API call then fails, and that failure is caught below.
@@ -1176,12 +1183,6 @@ namespace TORLENIX.RevitConnector.Services.Import
                     if (!document.PermissionToEditElement(riserElement.Id, out user))
                     {
                         _reportService.AddMessage(ResultType.Error, $"{Localizations.Error_ConnectRiserReserved}: {user}", riserElement);
-                    }
-
-                    var result = curve.ConnectorManager.Connectors.OverlappingConnectors(connectors);
-                    if (!result.HasValue)
-                    {
-                        continue;
                     }
 
                     // One end is free while the other already has a connection, so the two cannot
@@ -1313,7 +1314,13 @@ namespace TORLENIX.RevitConnector.Services.Import
                     }
                 }
             }
-            updatedElements = updatedElements.Concat(insulatedFittings).ToDictionary(x => x.Key, x => x.Value);
+            foreach (var fitting in insulatedFittings)
+            {
+                if (!updatedElements.ContainsKey(fitting.Key))
+                {
+                    updatedElements.Add(fitting.Key, fitting.Value);
+                }
+            }
         }
 
         /// <summary>
