@@ -1238,7 +1238,10 @@ public class ImportRisersService : IImportRisersService
 
                 // Segments are built before fittings inside this call, because bends snap to the
                 // connectors of ducts created here.
-                CreateDuctsAndFittings(document, serviceVentSegments, serviceVentFittings, circTypeId, rectTypeId, systemTypeId, insuTypeId, insuThickness, updatedElements);
+                if (!CreateDuctsAndFittings(document, serviceVentSegments, serviceVentFittings, circTypeId, rectTypeId, systemTypeId, insuTypeId, insuThickness, updatedElements))
+                {
+                    success = false;
+                }
             }
         }
 
