@@ -282,11 +282,18 @@ namespace TORLENIX.RevitConnector.Services.Import
 
         private void SetProperties(FamilyInstance? instance, McServiceObject serviceObject, string designModelId)
         {
-            // With no unit properties nothing is written, including the guid storage. The instance
-            // then stays untagged and will not be matched on a later import.
+            // With no unit properties only the guid storage is written, so the instance is still
+            // matched on a later import.
             if (instance == null || serviceObject?.UnitProperties == null)
             {
                 _reportService.AddMessage(ResultType.Error, Localizations.Error_MissingProperties);
+                if (instance != null && serviceObject != null)
+                {
+                    MC3DataStorage partialStorage = new(instance);
+                    partialStorage.MC3Guid = serviceObject.EntityId;
+                    partialStorage.DesignModelId = designModelId;
+                    partialStorage.SaveSettings();
+                }
                 return;
             }
 
