@@ -508,12 +508,18 @@ public class ImportServiceObjectService : IImportServiceObjectService {
 
     /// <summary>
     /// Writes identity, size, maintenance zone and service values, then saves the GUID mapping
-    /// last. A null instance or missing UnitProps returns before the mapping is saved, so
-    /// GetExistingObjects will not match that instance on a later import.
+    /// last. Missing UnitProps saves only the mapping and returns, so GetExistingObjects still
+    /// matches that instance on a later import; a null instance returns at once.
     /// </summary>
     private void SetProperties(FamilyInstance? instance, McServiceObject serviceObject, string designModelId, Dictionary<string, string>? hostUnitNamesBySeviceAreaId) {
         if (instance == null || serviceObject?.UnitProps == null) {
             _reportService.AddMessage(ResultType.MC3Error, Localizations.Error_MissingProperties);
+            if (instance != null && serviceObject != null) {
+                new MC3DataStorage(instance) {
+                    MC3Guid = serviceObject.EntityId,
+                    DesignModelId = designModelId
+                }.SaveSettings();
+            }
             return;
         }
 
