@@ -341,10 +341,10 @@ public class ExportMEPToMC3Service : IExportMEPToMC3Service
                 // needless change is recorded in the document.
                 if (element != null
                     // Check that TORLENIX data has not changed
-                    && (string.IsNullOrEmpty(element.ProductData?.FamilyCode)
+                    && ((string.IsNullOrEmpty(element.ProductData?.FamilyCode)
                         || (!element.ProductData?.FamilyCode?.Equals(updatedData.FamilyCode) ?? false))
-                    && (string.IsNullOrEmpty(element.ProductData?.PermaLink)
-                        || (!element.ProductData?.PermaLink?.Equals(updatedData.Permalink) ?? false))
+                    || (string.IsNullOrEmpty(element.ProductData?.PermaLink)
+                        || (!element.ProductData?.PermaLink?.Equals(updatedData.Permalink) ?? false)))
                     && (!string.IsNullOrEmpty(element.FamilyUniqueId)))
                 {
                     // Update FamilyCode and Permalink
