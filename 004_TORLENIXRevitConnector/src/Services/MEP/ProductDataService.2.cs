@@ -46,7 +46,7 @@ namespace TORLENIX.RevitConnector.Services.MEP
                     FamilyId = cachedMepCurveData.FamilyId,
                     FamilyCode = cachedMepCurveData.FamilyCode,
                     ProductId = cachedMepCurveData.ProductId,
-                    ProductCode = productCode,
+                    ProductCode = string.IsNullOrEmpty(productCode) ? cachedMepCurveData.ProductId : productCode,
                     Manufacturer = cachedMepCurveData.Manufacturer,
                     Url = cachedMepCurveData.Url,
                     Weight = weight != 0 ? Math.Round(weight, 3) : null,
