@@ -54,7 +54,7 @@ public class ProductDataService : IProductDataService
                 FamilyId = cachedData.FamilyId,
                 FamilyCode = cachedData.FamilyCode,
                 ProductId = cachedData.ProductId,
-                ProductCode = productCode,
+                ProductCode = string.IsNullOrEmpty(productCode) ? cachedData.ProductId : productCode,
                 Manufacturer = cachedData.Manufacturer,
                 Url = cachedData.Url,
                 Weight = weight != 0 ? (double?)System.Math.Round(weight, 3) : null,
