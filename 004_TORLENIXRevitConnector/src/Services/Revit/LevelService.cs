@@ -227,7 +227,7 @@ public class LevelService : ILevelService
 
         // Only point-based family instances supply a height for the position fallback; other
         // elements rely on their level parameters alone.
-        var z = (element is FamilyInstance fi && fi.Location is LocationPoint lp) ? lp.Point.Z : null as double?;
+        var z = (element is FamilyInstance fi && fi.Location is LocationPoint lp) ? RevitUnitUtils.ConvertFromInternalUnits(lp.Point.Z, UnitTypeId.Millimeters) : null as double?;
 
         BuildingStoreyQueryResult? buildingStoreyQueryResult = GetBuildingStoryByElementParametersOrPosition(element, levelIdParameters, z);
         if (buildingStoreyQueryResult == null)
@@ -296,7 +296,7 @@ public class LevelService : ILevelService
     {
         if (_cachedPlanViewsForLevels.TryGetValue(level.Id, out ElementId? cachedViewId))
         {
-            return level.Document.GetElement(cachedViewId) as ViewPlan;
+            return cachedViewId == null ? null : level.Document.GetElement(cachedViewId) as ViewPlan;
         }
 
         ViewPlan? selectedView = null;
@@ -641,10 +641,13 @@ public class LevelService : ILevelService
 
         var list = stories.Select((s, i) => new { Storey = s, Index = i }).ToList();
 
-        // First throws if levelId is not a level of this document; the null check below never sees
-        // a missing match. Non-building levels take the nearest lower building storey by index,
-        // else the nearest higher one.
-        var storyBelongingToElement = list.First(x => x.Storey.Level?.Id == levelId);
+        // A levelId missing from the cached stories gives no result. Non-building levels take the
+        // nearest lower building storey by index, else the nearest higher one.
+        var storyBelongingToElement = list.FirstOrDefault(x => x.Storey.Level?.Id == levelId);
+        if (storyBelongingToElement == null)
+        {
+            return null;
+        }
 
         if (storyBelongingToElement != null && storyBelongingToElement.Storey.IsBuildingStory)
         {
