@@ -23,7 +23,7 @@ namespace TORLENIX.RevitConnector.Services.Revit
         public RevitProjectInfo GetProjectInfo(Document document)
         {
             var storage = document.DataStorageByName(RevitProjectInfoStorage.ProjectDataStorageName);
-            if (storage is not null)
+            if (storage is not null && !ProjectInfoCache.ContainsKey(document.PathName))
             {
                 var projectInfoStorage = new RevitProjectInfoStorage(storage);
                 return new RevitProjectInfo()
@@ -49,8 +49,8 @@ namespace TORLENIX.RevitConnector.Services.Revit
             }
             else
             {
-                // The cache is consulted only when no storage element exists; once one exists, its
-                // values win over any cached ones.
+                // The cache is consulted when no storage element exists or when it holds settings
+                // that could not be written to the storage element.
                 if (ProjectInfoCache.TryGetValue(document.PathName, out var cachedInfo))
                     return cachedInfo;
                 return null;
@@ -101,6 +101,7 @@ namespace TORLENIX.RevitConnector.Services.Revit
                         CableTrayTypes = DictionaryToString(revitProjectInfo.CableTrayTypes)
                     };
                     projectInfoStorage.SaveSettings();
+                    ProjectInfoCache.Remove(document.PathName);
                     t.Commit();
                 }
             }
