@@ -132,7 +132,7 @@ namespace TORLENIX.RevitConnector.UI.ProgressBar
             m_currentValue++;
             // This is integer division. Starting from 0 with stepSize 3, the third call makes
             // m_currentValue 3 and m_numStepsDone 1, while the first two calls leave it at 0.
-            m_numStepsDone = m_currentValue / m_stepSize;
+            m_numStepsDone = (m_currentValue - m_startValue) / m_stepSize;
 
             // go forward in the progressbar up to the current count
             if (m_numStepsDone > m_numStepsShown)
