@@ -70,16 +70,17 @@ namespace TORLENIX.RevitConnector.UI.ProgressBar
         {
             // The constructor rejects null arguments and a config whose minimum exceeds its
             // maximum, so those errors surface here before any window exists.
-            ProgressBarDlg dlg = new ProgressBarDlg(config, data, onDialogStarted);
+            using (ProgressBarDlg dlg = new ProgressBarDlg(config, data, onDialogStarted))
+            {
+                // This must be set before Init, because InitDialog reads the text only once, when it
+                // creates the button.
+                dlg.CancelButtonText = CancelButtonText;
 
-            // This must be set before Init, because InitDialog reads the text only once, when it
-            // creates the button.
-            dlg.CancelButtonText = CancelButtonText;
-
-            dlg.Init();
-            // The call blocks until the dialog closes. Meanwhile, the timer drives the updates and
-            // fires onDialogStarted on its first tick.
-            dlg.ShowDialog(parentWnd);
+                dlg.Init();
+                // The call blocks until the dialog closes. Meanwhile, the timer drives the updates and
+                // fires onDialogStarted on its first tick.
+                dlg.ShowDialog(parentWnd);
+            }
         }        
     }
 
@@ -252,6 +253,7 @@ namespace TORLENIX.RevitConnector.UI.ProgressBar
             if (updateTimer != null)
             {
                 updateTimer.Stop();
+                updateTimer.Dispose();
             }
         }
 
