@@ -275,6 +275,7 @@ namespace TORLENIX.RevitConnector.UI.ProgressBar {
         //-------------------------------------------------------------------------------------
         public void Dispose() {
             Stop();
+            initCompleteEvent.Close();
         }
 
         private System.Windows.Forms.IWin32Window parentWnd;
