@@ -94,8 +94,10 @@ namespace TORLENIX.RevitConnector.UI.ProgressBar {
         /// </summary>
         //--------------------------------------------------------------------------------
         public void Dispose() {
-            // Dispose only drops the reference; it does not call stop on the ThreadedProgressBar,
-            // so an open dialog must be stopped first.
+            // Dispose stops an open ThreadedProgressBar dialog before dropping the reference.
+            if (m_progressBar != null) {
+                m_progressBar.stop();
+            }
             reset();
         }
 
@@ -303,7 +305,7 @@ namespace TORLENIX.RevitConnector.UI.ProgressBar {
 
             // The dialog covers only the remaining steps. With range 0 to 100 shown at 30, it runs
             // from 0 to 70 with step 1.
-            m_progressBar.start(m_startValue, (m_endValue - m_currentValue), 1, m_headerText, m_progressText, m_allowCancel);
+            m_progressBar.start(0, (m_endValue - m_currentValue), 1, m_headerText, m_progressText, m_allowCancel);
         }
 
         //--------------------------------------------------------------------------------
