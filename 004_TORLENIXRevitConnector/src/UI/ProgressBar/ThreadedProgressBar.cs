@@ -115,17 +115,16 @@ namespace TORLENIX.RevitConnector.UI.ProgressBar {
         //--------------------------------------------------------------------------------
         public void start(int startValue, int endValue, int step, string headerText, string progressText, bool cancelButtonEnabled) {
             // Any dialog that is already open is closed first, and the step counter starts again
-            // from zero.
+            // from startValue.
             stop();
 
             m_endValue = endValue;
             m_step = step;
-            m_currentStep = 0;
+            m_currentStep = startValue;
             // Without an owner set through setOwner, the dialog is parented to the Revit main
             // window.
             m_bar = new ProgressBar(m_owner ?? new Utils.Win32Handle(Utils.RevitUtils.GetRevitMainWindowHandle()));
-            // The bar starts at startValue, while m_currentStep starts at 0; for a non-zero
-            // startValue the two counts differ.
+            // The bar and m_currentStep both start at startValue.
             m_bar.Start(headerText, progressText, startValue, endValue, startValue, cancelButtonEnabled);
         }
 
