@@ -44,7 +44,7 @@ namespace TORLENIX.RevitConnector.UI.Resources
                 return;
             }
 
-            string[] names = str.Split(';');
+            string[] names = str.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string name in names)
             {
                 ResourceDictionary? resourceDictionary = GetResourceDictionary(name);
