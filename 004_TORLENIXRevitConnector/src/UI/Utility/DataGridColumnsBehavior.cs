@@ -54,6 +54,14 @@ public class DataGridColumnsBehavior
     typeof(ObservableCollection<SpaceGridColumnVM>), typeof(DataGridColumnsBehavior),
     new UIPropertyMetadata(null, ColumnDefsSpacePropertyChanged));
 
+    private static readonly DependencyProperty ColumnsHandlerProperty =
+        DependencyProperty.RegisterAttached("ColumnsHandler",
+        typeof(NotifyCollectionChangedEventHandler), typeof(DataGridColumnsBehavior));
+
+    private static readonly DependencyProperty RemovedColumnProperty =
+        DependencyProperty.RegisterAttached("RemovedColumn",
+        typeof(GridViewColumn), typeof(DataGridColumnsBehavior));
+
     public static readonly DependencyProperty ColumnDefsErrorProperty =
     DependencyProperty.RegisterAttached("ColumnDefsError",
     typeof(ObservableCollection<SpaceGridColumnVM>), typeof(DataGridColumnsBehavior),
@@ -130,6 +138,10 @@ public class DataGridColumnsBehavior
         // Clearing comes before the null check so that unsetting the property leaves the grid with
         // no columns.
         dataGrid.Columns.Clear();
+        if (e.OldValue is ObservableCollection<DataGridColumn> oldColumns && dataGrid.GetValue(ColumnsHandlerProperty) is NotifyCollectionChangedEventHandler oldHandler)
+        {
+            oldColumns.CollectionChanged -= oldHandler;
+        }
         if (bindableColumns == null)
         {
             return;
@@ -141,7 +153,7 @@ public class DataGridColumnsBehavior
         }
         // The handler captures this grid, so later edits to the same collection reach it without
         // another property change.
-        bindableColumns.CollectionChanged += (sender, e) =>
+        NotifyCollectionChangedEventHandler handler = (sender, e) =>
         {
             NotifyCollectionChangedEventArgs eventArgs = e;
             // On Reset the grid is emptied and refilled only if the event carries NewItems;
@@ -196,6 +208,8 @@ public class DataGridColumnsBehavior
                 }
             }
         };
+        bindableColumns.CollectionChanged += handler;
+        dataGrid.SetValue(ColumnsHandlerProperty, handler);
     }
     #endregion
 
@@ -290,11 +304,18 @@ public class DataGridColumnsBehavior
             return;
         }
 
+        // A grid left with three columns by an earlier call regains its third leading column
+        if (gridView.Columns.Count == 3)
+        {
+            gridView.Columns.Insert(2, (GridViewColumn)gridView.GetValue(RemovedColumnProperty));
+        }
+
         // Remove an additional column if there are exactly three column definitions
         if (colDefs.Count == 3)
         {
             // With exactly three definitions the third column is dropped, leaving two leading
             // columns plus the trailing one.
+            gridView.SetValue(RemovedColumnProperty, gridView.Columns[2]);
             gridView.Columns.RemoveAt(2);
         }
 
