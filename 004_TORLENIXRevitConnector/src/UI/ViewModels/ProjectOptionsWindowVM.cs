@@ -114,12 +114,13 @@ namespace TORLENIX.RevitConnector.UI.ViewModels
     public SimpleItemVM SelectedProject
     {
       get => PropertyValue(() => SelectedProject);
-      // Every assignment reports Vent for a project whose Role is 2 and Pipe for any other role,
-      // then rebuilds all four design model lists.
+      // Every non-null assignment reports Vent for a project whose Role is 2 and Pipe for any other
+      // role; every assignment then rebuilds all four design model lists.
       set
       {
         SetPropertyValue(() => SelectedProject, value);
-        this.setApplicationInfoAction(SelectedProject.Role == 2 ? MCApplicationId.Vent : MCApplicationId.Pipe);
+        if (SelectedProject != null)
+          this.setApplicationInfoAction(SelectedProject.Role == 2 ? MCApplicationId.Vent : MCApplicationId.Pipe);
         InitDesignModels();
       }
     }
