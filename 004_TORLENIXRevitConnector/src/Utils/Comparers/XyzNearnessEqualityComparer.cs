@@ -19,14 +19,12 @@ namespace TORLENIX.RevitConnector.Utils.Comparers
         }
 
         /// <summary>
-        /// Exact-coordinate hash: points that count as near but differ in value usually hash apart,
-        /// so hash-based lookups see few matches.
+        /// Constant hash: nearness is not transitive, so no coordinate-based hash can keep near points together;
+        /// every lookup falls through to Equals.
         /// </summary>
         public int GetHashCode(XYZ point)
         {
-            return point.X.GetHashCode()
-                   ^ point.Y.GetHashCode()
-                   ^ point.Z.GetHashCode();
+            return 0;
         }
     }
 
