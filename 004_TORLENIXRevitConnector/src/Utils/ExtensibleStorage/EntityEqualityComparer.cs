@@ -33,17 +33,23 @@ namespace TORLENIX.RevitConnector.Utils.ExtensibleStorage
                 return false;
             }
 
+            // Two null entities are equal; a null entity differs from a non-null one.
+            if (entity1 == null || entity2 == null)
+            {
+                return entity1 == entity2;
+            }
+
             // If Schema IDs are different, then return false.
             if (entity1 != null)
             {
-                // With entity2 null, the schema GUID compare fails and false is returned.
+                // Both entities are non-null here, so their schema GUIDs are compared directly.
                 if (!entity1.SchemaGUID.Equals(entity2?.SchemaGUID))
                 {
                     return false;
                 }
             }
 
-            // If entity1 is null and entity2 is valid, this line throws NullReferenceException.
+            // Both entities are non-null and share a schema here.
             foreach (Field field in entity1.Schema.ListFields())
             {
                 object value1 = entity1.GetFieldValue(field);
