@@ -71,6 +71,7 @@ namespace Autodesk.Revit.DB
         private static (double Factor, double Offset) Of(ForgeTypeId unit) =>
             unit != null && Units.TryGetValue(unit.TypeId, out var u) ? u : throw new Autodesk.Revit.Exceptions.ArgumentException("Unknown unit " + unit);
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) { var u = Of(unitTypeId); return value * u.Factor + u.Offset; }
+        public static IList<ForgeTypeId> GetValidUnits(ForgeTypeId specTypeId) => throw new Autodesk.Revit.Exceptions.ArgumentException("Not a measurable spec: " + specTypeId);
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) { var u = Of(unitTypeId); return (value - u.Offset) / u.Factor; }
     }
 

@@ -40,6 +40,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public ContainerType ContainerType { get; }
         public Type ValueType { get; }
         public Type KeyType { get; }
+        // Only map fields of non-measurable types are built here, so no field has a spec.
+        public ForgeTypeId GetSpecTypeId() => new ForgeTypeId(string.Empty);
         internal Type ApiType => ContainerType switch
         {
             ContainerType.Array => typeof(IList<>).MakeGenericType(ValueType),
@@ -134,6 +136,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public T Get<T>(Field field) { var f = Check<T>(field); return (T)f.Copy(_values[f.FieldName]); }
         public T Get<T>(string fieldName) => Get<T>(FieldOf(fieldName));
+        public T Get<T>(Field field, ForgeTypeId unitTypeId) => Get<T>(field);
         public void Set<T>(Field field, T value)
         {
             var f = Check<T>(field);

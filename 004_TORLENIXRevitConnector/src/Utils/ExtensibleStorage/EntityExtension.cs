@@ -57,13 +57,13 @@ namespace TORLENIX.RevitConnector.Utils.ExtensibleStorage
             else if (field.ValueType == typeof(Byte))          { if (getFieldIList) return entity.Get<IList<Byte>>(field);                    else return entity.Get<Byte>(field); }
             else if (field.ValueType == typeof(Int16))         { if (getFieldIList) return entity.Get<IList<Int16>>(field);                   else return entity.Get<Int16>(field); }
             else if (field.ValueType == typeof(Int32))         { if (getFieldIList) return entity.Get<IList<Int32>>(field);                   else return entity.Get<Int32>(field); }
-            else if (field.ValueType == typeof(Single))        { if (getFieldIList) return entity.Get<IList<Single>>(field);                  else return entity.Get<Single>(field); }
-            else if (field.ValueType == typeof(Double))        { if (getFieldIList) return entity.Get<IList<Double>>(field);                  else return entity.Get<Double>(field); }
+            else if (field.ValueType == typeof(Single))        { if (getFieldIList) return entity.Get<IList<Single>>(field, GetFieldUnit(field)); else return entity.Get<Single>(field, GetFieldUnit(field)); }
+            else if (field.ValueType == typeof(Double))        { if (getFieldIList) return entity.Get<IList<Double>>(field, GetFieldUnit(field)); else return entity.Get<Double>(field, GetFieldUnit(field)); }
             else if (field.ValueType == typeof(ElementId))     { if (getFieldIList) return entity.Get<IList<ElementId>>(field);               else return entity.Get<ElementId>(field); }
             else if (field.ValueType == typeof(Guid))          { if (getFieldIList) return entity.Get<IList<Guid>>(field);                    else return entity.Get<Guid>(field); }
             else if (field.ValueType == typeof(String))        { if (getFieldIList) return entity.Get<IList<String>>(field);                  else return entity.Get<String>(field); }
-            else if (field.ValueType == typeof(XYZ))           { if (getFieldIList) return entity.Get<IList<XYZ>>(field);                     else return entity.Get<XYZ>(field); }
-            else if (field.ValueType == typeof(UV))            { if (getFieldIList) return entity.Get<IList<UV>>(field);                      else return entity.Get<UV>(field); }
+            else if (field.ValueType == typeof(XYZ))           { if (getFieldIList) return entity.Get<IList<XYZ>>(field, GetFieldUnit(field));    else return entity.Get<XYZ>(field, GetFieldUnit(field)); }
+            else if (field.ValueType == typeof(UV))            { if (getFieldIList) return entity.Get<IList<UV>>(field, GetFieldUnit(field));     else return entity.Get<UV>(field, GetFieldUnit(field)); }
             else if (field.ValueType == typeof(Entity))        { if (getFieldIList) return entity.Get<IList<Entity>>(field);                  else return entity.Get<Entity>(field); }
             else
                 throw new InvalidOperationException(String.Format("Unknown field value type: {0}",
@@ -81,6 +81,22 @@ namespace TORLENIX.RevitConnector.Utils.ExtensibleStorage
         private static object GetFieldValueArray(Entity entity, Field field)
         {
             return GetFieldValueSimple(entity, field);
+        }
+
+        /// <summary>
+        /// Get unit to read a field with: the internal unit of its spec, else the first valid unit.
+        /// </summary>
+        /// <param name="field">Field whose spec defines the valid units.</param>
+        /// <returns>Unit to pass to Entity.Get.</returns>
+        private static ForgeTypeId GetFieldUnit(Field field)
+        {
+            IList<ForgeTypeId> units = UnitUtils.GetValidUnits(field.GetSpecTypeId());
+            foreach (ForgeTypeId unit in units)
+            {
+                if (UnitUtils.ConvertToInternalUnits(1.0, unit) == 1.0)
+                    return unit;
+            }
+            return units[0];
         }
 
         /// <summary>
