@@ -629,7 +629,7 @@ namespace TORLENIX.RevitConnector.Utils
             var category = document.Settings.Categories[builtInCategory];
             // Some categories cannot take project parameters, and binding to one of them would
             // fail.
-            if (!category.AllowsBoundParameters)
+            if (category == null || !category.AllowsBoundParameters)
             {
                 return false;
             }
