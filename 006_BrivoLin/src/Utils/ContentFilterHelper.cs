@@ -19,6 +19,13 @@ namespace BrivoLin.Utils
                                           new PropertyMetadata(null, OnStringFilterSet));
 
     /// <summary>
+    /// Attached property which holds the helper currently bound to the element.
+    /// </summary>
+    private static readonly DependencyProperty StringFilterHelperProperty =
+      DependencyProperty.RegisterAttached("StringFilterHelper", typeof(ContentFilterHelper),
+                                          typeof(ContentFilterHelper), new PropertyMetadata(null));
+
+    /// <summary>
     /// Each helper instance binds one filter control to one target element. The event subscriptions
     /// on both objects keep that instance alive.
     /// </summary>
@@ -53,8 +60,8 @@ namespace BrivoLin.Utils
     /// <returns>ContentFilter handler instance.</returns>
     private static ContentFilterHelper Create(IFilterControl<string> filterSource, FrameworkElement filterTarget)
     {
-      // The instance is not stored anywhere. It is reachable only through the two event handlers
-      // registered below, and those handlers are never unsubscribed.
+      // The instance is stored on the target element by the caller, so its two event handlers
+      // registered below can be unsubscribed when the control is replaced.
       ContentFilterHelper handler = new ContentFilterHelper();
       handler.target = filterTarget;
       handler.source = filterSource;
@@ -95,9 +102,15 @@ namespace BrivoLin.Utils
         throw new InvalidOperationException("Given filter control doesn't implement IFilterControl<string>.");
       }
 
-      // Every change of the value creates another helper. A previously attached control stays
-      // subscribed as well.
-      Create(filterSource, filterTarget);
+      // Every change of the value creates another helper. A previously attached control is
+      // unsubscribed first.
+      ContentFilterHelper previous = filterTarget.GetValue(StringFilterHelperProperty) as ContentFilterHelper;
+      if (previous != null)
+      {
+        previous.source.FilterConditionChanged -= previous.OnFilterConditionChanged;
+        previous.target.DataContextChanged -= previous.TargetDataContextChanged;
+      }
+      filterTarget.SetValue(StringFilterHelperProperty, Create(filterSource, filterTarget));
     }
 
     /// <summary>
