@@ -812,6 +812,11 @@ namespace BrivoLin.ViewModels
                 // Each child is copied through its own Clone, so the copy reaches the whole
                 // subtree, and SetNodes gives the target a fresh view.
                 targetItem.SetNodes(new List<TreeItemVM>(Nodes.Select(c => (TreeItemVM)c.Clone()).ToList()));
+
+                foreach (var child in targetItem.Nodes)
+                {
+                    child.SetPropertyValue(nameof(Parent), targetItem);
+                }
             }
         }
 
