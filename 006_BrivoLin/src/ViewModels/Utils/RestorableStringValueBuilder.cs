@@ -101,7 +101,11 @@ namespace BrivoLin.ViewModels.Utils
 			}
 			else
 			{
-				if (!ConvertFromString(value, ref restorableValue))
+				if (restorableValue == null)
+					return false;
+				if (restorableValue is string)
+					restorableValue = value;
+				else if (!ConvertFromString(value, ref restorableValue))
 				{
 					throw new InvalidOperationException("Property type not supported");
 				}
@@ -154,8 +158,15 @@ namespace BrivoLin.ViewModels.Utils
 					{
 						propValue = new Guid(strVal);
 					}
+					else if (propValue is Enum)
+					{
+						propValue = Enum.Parse(propValue.GetType(), strVal);
+					}
 					else
 					{
+						// A float or decimal is stored as written, so a decimal comma is read as a point.
+						if (propValue is float || propValue is decimal)
+							strVal = strVal.Replace(',', '.');
 						propValue = Convert.ChangeType(strVal, propValue.GetType(), CultureInfo.InvariantCulture);
 					}
 				}
