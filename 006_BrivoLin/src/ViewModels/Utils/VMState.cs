@@ -32,10 +32,10 @@ namespace BrivoLin.ViewModels.Utils
 				if (IsPropertyValid(prop))
 				{
 					object propVal = null;
-					// result reflects only the last restorable property checked, so a missing
-					// value earlier in the loop is not reported.
-					result = stateValues.TryGetValue(prop.Name, out propVal);
-					if (result)
+					// result is false if any restorable property has no stored value.
+					bool found = stateValues.TryGetValue(prop.Name, out propVal);
+					result = result && found;
+					if (found)
 					{
 						RestorablePropertyAttribute attr = GetPropertyAttribute(prop);
 						if (attr != null)
@@ -153,10 +153,10 @@ namespace BrivoLin.ViewModels.Utils
 							VMBase childVM = vmPropValObj as VMBase;
 							if (childVM != null)
 							{
-								// The child is filled in place and then snapshotted whole as a
-								// nested VMState.
-								InitFromConfig(childVM, valueBuilder, childPropVal);
-								StorePropertyValue(vmProp, childVM);
+								// The child's config values are stored in its own nested VMState.
+								VMState childState = new VMState();
+								childState.InitFromConfig(childVM, valueBuilder, childPropVal);
+								stateValues.Add(vmProp.Name, childState);
 							}
 						}
 						else
