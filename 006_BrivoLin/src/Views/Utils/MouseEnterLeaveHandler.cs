@@ -68,7 +68,7 @@ namespace BrivoLin.Views.Utils
 
         /// <summary>
         /// Must be called to unhook the element's events; the element holds this object alive
-        /// through its handlers until then. The non-client window hook is not removed here.
+        /// through its handlers until then. The non-client window hook is removed here as well.
         /// </summary>
         public void Dispose()
         {
@@ -79,6 +79,12 @@ namespace BrivoLin.Views.Utils
             if(w != null)
             {
                 w.Deactivated -= OnWindowDeactivated;
+                // A closed window has no handle left, and FromHwnd throws for a zero handle.
+                IntPtr handle = new WindowInteropHelper(w).Handle;
+                if (handle != IntPtr.Zero)
+                {
+                    HwndSource.FromHwnd(handle)?.RemoveHook(WindowProc);
+                }
             }
         }
 
@@ -119,12 +125,6 @@ namespace BrivoLin.Views.Utils
         // Window responding to MouseLeave by starting a timer that when elapsed will trigger the MouseLeave handler.
         private void OnMouseLeave(object sender, MouseEventArgs e)
         {
-            // Leaves are ignored while keyboard focus is outside the element, so no leave timer
-            // starts then.
-            if( !fwelem.IsKeyboardFocusWithin)
-            {
-                return;
-            }
             clientAreaHovering = false;
             StartLeaveTimer();
         }
@@ -135,8 +135,7 @@ namespace BrivoLin.Views.Utils
             entered = true;
             nonClientAreaHovering = false;
             StopLeaveTimer();
-            // Focus is taken on entry so that the focus check in OnMouseLeave passes for the next
-            // leave.
+            // Focus is taken on entry.
             fwelem.Focus();
             handler.OnEnter(fwelem.DataContext);
         }
