@@ -52,6 +52,8 @@ namespace BrivoLin.Views.Utils
                 new UIPropertyMetadata(0)
             );
 
+        private bool _exitConfirmed;
+
         #region Public Constructors
 
         /// <summary>
@@ -138,9 +140,9 @@ namespace BrivoLin.Views.Utils
         /// <param name="e"></param>
         protected override void OnClosing(CancelEventArgs e)
         {
-            // A close by OK, with DialogResult true, skips the cancel confirmation; any other
-            // close, including the title bar close button, asks the view model and can be refused.
-            if ((DialogResult == null || DialogResult == false) &&
+            // A close by OK, with DialogResult true, or by a Cancel that was already confirmed skips the cancel
+            // confirmation; any other close, including the title bar close button, asks the view model and can be refused.
+            if (!_exitConfirmed && (DialogResult == null || DialogResult == false) &&
                 DataContext is IConfirmOnExitVM && !(DataContext as IConfirmOnExitVM).ConfirmOnCancel())
                 {
                     e.Cancel = true;
@@ -259,8 +261,10 @@ namespace BrivoLin.Views.Utils
                     return;
                 }
             }
+            _exitConfirmed = true;
             DialogResult = false;
             Close();
+            _exitConfirmed = false;
         }
 
         protected void OnWindowVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e) { 
