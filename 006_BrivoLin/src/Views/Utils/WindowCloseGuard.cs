@@ -3,7 +3,7 @@ using System.Windows;
 namespace BrivoLin.Views.Utils
 {
     /// <summary>
-    /// Closes the window on Dispose only if it was loaded and has not closed yet, so a using block
+    /// Closes the window on Dispose unless it was seen to close after loading, so a using block
     /// leaves it closed exactly once.
     /// </summary>
     public class WindowCloseGuard : IDisposable
@@ -29,11 +29,16 @@ namespace BrivoLin.Views.Utils
             {
                 return;
             }
-            // A window that never loaded is neither closed nor released, and its Loaded handler
-            // stays attached.
+            // A window that never loaded is closed as well, and its Loaded handler is detached.
             if (isOpen)
             {
                 isOpen = false;
+                window.Close();
+                window = null;
+            }
+            else
+            {
+                window.Loaded -= OnWindowLoaded;
                 window.Close();
                 window = null;
             }
@@ -67,6 +72,7 @@ namespace BrivoLin.Views.Utils
             }
             isOpen = false;
             window.Closed -= OnWindowClosed;
+            window = null;
         }
     }
 }
