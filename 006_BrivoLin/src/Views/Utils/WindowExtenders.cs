@@ -22,6 +22,13 @@ namespace BrivoLin.Views.Utils
             element.SetValue(MouseEnterLeaveHandlerProperty, value);
         }
 
+        private static readonly DependencyProperty DetachProperty =
+        DependencyProperty.RegisterAttached(
+            "Detach",
+            typeof(System.Action),
+            typeof(WindowExtenders),
+            new PropertyMetadata(null));
+
         public static IEnterLeaveHandler GetMouseEnterLeaveHandler(DependencyObject element)
         {
             return (IEnterLeaveHandler)element.GetValue(MouseEnterLeaveHandlerProperty);
@@ -37,15 +44,29 @@ namespace BrivoLin.Views.Utils
             {
                 return;
             }
+            (fwe.GetValue(DetachProperty) as System.Action)?.Invoke();
             MouseEnterLeaveHandler elh = null;
             // A new tracker is built on every Loaded and disposed on every Unloaded, so an element
-            // that reloads is tracked again. Each value change adds another pair of handlers.
-            fwe.Loaded += (object sender, RoutedEventArgs args) => elh = new MouseEnterLeaveHandler(fwe, handler);
-            fwe.Unloaded += (object sender, RoutedEventArgs args) =>
+            // that reloads is tracked again. Each value change replaces the previous pair of handlers.
+            RoutedEventHandler loaded = (object sender, RoutedEventArgs args) => elh = new MouseEnterLeaveHandler(fwe, handler);
+            RoutedEventHandler unloaded = (object sender, RoutedEventArgs args) =>
             {
                 elh?.Dispose();
                 elh = null;
             };
+            fwe.Loaded += loaded;
+            fwe.Unloaded += unloaded;
+            fwe.SetValue(DetachProperty, (System.Action)(() =>
+            {
+                fwe.Loaded -= loaded;
+                fwe.Unloaded -= unloaded;
+                elh?.Dispose();
+                elh = null;
+            }));
+            if(fwe.IsLoaded)
+            {
+                elh = new MouseEnterLeaveHandler(fwe, handler);
+            }
         }
 
         #endregion MouseEnterLeaveHandler property
