@@ -165,17 +165,14 @@ namespace TORLENIX.QuariLia.Common.Configuration
             {
                 bool waitCompleted = false;
                 bool result = false;
-                // The continuation is scheduled on the caller's synchronization context; with no
-                // current context FromCurrentSynchronizationContext throws, and the catch below
-                // turns that into false.
+                // The continuation is scheduled on the caller's synchronization context, or on the
+                // thread pool when there is no current context.
                 FetchConfigurationAsync().ContinueWith(task =>
                 {
-                    waitCompleted = true;
-                    // If the fetch faulted, task.Result throws inside the continuation after
-                    // waitCompleted is already true, so the loop still ends and result stays
-                    // false.
-                    result = task.Result;
-                }, TaskScheduler.FromCurrentSynchronizationContext());
+                    // If the fetch faulted, task.Result throws inside the continuation and
+                    // waitCompleted is still set, so the loop ends and result stays false.
+                    try { result = task.Result; } finally { waitCompleted = true; }
+                }, System.Threading.SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default);
 
                 // Spins without sleeping and calls cancelFunc on every pass, until the
                 // continuation runs or cancelFunc returns true.
