@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using TORLENIX.QuariLia.ApiClient.Model.Common;
 using TORLENIX.QuariLia.ApiClient.Model.MEP;
@@ -112,6 +113,18 @@ namespace TORLENIX.RevitConnector.Tests.Common
             Assert.True(api.CreateDesignModel(project.EntityId, team.TeamId, "Vent model", "", user.Email, out var model, result));
             projectId = project.EntityId;
             return model.EntityId;
+        }
+
+        [Fact]
+        public void FailedUploadBatchLeavesTheModelAsItWas()
+        {
+            var api = Api(ProjectSourceId.Early);
+            var result = new OperationResult();
+            string dmId = CreateDesignModel(api, result, out _);
+            Assert.True(api.UploadMEPElements(dmId, "one", true, [new McVentSegment { EntityId = "D1" }], "u", out _, result));
+            // A segment without an id is refused (400): the upload fails and the delete of D1 is not committed.
+            Assert.False(api.UploadMEPElements(dmId, "two", true, [new McVentSegment()], "u", out _, result));
+            Assert.Equal("D1", (string)Assert.Single(cloud.App.Services.GetRequiredService<CloudStore>().Entities(dmId, null, null, null))["entityId"]);
         }
 
         [Fact]
