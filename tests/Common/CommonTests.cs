@@ -75,6 +75,18 @@ namespace TORLENIX.RevitConnector.Tests.Common
         }
 
         [Fact]
+        public void UserApplicationsFollowTheLatestUserReply()
+        {
+            var config = ConfigManager.Instance;
+            config.Initialize(cloud.Url, "revit", "2027");
+            var lca = cloud.App.Services.GetRequiredService<CloudStore>().Users.Single()["applications"].Last;
+            Assert.True(config.FetchUserData(cloud.Token) && config.IsLcaAllowed);
+            lca["Enabled"] = false;
+            try { Assert.True(config.FetchUserData(cloud.Token)); Assert.False(config.IsLcaAllowed); }
+            finally { lca["Enabled"] = true; }
+        }
+
+        [Fact]
         public async Task SuccessWithoutDataIsAFailureWithItsStatus()
         {
             var builder = WebApplication.CreateBuilder();
