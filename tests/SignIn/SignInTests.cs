@@ -132,6 +132,19 @@ namespace TORLENIX.RevitConnector.Tests.SignIn
         }
 
         [Fact]
+        public void SignInWithoutSynchronizationContextSucceeds()
+        {
+            var manager = Pump.On(pump =>
+            {
+                Assert.True(config.FetchConfiguration(pump, out _));
+                return new ConnectorAuthManager(config.AuthUrl, new ConnectorAuthClient("YOUR_CLIENT_ID", new[] { "openid", "profile", "email" }));
+            });
+            // The overload without a cancel callback signs in on the thread pool, where no synchronization context is set.
+            Assert.True(manager.Login(out var session) && session.IsAuthenticated());
+            Assert.True(manager.Logout());
+        }
+
+        [Fact]
         public void RefusedSignInLeavesNoSession()
         {
             var manager = Login("UNKNOWN_CLIENT", out var session, out var ok);
