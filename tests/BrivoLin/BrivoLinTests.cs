@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Globalization;
 using BrivoLin.Utils;
 using BrivoLin.ViewModels;
 using BrivoLin.ViewModels.Utils;
@@ -51,6 +52,40 @@ namespace TORLENIX.RevitConnector.Tests.BrivoLin
 
             Assert.Equal(5, second.Mask);
             Assert.Null(second.Name);
+        }
+
+        private class ConfigVM : WindowVM
+        {
+            [RestorableProperty]
+            public string Text { get => PropertyValue<string>(nameof(Text)); set => SetPropertyValue(nameof(Text), value); }
+            [RestorableProperty]
+            public DayOfWeek Day { get => PropertyValue<DayOfWeek>(nameof(Day)); set => SetPropertyValue(nameof(Day), value); }
+            [RestorableProperty]
+            public float Ratio { get => PropertyValue<float>(nameof(Ratio)); set => SetPropertyValue(nameof(Ratio), value); }
+            [RestorableProperty(true)]
+            public ProbeVM Child { get; } = new ProbeVM();
+        }
+
+        [Fact]
+        public void StateWrittenToConfigIsRestoredFromIt()
+        {
+            var builder = new RestorableStringValueBuilder();
+            var saved = new ConfigVM { Text = string.Empty, Day = DayOfWeek.Friday, Ratio = 1.5f };
+            saved.Child.Mask = 4;
+            var culture = CultureInfo.CurrentCulture;
+            var commaCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            commaCulture.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = commaCulture;
+            Dictionary<string, object> config;
+            try { config = saved.GetRestorableState().ValuesForConfig(saved, builder); }
+            finally { CultureInfo.CurrentCulture = culture; }
+
+            var vm = new ConfigVM { Text = "x" };
+            var state = new VMState();
+            state.InitFromConfig(vm, builder, config);
+            state.ApplyTo(vm);
+
+            Assert.Equal((string.Empty, DayOfWeek.Friday, 1.5f, 4L), (vm.Text, vm.Day, vm.Ratio, vm.Child.Mask));
         }
 
         [Fact]
