@@ -48,6 +48,40 @@ namespace TORLENIX.RevitConnector.Tests.MEP
             Assert.Equal("HVAC_D", service.GetServiceTypeId(drainage));
         }
 
+        // Without product data or product codes, every duct of a type gets the type's name as product code, not only the first.
+        [Fact]
+        public void ProductCode_FallsBackToTheProductIdForEveryCurveOfAType()
+        {
+            using var connector = new Connector();
+            var document = new Document();
+            using var transaction = new Transaction(document, "ducts");
+            transaction.Start();
+            var level = new Level(document, 0);
+            var systemType = new MechanicalSystemType(document, MEPSystemClassification.SupplyAir);
+            var ductType = new DuctType(document, ConnectorProfileType.Round) { Name = "Round" };
+            var ducts = new[] { 0, 5 }.Select(y => Duct.Create(document, systemType.Id, ductType.Id, level.Id, new XYZ(0, y, 3), new XYZ(10, y, 3))).ToList();
+            ducts.ForEach(d => d.Name = "Round");
+
+            var service = connector.Service<IProductDataService>();
+            Assert.Equal(new[] { "Round", "Round" }, ducts.Select(d => service.GetProductData(d).ProductCode));
+        }
+
+        // An instance with no level is given the storey at its height (levels at 0 and 10 ft, instance at 11 ft).
+        [Fact]
+        public void StoreyOfAnInstanceWithoutLevel_IsTheOneBelowItsHeight()
+        {
+            using var connector = new Connector();
+            var document = new Document { PathName = $"/tmp/Levels{Guid.NewGuid():N}.rvt" };
+            using var transaction = new Transaction(document, "levels");
+            transaction.Start();
+            new Level(document, 0) { Name = "00" };
+            new Level(document, 10) { Name = "01" };
+            var family = new Family(document) { Name = "Terminal", Category = Category.GetCategory(document, BuiltInCategory.OST_DuctTerminal) };
+            var terminal = new FamilyInstance(document, new FamilySymbol(document, family) { Name = "T" }, new XYZ(0, 0, 11), null);
+
+            Assert.Equal("01", connector.Service<ILevelService>().GetDesignModelStoreyOfElement(terminal).Level.Name);
+        }
+
         [Fact]
         public void DuctPorts_AreItsEndsInTheSegmentsOwnFrame()
         {
