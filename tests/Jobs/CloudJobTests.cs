@@ -19,6 +19,7 @@ using TORLENIX.RevitConnector.Interfaces.MEP;
 using TORLENIX.RevitConnector.Models.Other;
 using TORLENIX.RevitConnector.Resources;
 using TORLENIX.RevitConnector.Utils;
+using TORLENIX.RevitConnector.Utils.ExtensibleStorage;
 using Xunit;
 
 namespace TORLENIX.RevitConnector.Tests.Jobs
@@ -184,6 +185,21 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
                 ["SelectedElectricalDesignModel"] = electrical, ["SelectedOrigin"] = new SimpleItemVM("shared", 0)
             })), "ConnectToMC3Project");
             Assert.Equal(info.ElectricalDesignModelId, connector.Service<IRevitProject>().GetProjectInfo(document).ElectricalDesignModelId);
+        }
+
+        // In a shared model whose stored project info another user holds, the new choice is the one read back.
+        [Fact]
+        public void ProjectInfoChosenWhileAnotherUserHoldsItsStorageIsReadBack()
+        {
+            var document = new Document { PathName = $"/tmp/Shared{Guid.NewGuid():N}.rvt" };
+            var service = connector.Service<IRevitProject>();
+            service.SetProjectInfo(new RevitProjectInfo { ProjectId = "old" }, document);
+            document.IsWorkshared = true;
+            document.DataStorageByName(RevitProjectInfoStorage.ProjectDataStorageName).CheckedOutBy = "colleague";
+
+            service.SetProjectInfo(new RevitProjectInfo { ProjectId = "new" }, document);
+            Assert.Equal("new", service.GetProjectInfo(document).ProjectId);
+            service.RemoveProjectInfo(document);
         }
 
         // Picking a cloud project points the dialog's own calls at the cloud API, as the program's (CurrentProjectSource).
