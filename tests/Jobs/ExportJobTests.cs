@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
@@ -15,6 +16,7 @@ using TORLENIX.RevitConnector.Interfaces.Extract;
 using TORLENIX.RevitConnector.Interfaces.MEP;
 using TORLENIX.RevitConnector.Models.Other;
 using TORLENIX.RevitConnector.Resources;
+using TORLENIX.RevitConnector.Utils;
 using Xunit;
 
 namespace TORLENIX.RevitConnector.Tests.Jobs
@@ -168,6 +170,20 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             Assert.Equal("NWP_BEND", elbow.ServiceFuctionId);
             Assert.Equal(90.0, elbow.Dimensions.Angle);
             Assert.Equal(1.0, elbow.Dimensions.Crd);
+        }
+
+        // The upload answers a new family code while the permalink stays the same: the new code is written to the family.
+        [Fact]
+        public void ExportMEPWritesBackAChangedFamilyCodeWhenThePermalinkIsUnchanged()
+        {
+            var document = new Document();
+            var family = new Family(document) { Name = "Round" };
+            var segment = new McVentSegment { EntityId = "S1", FamilyUniqueId = family.UniqueId, ProductData = new ProductData { FamilyCode = "old", PermaLink = "p" } };
+            var service = Scope().GetRequiredService<IExportMEPToMC3Service>();
+            service.GetType().GetMethod("UpdateProductData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { document,
+                new List<ProductDataResponse> { new() { EntityId = "S1", EntityType = "mcVentSeg", FamilyCode = "new", Permalink = "p" } },
+                new VentCollectionResult { Ducts = { segment } }, new PipeCollectionResult() });
+            Assert.Equal("new", new MC3DataStorage(family).FamilyCode);
         }
 
         [Fact]
