@@ -196,8 +196,6 @@ namespace TORLENIX.RevitConnector.Models.Import
         /// </summary>
         public bool Fill(List<SpaceRoomInformation> mc3SpaceInfo, List<ElementId> spaceIds, bool includeVentilationProperties, bool includePipingProperties, bool includeEnergyProperties)
         {
-            // FindSpaces appends to modelSpaces, so calling Fill twice on one instance lists each
-            // model space twice.
             FindSpaces();
             this.includeVentilationProperties = includeVentilationProperties;
             this.includePipingProperties = includePipingProperties;
@@ -242,6 +240,7 @@ namespace TORLENIX.RevitConnector.Models.Import
         private bool FindSpaces()
         {
             var spaces = _spaceService.GetRevitSpaces(document);
+            this.modelSpaces.Clear();
             this.modelSpaces.AddRange(spaces);
             return modelSpaces.Any();
         }
