@@ -143,7 +143,7 @@ public static class DocumentExtensions
         }
 
         return doc.IsFamilyDocument
-            ? throw new ArgumentNullException("This Overload Does not support for Family Document")
+            ? throw new ArgumentException("This Overload Does not support for Family Document", nameof(doc))
             : doc.Create.NewFamilyInstance(curve, symbol, level, structuralType);
     }
 }
