@@ -94,6 +94,56 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             Assert.Equal(1, (int)statistics["performanceData"].Single(d => (string)d["entityClassIdentifier"] == "mcWall")["countOfElements"]);
         }
 
+        private JToken Uploaded(string type, Element element) => Zip(Cloud.Files[(string)Cloud.Containers.Single(c => (string)c["dataType"] == type)["entityId"]])
+            .Single(e => (string)e["entityId"] == RevitUtils.GetElementExportId(element));
+
+        private static Level Ground(Document document) => new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First(l => l.Name == "00");
+
+        // A level not marked as a building storey is not uploaded and not counted in the summary.
+        [Fact]
+        public void ExportStructuresCountsOnlyBuildingStoreys()
+        {
+            var document = House();
+            new Level(document, 20) { Name = "Attic" }.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY).Set(0);
+            connector.Link(document);
+            Assert.True(ExportStructures(document));
+            Assert.Equal(2, (int)Assert.Single(Cloud.Folders)["done"]["summary"]["storeyCount"]);
+        }
+
+        // A 3 ft x 7 ft door whose type geometry holds a frame box and a nested panel family.
+        [Fact]
+        public void ExportStructuresUploadsTheDoorsWidthHeightAndWholeMesh()
+        {
+            var document = House();
+            var symbol = new FamilySymbol(document, new Family(document) { Name = "Door", Category = Category.GetCategory(document, BuiltInCategory.OST_Doors) });
+            symbol.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM).Set(3.0);
+            symbol.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM).Set(7.0);
+            var panel = new GeometryInstance(new GeometryElement(new[] { Box(new XYZ(0, 0, 0), new XYZ(3, 0.1, 7)) }), Transform.Identity);
+            var type = new GeometryElement(new GeometryObject[] { Box(new XYZ(-0.2, -0.5, 0), new XYZ(3.2, 0.5, 7.2)), panel });
+            var instance = new FamilyInstance(document, symbol, new XYZ(5, 0, 0), Ground(document)) { Geometry = new GeometryElement(new[] { new GeometryInstance(type, Transform.Identity) }) };
+            connector.Link(document);
+
+            Assert.True(ExportStructures(document));
+            var door = Uploaded("mcDoor", instance);
+            Assert.Equal(new[] { 914.4, 2133.6 }, new[] { Math.Round((double)door["dimensions"]["width"], 3), Math.Round((double)door["dimensions"]["height"], 3) });
+            var mesh = door["advancedGeometryDefinition"];
+            Assert.Equal(mesh["points"].Count() / 3 - 1, mesh["indexes"].Max(i => (int)i));
+        }
+
+        // A quarter-circle wall about the origin from (0, 10) to (-10, 0) starts heading -X.
+        [Fact]
+        public void ExportStructuresGivesACurvedWallItsStartDirection()
+        {
+            var document = House();
+            var wall = new Wall(document, Arc.Create(XYZ.Zero, 10, Math.PI / 2, Math.PI, XYZ.BasisX, XYZ.BasisY), Ground(document).Id)
+                { Width = 1, Geometry = new GeometryElement(new[] { Box(new XYZ(-10, 0, 0), new XYZ(0, 10, 10)) }) };
+            connector.Link(document);
+
+            Assert.True(ExportStructures(document));
+            var direction = Uploaded("mcWall", wall)["position"]["direction"];
+            Assert.Equal(new[] { -1.0, 0.0 }, new[] { Math.Round((double)direction["x"], 6), Math.Round((double)direction["y"], 6) });
+        }
+
         [Fact]
         public void ExportStructuresWithoutStoreysOrProjectSaysSoAndUploadsNothing()
         {

@@ -446,6 +446,12 @@ namespace Autodesk.Revit.DB
         {
             Family = family;
             Category = family?.Category;
+            // Door and window types carry their width and height.
+            if (Category?.BuiltInCategory is BuiltInCategory.OST_Doors or BuiltInCategory.OST_Windows)
+            {
+                Bind(BuiltInParameter.FAMILY_WIDTH_PARAM, StorageType.Double, null).Set(0.0);
+                Bind(BuiltInParameter.FAMILY_HEIGHT_PARAM, StorageType.Double, null).Set(0.0);
+            }
         }
         public Family Family { get; }
         public override string FamilyName { get => Family?.Name ?? string.Empty; set { } }
