@@ -25,7 +25,7 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
         private static string ConnectorFolder()
         {
             var configuration = Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)));
-            return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../004_TORLENIXRevitConnector/bin", configuration, "net10.0-windows"));
+            return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../TORLENIX.RevitConnector/bin", configuration, "net10.0-windows"));
         }
 
         [Fact]
@@ -36,7 +36,7 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             var revit = Directory.CreateTempSubdirectory("revit").FullName;
             foreach (var file in new[] { "TORLENIX.RevitConnector.Tests.dll", "TORLENIX.RevitConnector.Tests.runtimeconfig.json", "RevitAPI.dll" })
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(revit, file));
-            var manifest = Path.Combine(AppContext.BaseDirectory, "../../../../005_TORLENIXRevitConnector/TORLENIX.RevitConnector.addin");
+            var manifest = Path.Combine(AppContext.BaseDirectory, "../../../../TORLENIX.RevitConnector.Loader/TORLENIX.RevitConnector.addin");
             var run = Process.Start(new ProcessStartInfo("dotnet", ["exec", Path.Combine(revit, "TORLENIX.RevitConnector.Tests.dll"), folder, manifest]) { RedirectStandardOutput = true, RedirectStandardError = true });
             var output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
             run.WaitForExit();

@@ -1,4 +1,4 @@
-// Namespaces that the add-in (004) imports but takes no type from; a namespace exists only
+// Namespaces that the add-in (TORLENIX.RevitConnector) imports but takes no type from; a namespace exists only
 // while it holds a type.
 namespace BrivoLin.Framework.Revit
 {
