@@ -1,60 +1,67 @@
 /*
- * Holds the service addresses and the user's allowed applications for the process in one shared
- * instance. Initialize must run first: it stores the configuration URL and the platform info as
- * Base64 JSON, which both requests append to their path. FetchConfiguration fills AuthUrl and
- * MC3ApiUrl from the configuration request. FetchUserData fills the allowed application keys from
- * the user request, sent with a bearer token. Each fetch has a blocking form and a form that polls
- * a cancel callback while waiting, and all of them go through the private async methods and the
- * generic REST client.
+ * Holds one process-wide ConfigManager that asks the server for the sign-in and TORLENIX API
+ * addresses and for the signed-in user's enabled applications. Initialize must run before any
+ * fetch, because it stores the server base address and the Base64 platform segment that both
+ * requests use. Each public fetch blocks the caller, either by polling a cancel callback until a
+ * continuation reports the task's result or through AsyncHelpers.RunSync. The private async
+ * methods send the GET requests through AsyncHttpRestClient and store what comes back, and
+ * IsFetched and the allowance checks then read it.
  */
+using TORLENIX.QuariLia.Common.Enums;
+using TORLENIX.QuariLia.Common.Utils;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
-using TORLENIX.QuariLia.Common.Utils;
-using TORLENIX.QuariLia.Common.Enums;
-using BelviLix.Authentication;
+using Formatting = Newtonsoft.Json.Formatting;
 
 namespace TORLENIX.QuariLia.Common.Configuration
 {
+    /// <summary>
+    /// Manages configuration settings and user information for the application.
+    /// This class implements the singleton pattern to ensure only one instance exists.
+    /// </summary>
     public class ConfigManager
     {
+        private static ConfigManager instance;
         /// <summary>
-        /// Created lazily by Instance on first access and then reused; nothing resets it.
+        /// Request timeout in milliseconds, passed on to AsyncHttpRestClient; 30000 gives 30
+        /// seconds.
         /// </summary>
-        private static ConfigManager instance = null;
+        private int _timeOut;
+        // configuration Url
+        private string _configUrl;
+        /// <summary>
+        /// Base64 of the UTF-8 JSON platform details, built by Initialize and used as the last path
+        /// segment of both the configuration and the user requests.
+        /// </summary>
+        private string _platformInfoBase64;
+        /// <summary>
+        /// Keys of the enabled applications from the user response; FetchUserAsync replaces its
+        /// contents on each successful reply.
+        /// </summary>
+        private List<string> UserApplications { get; set; } = new();
 
         /// <summary>
-        /// timeout for config fetch in milliseconds
+        /// Private constructor to prevent external instantiation.
+        /// Initializes default values for authentication and API endpoints.
+        /// Sets a default timeout of 30 seconds.
         /// </summary>
-        int _timeOut;
-
-        /// <summary>
-        /// URL to fetch config. '/' is removed from the end
-        /// </summary>
-        string _configUrl;
-
-        /// <summary>
-        /// Base64-encoded platform info
-        /// </summary>
-        string _platformInfoBase64;
-        /// <summary>
-        /// Keys of the enabled applications from user fetches; the allowed-application checks
-        /// compare against it with case-sensitive string equality.
-        /// </summary>
-        private List<String> UserApplications { get; set; } = new List<string>();
-
         private ConfigManager()
         {
             AuthUrl = string.Empty;
             MC3ApiUrl = string.Empty;
-            // 30000 ms is 30 seconds, passed to the REST client as the cancel-after delay of each
-            // request.
-            _timeOut = 30000;
+            _timeOut = 30000; //default 30 seconds timeout.
         }
 
+        /// <summary>
+        /// Gets the singleton instance of the ConfigManager.
+        /// Creates a new instance if one doesn't exist.
+        /// </summary>
+        /// <returns>The singleton ConfigManager instance</returns>
         public static ConfigManager Instance
         {
             get
@@ -62,114 +69,113 @@ namespace TORLENIX.QuariLia.Common.Configuration
                 if (instance == null)
                 {
                     instance = new ConfigManager();
+                    // Runs only when the instance is first created; ServicePointManager is
+                    // process-wide, so this protocol choice also applies to the application's
+                    // other HTTP connections.
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                 }
                 return instance;
             }
         }
 
-        /// <summary>
-        /// Initialize ConfigManager
-        /// </summary>
         public void Initialize(string configUrl, string platform, string platformVersion)
         {
-            // Any null or empty argument throws, so after a successful call _configUrl is
-            // non-empty, which is the condition the fetch methods test.
-            if (string.IsNullOrEmpty(configUrl) || string.IsNullOrEmpty(platform) || string.IsNullOrEmpty(platformVersion))
+            // All three inputs must be non-null and non-empty; otherwise nothing is stored and any
+            // earlier configuration stays in effect.
+            if(String.IsNullOrEmpty(configUrl) || String.IsNullOrEmpty(platform) || String.IsNullOrEmpty(platformVersion))
             {
                 throw new ArgumentNullException("param is null");
             }
-
-            // Removes every trailing slash, e.g. 'host/api//' becomes 'host/api', so appending
-            // '/configuration/...' yields exactly one separator.
+            // Trailing slashes are removed because every resource path added later begins with a
+            // slash, so a base ending in a slash would otherwise produce two slashes in a row.
             _configUrl = configUrl.TrimEnd('/');
-            var configPlatform = new ConfigPlatformInfo()
-            {
-                Platform = platform,
-                PlatformVersion = platformVersion
-            };
-            // Produces compact JSON such as {"platform":"P","platformversion":"2019"}; the
-            // ignore-null setting has nothing to drop, because empty values were rejected above.
-            var jsonStr = JsonConvert.SerializeObject(configPlatform, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-            // Encoded once here and reused unchanged by both fetches; calling Initialize again
-            // replaces it, but addresses that were already fetched are kept.
-            _platformInfoBase64 = Base64Encode(jsonStr);
+            // For platform "Win" and version "10" this yields
+            // {"platform":"Win","platformversion":"10"} with no whitespace, because
+            // Formatting.None is used.
+            string jsonString = JsonConvert.SerializeObject(
+                new ConfigPlatformInfo()
+                {
+                    Platform = platform,
+                    PlatformVersion = platformVersion
+                },
+                Formatting.None,
+                new JsonSerializerSettings
+                {
+                    NullValueHandling = NullValueHandling.Ignore
+                });
+            _platformInfoBase64 = Base64Encode(jsonString);
         }
 
-
         /// <summary>
-        /// Did fetching configuration succeeded?
+        /// Gets a value indicating whether configuration has been fetched from the server
         /// </summary>
         public bool IsFetched
         {
             get
             {
-                // Both addresses must be non-empty, so a response carrying only one of them counts
-                // as not fetched.
-                if (string.IsNullOrEmpty(AuthUrl) || string.IsNullOrEmpty(MC3ApiUrl))
+                // True only when both addresses are non-empty, so a reply missing either one
+                // counts as not fetched and a later fetch asks the server again.
+                if (string.IsNullOrEmpty(AuthUrl)
+                    || string.IsNullOrEmpty(MC3ApiUrl))
                 {
                     return false;
                 }
-
                 return true;
             }
         }
 
         /// <summary>
-        /// Authority URL,aka BelviLix Identity server
+        /// Gets or sets the authentication URL
         /// </summary>
         public string AuthUrl { get; private set; }
 
         /// <summary>
-        /// TORLENIX API URL
+        /// Gets or sets the TORLENIX API URL
         /// </summary>
         public string MC3ApiUrl { get; private set; }
-
-        /// <summary>
-        /// Is LCA application allowed?
-        /// </summary>
+       
         public bool IsLcaAllowed
         {
             get
             {
-                return UserApplications.Contains("lca");
+               // The key is compared exactly and case-sensitively, so a server key of "LCA" would
+               // not match.
+               return UserApplications.Contains("lca");
             }
         }
-
-        /// <summary>
-        /// Is Early application allowed?
-        /// </summary>
         public bool IsEarlyAllowed
         {
             get
             {
-                return UserApplications.Contains("early");
+               return UserApplications.Contains("early");
             }
         }
-
         /// <summary>
-        /// Fetch the BelviLix-web API URL
+        /// Blocking wait fetching method
         /// </summary>
         public bool FetchConfiguration(Func<bool> cancelFunc, out bool isCanceled)
         {
-            // Throws rather than returning false when Initialize has not succeeded; this check
-            // sits outside the try.
-            if (string.IsNullOrEmpty(_configUrl)) throw new InvalidOperationException("config not initialized");
+            if(string.IsNullOrEmpty(_configUrl))
+            {
+                throw new InvalidOperationException("config not initialized");
+            }
 
             isCanceled = false;
             try
             {
                 bool waitCompleted = false;
                 bool result = false;
-
-                // The continuation records the result, then completion; it runs on the
-                // synchronization context current at this call, or on the thread pool without one.
-                FetchConfigurationAsync().ContinueWith(task => {
+                // The continuation is scheduled on the caller's synchronization context, or on the
+                // thread pool when there is no current context.
+                FetchConfigurationAsync().ContinueWith(task =>
+                {
+                    // If the fetch faulted, task.Result throws inside the continuation and
+                    // waitCompleted is still set, so the loop ends and result stays false.
                     try { result = task.Result; } finally { waitCompleted = true; }
                 }, System.Threading.SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default);
 
-                // Calls cancelFunc on every pass, with no delay, until the continuation has run.
-                // On cancel it stops waiting and returns result as it stands, which is false
-                // unless the continuation already set it.
+                // Spins without sleeping and calls cancelFunc on every pass, until the
+                // continuation runs or cancelFunc returns true.
                 while (!waitCompleted)
                 {
                     if (cancelFunc())
@@ -178,54 +184,54 @@ namespace TORLENIX.QuariLia.Common.Configuration
                         break;
                     }
                 }
-
+                // After a cancel this is false unless the continuation had already finished; the
+                // request itself keeps running and may still store the addresses later.
+                return result;
+            }
+            catch (Exception )
+            {
+                return false;
+            }
+        }
+        /// <summary>
+        /// Blocking wait fetching method
+        /// </summary>
+        public bool FetchConfiguration()
+        {
+            if (string.IsNullOrEmpty(_configUrl))
+            {
+                throw new InvalidOperationException("config not initialized");
+            }
+            try
+            {
+                // Any exception from the request, including a timeout or an HttpRespException,
+                // becomes a false result.
+                bool result = AsyncHelpers.RunSync<bool>(() => FetchConfigurationAsync());
                 return result;
             }
             catch (Exception)
             {
-                // Exceptions raised while starting or awaiting the fetch here are reported as
-                // false instead of propagating.
                 return false;
             }
         }
 
         /// <summary>
-        /// Fetch the BelviLix-web API URL
+        /// Blocking wait fetching method
         /// </summary>
-        public bool FetchConfiguration()
-        {
-            if (string.IsNullOrEmpty(_configUrl)) throw new InvalidOperationException("config not initialized");
-
-            try
-            {
-                // Any exception that surfaces from RunSync, such as an HTTP error from the REST
-                // client, is turned into false.
-                return AsyncHelpers.RunSync(() => FetchConfigurationAsync());
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// Fetch User data from BelviLix-web API
-        /// </summary>
-        /// <param name="accessToken"></param>
-        /// <param name="cancelFunc"></param>
-        /// <param name="isCanceled"></param>
-        /// <returns></returns>
         public bool FetchUserData(string accessToken, Func<bool> cancelFunc, out bool isCanceled)
         {
-            // Unlike FetchConfiguration, this form has no try/catch, so exceptions thrown while
-            // starting the fetch reach the caller.
-            if (string.IsNullOrEmpty(_configUrl)) throw new InvalidOperationException("config not initialized");
+            if (string.IsNullOrEmpty(_configUrl))
+            {
+                throw new InvalidOperationException("config not initialized");
+            }
             isCanceled = false;
 
             bool waitCompleted = false;
             bool result = false;
-
-            FetchUserAsync(accessToken).ContinueWith(task => {
+            // Same polling pattern as FetchConfiguration, but there is no try block here, so a
+            // missing synchronization context throws to the caller.
+            FetchUserAsync(accessToken).ContinueWith(task =>
+            {
                 waitCompleted = true;
                 result = task.Result;
             }, TaskScheduler.FromCurrentSynchronizationContext());
@@ -238,31 +244,22 @@ namespace TORLENIX.QuariLia.Common.Configuration
                     break;
                 }
             }
-
             return result;
         }
-
         /// <summary>
-        /// Fetch User data from BelviLix-web API
+        /// Blocking wait fetching method
         /// </summary>
-        /// <param name="accessToken"></param>
-        /// <returns></returns>
         public bool FetchUserData(string accessToken)
         {
-            if (string.IsNullOrEmpty(_configUrl)) throw new InvalidOperationException("config not initialized");
-
-            return AsyncHelpers.RunSync(() => FetchUserAsync(accessToken));
+            if (string.IsNullOrEmpty(_configUrl))
+            {
+                throw new InvalidOperationException("config not initialized");
+            }
+            return AsyncHelpers.RunSync<bool>(() => FetchUserAsync(accessToken));
         }
 
-        /// <summary>
-        /// Is application allowed
-        /// </summary>
-        /// <param name="appId"></param>
-        /// <returns></returns>
         public bool IsApplicationAllowed(MCApplicationId appId)
         {
-            // Only Early and LCA map to an application key; every other id is reported as not
-            // allowed.
             switch (appId)
             {
                 case MCApplicationId.Early:
@@ -273,61 +270,62 @@ namespace TORLENIX.QuariLia.Common.Configuration
                     return false;
             }
         }
-
         private async Task<bool> FetchConfigurationAsync()
         {
-            // Skips the request once both addresses are set, so later calls return true without
-            // any network traffic.
+            // Once both addresses are stored, the server is not asked again and the method returns
+            // true at once.
             if (!IsFetched)
             {
                 string resource = "/configuration/" + _platformInfoBase64;
-                var result = await AsyncHttpRestClient<ConfigResponse>.ExecuteRequestAsync(_configUrl, resource, _timeOut);
+                ConfigResponse result = await AsyncHttpRestClient<ConfigResponse>.ExecuteRequestAsync(_configUrl, resource, _timeOut);
 
-                // A null deserialized body counts as failure and leaves the addresses unchanged.
-                if (result == null) return false;
+                if (result == null)
+                    return false;
 
+                // The values are copied even when empty, so the return value depends on IsFetched
+                // and not just on a reply having arrived.
                 AuthUrl = result.AuthUrl;
                 MC3ApiUrl = result.MC3ApiUrl;
             }
-
-            // Success is judged from the stored addresses, so a reply with an empty address makes
-            // the method return false and the next call request again.
             return IsFetched;
         }
-
+        /// <summary>
+        /// fetch user data async.
+        /// </summary>
         private async Task<bool> FetchUserAsync(string accessToken)
         {
-            // Uses the same encoded platform info as the configuration request, and the access
-            // token goes out as a bearer header.
             string resource = "/user/" + _platformInfoBase64;
-            var result = await AsyncHttpRestClient<UserResponse>.ExecuteRequestAsync(_configUrl, resource, _timeOut, accessToken);
+            UserResponse result = await AsyncHttpRestClient<UserResponse>.ExecuteRequestAsync(_configUrl, resource, _timeOut, accessToken);
 
-            if (result == null) return false;
+            if (result == null)
+                return false;
 
             UserApplications.Clear();
-
-            if (result.Applications != null)
+            //check if applications exist in user data
+            if(result.Applications != null)
             {
-                // Example: entries early (enabled) and lca (disabled) give [early], so
-                // IsEarlyAllowed becomes true and IsLcaAllowed stays false.
-                var userAppKeys = result.Applications.Where(app => app.Enabled).Select(app => app.Key).ToList();
-                if (userAppKeys != null)
+                // Only entries with Enabled true contribute their Key; if lca is enabled and early
+                // is disabled, only "lca" is added, so IsLcaAllowed becomes true and
+                // IsEarlyAllowed stays false.
+                var validApplications = result.Applications
+                .Where(app => app.Enabled)
+                .Select(app => app.Key)
+                .ToList();
+
+                if (validApplications != null)
                 {
-                    // Keys are added to the list, which was cleared above for this reply.
-                    UserApplications.AddRange(userAppKeys);
+                    UserApplications.AddRange(validApplications);
                 }
+
             }
-            
-            // Returns true once a body was received, even when it listed no applications.
+            // Returns true for any non-null reply, including one with no Applications list.
             return true;
         }
 
-        private string Base64Encode( string plainText )
+
+        private string Base64Encode(string plainText)
         {
-            // Converts the UTF-8 bytes to standard Base64 with padding, which then goes into the
-            // path as is.
-            var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
-            return System.Convert.ToBase64String(plainTextBytes);
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
         }
     }
 }

@@ -1,94 +1,81 @@
 /*
- * Sends one GET request and turns the reply into an object of type T, or raises an exception.
- * ExecuteRequestAsync joins the server URL and the resource, adds a bearer token when one is
- * given, and applies an optional timeout through a cancellation token. Successful bodies are
- * deserialized as JSON, and other status codes raise HttpRespException carrying the code and the
- * body.
+ * Sends one GET request to a base address plus a resource path, with an optional Bearer token and
+ * timeout, and turns a successful JSON body into T. A non-success status becomes an
+ * HttpRespException that carries the status code and the body. Callers therefore get either a
+ * parsed object, which may be null, or an exception.
  */
-using System;
-using System.Threading;
-using System.Net.Http;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
-using System.Net;
+using System;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace TORLENIX.QuariLia.Common.Utils
 {
-    /// <summary>
-    /// Carries the HTTP status and body of a failed reply; StatusCode 0 marks a missing response.
-    /// </summary>
-    public class HttpRespException : Exception
-    {
-        public int StatusCode { get; set; }
-        public string Content { get; set; } = string.Empty;
-    }
-
     public class AsyncHttpRestClient<T>
     {
+
         /// <summary>
-        /// Static inside a generic class, so each type argument, such as ConfigResponse or
-        /// UserResponse, gets its own shared client.
+        /// Because the field is static in a generic class, one HttpClient exists for each type
+        /// argument and is reused by every call with that type.
         /// </summary>
         private static readonly HttpClient Client = new HttpClient();
 
-        public static async Task<T> ExecuteRequestAsync(string serverUrl, string resource, int timeout, string accessToken = null)
+        public static async Task<T> ExecuteRequestAsync(string serverUrl, string resource, int timeout, string accessToken =  null)
         {
-            // Plain concatenation, so the caller supplies the separator, as ConfigManager does
-            // with its leading '/'.
-            string url = serverUrl + resource;
+            var url = serverUrl + resource;
 
-            CancellationTokenSource cancellationSource = null;
-            var cancellationToken = CancellationToken.None;
-            // A zero or negative timeout sets no token-based limit. A value of 30000 cancels the
-            // send after 30 seconds, which surfaces as a cancellation exception from SendAsync.
+            CancellationToken token = CancellationToken.None;
+            CancellationTokenSource timeoutToken = null;
+            // A timeout of zero or less passes no token; a positive value cancels the send after
+            // that many milliseconds, and the cancellation reaches the caller as an exception.
             if (timeout > 0)
             {
-                cancellationSource = new CancellationTokenSource();
-                cancellationSource.CancelAfter(timeout);
-                cancellationToken = cancellationSource.Token;
+                timeoutToken = new CancellationTokenSource();
+                timeoutToken.CancelAfter(timeout);
+                token = timeoutToken.Token;
             }
-            
-            using (cancellationSource)
+
+            using (timeoutToken)
             using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, url))
             {
                 if (!string.IsNullOrEmpty(accessToken))
                 {
-                    requestMessage.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
-                        "Bearer",
-                        accessToken
-                        );
+                    requestMessage.Headers.Authorization =
+                        new AuthenticationHeaderValue("Bearer", accessToken);
                 }
-
-                using (var response = await Client.SendAsync(requestMessage, cancellationToken))
+                using (var response = await Client.SendAsync(requestMessage, token))
                 {
                     if (response != null)
                     {
-                        // The body is read before the status check, so error replies can carry it
-                        // in the exception.
-                        var respString = await response.Content.ReadAsStringAsync();
+                        // The body is read before the status check so that an error response can
+                        // carry its text.
+                        var jsonString = await response.Content.ReadAsStringAsync();
                         if (response.IsSuccessStatusCode)
                         {
-                            return JsonConvert.DeserializeObject<T>(respString);
+                            T result = JsonConvert.DeserializeObject<T>(jsonString);
+                            return result;
                         }
                         else
                         {
-                            throw new HttpRespException
+                            var error = new HttpRespException
                             {
                                 StatusCode = (int)response.StatusCode,
-                                Content = respString
+                                Content = jsonString
                             };
+                            throw error;
                         }
                     }
-                    else // response is null
+                    throw new HttpRespException
                     {
-                        throw new HttpRespException
-                        {
-                            StatusCode = 0,
-                            Content = string.Empty
-                        };
-                    }
+                        StatusCode = 0,
+                        Content = string.Empty,
+                    };
                 }
             }
         }
+        public AsyncHttpRestClient() { }
+
     }
 }
