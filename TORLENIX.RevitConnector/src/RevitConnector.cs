@@ -509,33 +509,33 @@ public class RevitConnector : IExternalApplication
       false);
     ribbonPanelMain.AddSeparator();
     // Settings, About and Help buttons are stacked on the ribbon
-    Type type1 = GetCommandType("TORLENIX.RevitConnector.Commands.SettingsCommand");
-    PushButtonData data1 = new PushButtonData("Settings",
+    Type settingsCommandType = GetCommandType("TORLENIX.RevitConnector.Commands.SettingsCommand");
+    PushButtonData settingsButtonData = new PushButtonData("Settings",
       Localizations.Ribbon_ButtonSettings,
-      type1.Assembly.Location,
-      type1.FullName)
+      settingsCommandType.Assembly.Location,
+      settingsCommandType.FullName)
     {
       ToolTip = Localizations.Ribbon_TooltipSettings
     };
-    Type type2 = GetCommandType("TORLENIX.RevitConnector.Commands.AboutCommand");
-    PushButtonData data2 = new PushButtonData("About",
+    Type aboutCommandType = GetCommandType("TORLENIX.RevitConnector.Commands.AboutCommand");
+    PushButtonData aboutButtonData = new PushButtonData("About",
       Localizations.Ribbon_ButtonAbout,
-      type2.Assembly.Location,
-      type2.FullName)
+      aboutCommandType.Assembly.Location,
+      aboutCommandType.FullName)
     {
       ToolTip = Localizations.Ribbon_TooltipAbout
     };
-    Type type3 = GetCommandType("TORLENIX.RevitConnector.Commands.HelpCommand");
-    PushButtonData data3 = new PushButtonData("Help",
+    Type helpCommandType = GetCommandType("TORLENIX.RevitConnector.Commands.HelpCommand");
+    PushButtonData helpButtonData = new PushButtonData("Help",
       Localizations.Ribbon_ButtonHelp,
-      type3.Assembly.Location,
-      type3.FullName)
+      helpCommandType.Assembly.Location,
+      helpCommandType.FullName)
     {
       ToolTip = Localizations.Ribbon_TooltipHelp
     };
     // The stacked items come back in the order the data objects were passed, so indexes 0, 1 and 2
     // are Settings, About and Help.
-    IList<RibbonItem> stackedItems = ribbonPanelMain.AddStackedItems(data1, data2, data3);
+    IList<RibbonItem> stackedItems = ribbonPanelMain.AddStackedItems(settingsButtonData, aboutButtonData, helpButtonData);
     ((PushButton) stackedItems[0]).Image =
       (ImageSource) ConvertToBitmapSource(RibbonImages.settings_16x16);
     ((PushButton) stackedItems[1]).Image =

@@ -329,16 +329,16 @@ namespace BelviLix.Authentication.Services
             // string.
             string scope = _activeSession.SessionInfo.Scope ?? string.Empty;
 
-            IAuthResult authResult2 = await _authManager.GetUserInfoAsync(authResult.AccessToken);
+            IAuthResult userInfoResult = await _authManager.GetUserInfoAsync(authResult.AccessToken);
             // When no claims come back, the method returns without changing the tokens, the status
             // or the timer.
-            if (!(authResult2?.Claims?.Any() ?? false))
+            if (!(userInfoResult?.Claims?.Any() ?? false))
             {
                 Log.Warning<AuthSessionService>("Couldn't refresh the claims.");
                 return;
             }
 
-            _claimValueService.SetClaims(authResult2.Claims);
+            _claimValueService.SetClaims(userInfoResult.Claims);
             var sessionInfo = new AuthSessionInfo(authResult.AccessToken, authResult.IdentityToken,
                                     authResult.RefreshToken, scope, authResult.AccessTokenExpiration);
             DisposeTimer();

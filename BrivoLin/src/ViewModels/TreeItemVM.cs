@@ -562,7 +562,7 @@ namespace BrivoLin.ViewModels
             Stack<TreeItemVM> stack = new Stack<TreeItemVM>();
             stack.Push(this);
 
-            List<TreeItemVM> itemsset = new List<TreeItemVM>();
+            List<TreeItemVM> items = new List<TreeItemVM>();
 
             while (stack.Count != 0)
             {
@@ -571,7 +571,7 @@ namespace BrivoLin.ViewModels
 
                 if (!expanded && item.IsRootItem)
                 {
-                    itemsset.Add(item);
+                    items.Add(item);
                 }
 
                 item.IsExpanded = expanded;
@@ -580,7 +580,7 @@ namespace BrivoLin.ViewModels
                 {
                     if (expanded)
                     {
-                        itemsset.Add(item);
+                        items.Add(item);
                     }
                 }
                 else
@@ -593,7 +593,7 @@ namespace BrivoLin.ViewModels
                 }
             }
 
-            return itemsset;
+            return items;
         }
 
         public List<TreeItemVM> SetExpandStateAllViewItems(bool expanded)
@@ -604,7 +604,7 @@ namespace BrivoLin.ViewModels
             Stack<TreeItemVM> stack = new Stack<TreeItemVM>();
             stack.Push(this);
 
-            List<TreeItemVM> itemsset = new List<TreeItemVM>();
+            List<TreeItemVM> items = new List<TreeItemVM>();
 
             while (stack.Count != 0)
             {
@@ -613,7 +613,7 @@ namespace BrivoLin.ViewModels
 
                 if (!expanded && item.IsRootItem)
                 {
-                    itemsset.Add(item);
+                    items.Add(item);
                 }
 
                 item.IsExpanded = expanded;
@@ -622,7 +622,7 @@ namespace BrivoLin.ViewModels
                 {
                     if (expanded)
                     {
-                        itemsset.Add(item);
+                        items.Add(item);
                     }
                 }
                 else
@@ -635,7 +635,7 @@ namespace BrivoLin.ViewModels
                 }
             }
 
-            return itemsset;
+            return items;
         }
 
         /// <summary>
@@ -801,10 +801,10 @@ namespace BrivoLin.ViewModels
 
             // Model is copied only when it implements ICloneable; otherwise the target's Model is
             // left as it was.
-            ICloneable cLoneableModel = Model as ICloneable;
-            if (cLoneableModel != null)
+            ICloneable cloneableModel = Model as ICloneable;
+            if (cloneableModel != null)
             {
-                targetItem.Model = cLoneableModel.Clone();
+                targetItem.Model = cloneableModel.Clone();
             }
 
             if (Nodes != null)

@@ -58,63 +58,63 @@ namespace TORLENIX.QuariLia.ApiClient.Client
             => SendAsync<List<ProjectInfo>>(HttpMethod.Get, "projects" + Query(("email", email)));
 
         public Task<ApiResponse<ProjectInfo>> PostProjectAsync(string subscriptionId, string name, string description, string id, string userId)
-            => SendAsync<ProjectInfo>(HttpMethod.Post, $"subscriptions/{E(subscriptionId)}/projects", Json(new { name, description, id, userId }));
+            => SendAsync<ProjectInfo>(HttpMethod.Post, $"subscriptions/{Escape(subscriptionId)}/projects", Json(new { name, description, id, userId }));
 
         public Task<ApiResponse<List<TeamInfo>>> GetTeamsAsync(string projectId)
-            => SendAsync<List<TeamInfo>>(HttpMethod.Get, $"projects/{E(projectId)}/teams");
+            => SendAsync<List<TeamInfo>>(HttpMethod.Get, $"projects/{Escape(projectId)}/teams");
 
         public Task<ApiResponse<TeamInfo>> PostTeamAsync(string subscriptionId, string disciplineId, string name, string description, string user)
-            => SendAsync<TeamInfo>(HttpMethod.Post, $"subscriptions/{E(subscriptionId)}/teams", Json(new { disciplineId, name, description, user }));
+            => SendAsync<TeamInfo>(HttpMethod.Post, $"subscriptions/{Escape(subscriptionId)}/teams", Json(new { disciplineId, name, description, user }));
 
         public Task<ApiResponse<DesignModel>> PostDesignModelAsync(string projectId, string teamId, string name, string description, string user)
-            => SendAsync<DesignModel>(HttpMethod.Post, $"projects/{E(projectId)}/designmodels", Json(new { teamId, name, description, user }));
+            => SendAsync<DesignModel>(HttpMethod.Post, $"projects/{Escape(projectId)}/designmodels", Json(new { teamId, name, description, user }));
 
         public Task<ApiResponse<List<DesignModelInfo>>> GetDesignModelsAsync(string projectId, string teamId, string dcId)
-            => SendAsync<List<DesignModelInfo>>(HttpMethod.Get, $"projects/{E(projectId)}/designmodels" + Query(("teamId", teamId), ("dcId", dcId)));
+            => SendAsync<List<DesignModelInfo>>(HttpMethod.Get, $"projects/{Escape(projectId)}/designmodels" + Query(("teamId", teamId), ("dcId", dcId)));
 
         public Task<ApiResponse<List<Revision>>> GetRevisionsAsync(string designModelId, bool? userNames)
-            => SendAsync<List<Revision>>(HttpMethod.Get, $"designmodels/{E(designModelId)}/revisions" + Query(("userNames", userNames?.ToString().ToLowerInvariant())));
+            => SendAsync<List<Revision>>(HttpMethod.Get, $"designmodels/{Escape(designModelId)}/revisions" + Query(("userNames", userNames?.ToString().ToLowerInvariant())));
 
         public Task<ApiResponse<List<string>>> GetEntityClassesAsync(string designModelId, int? revision)
-            => SendAsync<List<string>>(HttpMethod.Get, $"designmodels/{E(designModelId)}/entityclasses" + Query(("revision", revision?.ToString())));
+            => SendAsync<List<string>>(HttpMethod.Get, $"designmodels/{Escape(designModelId)}/entityclasses" + Query(("revision", revision?.ToString())));
 
         public Task<ApiResponse<List<IMC3Entity>>> GetEntityArrayAsync(string designModelId, List<string> entityTypes, string filter, int? revision)
-            => SendAsync<List<IMC3Entity>>(HttpMethod.Get, $"designmodels/{E(designModelId)}/entities"
+            => SendAsync<List<IMC3Entity>>(HttpMethod.Get, $"designmodels/{Escape(designModelId)}/entities"
                 + Query(("types", Types(entityTypes)), ("filter", filter), ("revision", revision?.ToString())));
 
         public Task<ApiResponse<List<IMC3Entity>>> GetSubEntityArrayAsync(string designModelId, List<string> entityTypes, string hostId, string hostField, string filter, int? revision)
-            => SendAsync<List<IMC3Entity>>(HttpMethod.Get, $"designmodels/{E(designModelId)}/entities/{E(hostId)}/sub"
+            => SendAsync<List<IMC3Entity>>(HttpMethod.Get, $"designmodels/{Escape(designModelId)}/entities/{Escape(hostId)}/sub"
                 + Query(("types", Types(entityTypes)), ("hostField", hostField), ("filter", filter), ("revision", revision?.ToString())));
 
         public Task<ApiResponse<SingleUpsertResponse>> PostSingleUpsertAsync(string designModelId, SingleUpsertRequest request)
-            => SendAsync<SingleUpsertResponse>(HttpMethod.Post, $"designmodels/{E(designModelId)}/upsert", Json(request));
+            => SendAsync<SingleUpsertResponse>(HttpMethod.Post, $"designmodels/{Escape(designModelId)}/upsert", Json(request));
 
         public Task<ApiResponse<byte[]>> GetAttachmentAsync(string designModelId, string entityType, string entityId, string name, int? revision)
-            => SendAsync<byte[]>(HttpMethod.Get, $"designmodels/{E(designModelId)}/attachments/{E(entityType)}/{E(entityId)}/{E(name)}" + Query(("revision", revision?.ToString())));
+            => SendAsync<byte[]>(HttpMethod.Get, $"designmodels/{Escape(designModelId)}/attachments/{Escape(entityType)}/{Escape(entityId)}/{Escape(name)}" + Query(("revision", revision?.ToString())));
 
         public Task<ApiResponse<string>> PostTransactionBeginAsync(string designModelId, TransactionRequest request)
-            => SendAsync<string>(HttpMethod.Post, $"designmodels/{E(designModelId)}/transactions", Json(request));
+            => SendAsync<string>(HttpMethod.Post, $"designmodels/{Escape(designModelId)}/transactions", Json(request));
 
         public Task<ApiResponse<bool>> PostTransactionEndAsync(string designModelId, string transactionId)
-            => SendAsync<bool>(HttpMethod.Post, $"designmodels/{E(designModelId)}/transactions/{E(transactionId)}/end");
+            => SendAsync<bool>(HttpMethod.Post, $"designmodels/{Escape(designModelId)}/transactions/{Escape(transactionId)}/end");
 
         public Task<ApiResponse<TransactionAbortResponse>> PostTransactionAbortAsync(string designModelId, string transactionId)
-            => SendAsync<TransactionAbortResponse>(HttpMethod.Post, $"designmodels/{E(designModelId)}/transactions/{E(transactionId)}/abort");
+            => SendAsync<TransactionAbortResponse>(HttpMethod.Post, $"designmodels/{Escape(designModelId)}/transactions/{Escape(transactionId)}/abort");
 
         public Task<ApiResponse<TransactionStatusResponse>> GetTransactionStatusAsync(string designModelId, string transactionId)
-            => SendAsync<TransactionStatusResponse>(HttpMethod.Get, $"designmodels/{E(designModelId)}/transactions/{E(transactionId)}");
+            => SendAsync<TransactionStatusResponse>(HttpMethod.Get, $"designmodels/{Escape(designModelId)}/transactions/{Escape(transactionId)}");
 
         public Task<ApiResponse<int>> PostDeleteAsync(string designModelId, string transactionId, DeleteRequest request)
-            => SendAsync<int>(HttpMethod.Post, $"designmodels/{E(designModelId)}/transactions/{E(transactionId)}/delete", Json(request));
+            => SendAsync<int>(HttpMethod.Post, $"designmodels/{Escape(designModelId)}/transactions/{Escape(transactionId)}/delete", Json(request));
 
         public Task<ApiResponse<int>> PostUpdateAsync(string designModelId, string transactionId, UpdateRequest request)
-            => SendAsync<int>(HttpMethod.Post, $"designmodels/{E(designModelId)}/transactions/{E(transactionId)}/update", Json(request));
+            => SendAsync<int>(HttpMethod.Post, $"designmodels/{Escape(designModelId)}/transactions/{Escape(transactionId)}/update", Json(request));
 
         public Task<ApiResponse<UpsertProductsResponse>> PostUpsertProductsAsync(string designModelId, string transactionId, UpsertRequest request)
-            => SendAsync<UpsertProductsResponse>(HttpMethod.Post, $"designmodels/{E(designModelId)}/transactions/{E(transactionId)}/products", Json(request));
+            => SendAsync<UpsertProductsResponse>(HttpMethod.Post, $"designmodels/{Escape(designModelId)}/transactions/{Escape(transactionId)}/products", Json(request));
 
         public Task<ApiResponse<ContainerHeader>> PostCreateContainerAsync(string projectId, string name)
-            => SendAsync<ContainerHeader>(HttpMethod.Post, $"projects/{E(projectId)}/containers", Json(new { name }));
+            => SendAsync<ContainerHeader>(HttpMethod.Post, $"projects/{Escape(projectId)}/containers", Json(new { name }));
 
         public Task<ApiResponse<Container>> PostContainerAsync(string folderId, string containerType, string fieldName, byte[] data, string dataType, string format)
         {
@@ -122,15 +122,15 @@ namespace TORLENIX.QuariLia.ApiClient.Client
             var file = new ByteArrayContent(data ?? Array.Empty<byte>());
             file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             content.Add(file, fieldName, fieldName + "." + format);
-            return SendAsync<Container>(HttpMethod.Post, $"folders/{E(folderId)}/containers/{E(containerType)}"
+            return SendAsync<Container>(HttpMethod.Post, $"folders/{Escape(folderId)}/containers/{Escape(containerType)}"
                 + Query(("fieldName", fieldName), ("dataType", dataType), ("format", format)), content);
         }
 
         public Task<ApiResponse<Container>> PutUpdateContainerAsync(string folderId, string containerType, string containerId, UpdateContainerRequest request)
-            => SendAsync<Container>(HttpMethod.Put, $"folders/{E(folderId)}/containers/{E(containerType)}/{E(containerId)}", Json(request));
+            => SendAsync<Container>(HttpMethod.Put, $"folders/{Escape(folderId)}/containers/{Escape(containerType)}/{Escape(containerId)}", Json(request));
 
         public Task<ApiResponse<bool>> PutContainerDoneAsync(string projectId, string containerId, string rvtFileName, string timestamp, EntityTypeSummary summary)
-            => SendAsync<bool>(HttpMethod.Put, $"projects/{E(projectId)}/containers/{E(containerId)}/done", Json(new { rvtFileName, timestamp, summary }));
+            => SendAsync<bool>(HttpMethod.Put, $"projects/{Escape(projectId)}/containers/{Escape(containerId)}/done", Json(new { rvtFileName, timestamp, summary }));
 
         public Task<ApiResponse<bool>> PostTrackAsync(StatisticsRequest request)
             => SendAsync<bool>(HttpMethod.Post, "statistics/track", Json(request));
@@ -139,15 +139,15 @@ namespace TORLENIX.QuariLia.ApiClient.Client
         {
             var content = new ByteArrayContent(data ?? Array.Empty<byte>());
             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-            return SendAsync<ImportInfo>(HttpMethod.Post, $"projects/{E(projectId)}/imports"
+            return SendAsync<ImportInfo>(HttpMethod.Post, $"projects/{Escape(projectId)}/imports"
                 + Query(("fileType", fileType), ("fileSize", fileSize), ("fileName", fileName)), content);
         }
 
         public Task<ApiResponse<ImportInfo>> GetImportInfoAsync(string projectId, string importId)
-            => SendAsync<ImportInfo>(HttpMethod.Get, $"projects/{E(projectId)}/imports/{E(importId)}");
+            => SendAsync<ImportInfo>(HttpMethod.Get, $"projects/{Escape(projectId)}/imports/{Escape(importId)}");
 
         public Task<ApiResponse<byte[]>> GetImportDownloadAsync(string projectId, string importId)
-            => SendAsync<byte[]>(HttpMethod.Get, $"projects/{E(projectId)}/imports/{E(importId)}/download");
+            => SendAsync<byte[]>(HttpMethod.Get, $"projects/{Escape(projectId)}/imports/{Escape(importId)}/download");
 
         private async Task<ApiResponse<T>> SendAsync<T>(HttpMethod method, string path, HttpContent content = null)
         {
@@ -189,7 +189,7 @@ namespace TORLENIX.QuariLia.ApiClient.Client
             return new StringContent(JsonConvert.SerializeObject(body, SerializerSettings), Encoding.UTF8, "application/json");
         }
 
-        private static string E(string value)
+        private static string Escape(string value)
         {
             return Uri.EscapeDataString(value ?? string.Empty);
         }

@@ -194,12 +194,12 @@ namespace TORLENIX.QuariLia.Common.Services
             return ExecuteGetEntityArray(designModelId, new List<string> { "mcBuildingStorey" }, null, revisionNumber, out storeys, operationResult);
         }
 
-        public bool GetAttachment(string designModelId, string entityType, string entityId, string ahmname, int? revisionNumber, out byte[] attachment, OperationResult operationResult)
+        public bool GetAttachment(string designModelId, string entityType, string entityId, string attachmentName, int? revisionNumber, out byte[] attachment, OperationResult operationResult)
         {
             attachment = null;
             try
             {
-                ApiResponse<byte[]> response = AsyncHelpers.RunSync(() => ApiClient.GetAttachmentAsync(designModelId, entityType, entityId, ahmname, revisionNumber));
+                ApiResponse<byte[]> response = AsyncHelpers.RunSync(() => ApiClient.GetAttachmentAsync(designModelId, entityType, entityId, attachmentName, revisionNumber));
 
                 if (CheckApiResponse(response, out byte[] temp, operationResult)
                     && temp != null)

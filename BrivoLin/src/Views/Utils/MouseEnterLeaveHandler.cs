@@ -32,7 +32,7 @@ namespace BrivoLin.Views.Utils
 
         private DispatcherTimer timer;
 
-        private FrameworkElement fwelem;
+        private FrameworkElement frameworkElement;
         private IEnterLeaveHandler handler;
         private bool clientAreaHovering;
         private bool nonClientAreaHovering;
@@ -51,10 +51,10 @@ namespace BrivoLin.Views.Utils
 
         #region Public Constructors
 
-        public MouseEnterLeaveHandler(FrameworkElement fwe, IEnterLeaveHandler elh)
+        public MouseEnterLeaveHandler(FrameworkElement element, IEnterLeaveHandler enterLeaveHandler)
         {
-            fwelem = fwe;
-            handler = elh;
+            frameworkElement = element;
+            handler = enterLeaveHandler;
             clientAreaHovering = false;
             nonClientAreaHovering = false;
             lockNonClientAreaHovering = false;
@@ -72,10 +72,10 @@ namespace BrivoLin.Views.Utils
         /// </summary>
         public void Dispose()
         {
-            fwelem.MouseEnter -= OnMouseEnter;
-            fwelem.MouseLeave -= OnMouseLeave;
+            frameworkElement.MouseEnter -= OnMouseEnter;
+            frameworkElement.MouseLeave -= OnMouseLeave;
 
-            Window w = fwelem as Window;
+            Window w = frameworkElement as Window;
             if(w != null)
             {
                 w.Deactivated -= OnWindowDeactivated;
@@ -94,14 +94,14 @@ namespace BrivoLin.Views.Utils
 
         private void Start()
         {
-            fwelem.MouseEnter += OnMouseEnter;
-            fwelem.MouseLeave += OnMouseLeave;
+            frameworkElement.MouseEnter += OnMouseEnter;
+            frameworkElement.MouseLeave += OnMouseLeave;
             // Starts from the pointer's current position, so an element created under the pointer
             // counts as already entered and gets no OnEnter until it is left and re-entered.
-            clientAreaHovering = fwelem.IsMouseOver;
+            clientAreaHovering = frameworkElement.IsMouseOver;
             entered = clientAreaHovering;
 
-            Window wnd = fwelem as Window;
+            Window wnd = frameworkElement as Window;
             if (wnd != null)
             {
                 wnd.Deactivated += OnWindowDeactivated;
@@ -136,8 +136,8 @@ namespace BrivoLin.Views.Utils
             nonClientAreaHovering = false;
             StopLeaveTimer();
             // Focus is taken on entry.
-            fwelem.Focus();
-            handler.OnEnter(fwelem.DataContext);
+            frameworkElement.Focus();
+            handler.OnEnter(frameworkElement.DataContext);
         }
 
 
@@ -157,16 +157,16 @@ namespace BrivoLin.Views.Utils
                 leaveTimer.Stop();
                 // A non-client hover means the pointer moved onto the title bar or border, which
                 // still counts as inside the window.
-                if ((fwelem.IsMouseOver) || nonClientAreaHovering)
+                if ((frameworkElement.IsMouseOver) || nonClientAreaHovering)
                 {
                     return;
                 }
                 // Capturing briefly makes GetPosition return coordinates relative to the element
                 // even when the pointer is outside it.
-                Mouse.Capture(fwelem, CaptureMode.SubTree);
-                Point pt = Mouse.GetPosition(fwelem);
+                Mouse.Capture(frameworkElement, CaptureMode.SubTree);
+                Point pt = Mouse.GetPosition(frameworkElement);
                 Mouse.Capture(null);
-                Rect rect = new Rect(0, 0, fwelem.ActualWidth, fwelem.ActualHeight);
+                Rect rect = new Rect(0, 0, frameworkElement.ActualWidth, frameworkElement.ActualHeight);
                 // The pointer can still be within the element's bounds while IsMouseOver is false,
                 // so the position is checked against the actual size too.
                 if (rect.Contains(pt))
@@ -174,7 +174,7 @@ namespace BrivoLin.Views.Utils
                     return;
                 }
                 entered = false;
-                handler.OnLeave(fwelem.DataContext);
+                handler.OnLeave(frameworkElement.DataContext);
             };
             timer = leaveTimer;
             leaveTimer.Start();
@@ -211,8 +211,8 @@ namespace BrivoLin.Views.Utils
                     if (!entered)
                     {
                         entered = true;
-                        fwelem.Focus();
-                        handler.OnEnter(fwelem.DataContext);
+                        frameworkElement.Focus();
+                        handler.OnEnter(frameworkElement.DataContext);
                     }
                     lockNonClientAreaHovering = false;
                     nonClientAreaHovering = true;

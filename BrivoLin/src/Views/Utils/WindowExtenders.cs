@@ -36,36 +36,36 @@ namespace BrivoLin.Views.Utils
 
         private static void OnMouseEnterLeaveHandlerChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            FrameworkElement fwe = d as FrameworkElement;
+            FrameworkElement element = d as FrameworkElement;
             IEnterLeaveHandler handler = e.NewValue as IEnterLeaveHandler;
             // Clearing the value or setting one on a non-element does nothing, and earlier
             // handlers stay attached.
-            if(fwe == null || handler == null)
+            if(element == null || handler == null)
             {
                 return;
             }
-            (fwe.GetValue(DetachProperty) as System.Action)?.Invoke();
-            MouseEnterLeaveHandler elh = null;
+            (element.GetValue(DetachProperty) as System.Action)?.Invoke();
+            MouseEnterLeaveHandler enterLeaveHandler = null;
             // A new tracker is built on every Loaded and disposed on every Unloaded, so an element
             // that reloads is tracked again. Each value change replaces the previous pair of handlers.
-            RoutedEventHandler loaded = (object sender, RoutedEventArgs args) => elh = new MouseEnterLeaveHandler(fwe, handler);
+            RoutedEventHandler loaded = (object sender, RoutedEventArgs args) => enterLeaveHandler = new MouseEnterLeaveHandler(element, handler);
             RoutedEventHandler unloaded = (object sender, RoutedEventArgs args) =>
             {
-                elh?.Dispose();
-                elh = null;
+                enterLeaveHandler?.Dispose();
+                enterLeaveHandler = null;
             };
-            fwe.Loaded += loaded;
-            fwe.Unloaded += unloaded;
-            fwe.SetValue(DetachProperty, (System.Action)(() =>
+            element.Loaded += loaded;
+            element.Unloaded += unloaded;
+            element.SetValue(DetachProperty, (System.Action)(() =>
             {
-                fwe.Loaded -= loaded;
-                fwe.Unloaded -= unloaded;
-                elh?.Dispose();
-                elh = null;
+                element.Loaded -= loaded;
+                element.Unloaded -= unloaded;
+                enterLeaveHandler?.Dispose();
+                enterLeaveHandler = null;
             }));
-            if(fwe.IsLoaded)
+            if(element.IsLoaded)
             {
-                elh = new MouseEnterLeaveHandler(fwe, handler);
+                enterLeaveHandler = new MouseEnterLeaveHandler(element, handler);
             }
         }
 

@@ -348,13 +348,13 @@ public class SpaceParameterUpdateModel
                 differences.ChangedReturnFlow = true;
             }
 
-            string str = RevitParameterUtils.GetStringParameter(s, ParameterId.ServiceAreaSupplyAir);
-            if (!str.Equals(sri.supplyServiceArea, StringComparison.OrdinalIgnoreCase))
+            string supplyServiceArea = RevitParameterUtils.GetStringParameter(s, ParameterId.ServiceAreaSupplyAir);
+            if (!supplyServiceArea.Equals(sri.supplyServiceArea, StringComparison.OrdinalIgnoreCase))
             {
                 differences.ChangedSupplyServiceArea = true;
             }
-            string str2 = RevitParameterUtils.GetStringParameter(s, ParameterId.ServiceAreaReturnAir);
-            if (!str2.Equals(sri.returnServiceArea, StringComparison.OrdinalIgnoreCase))
+            string returnServiceArea = RevitParameterUtils.GetStringParameter(s, ParameterId.ServiceAreaReturnAir);
+            if (!returnServiceArea.Equals(sri.returnServiceArea, StringComparison.OrdinalIgnoreCase))
             {
                 differences.ChangedReturnServiceArea = true;
             }
@@ -469,11 +469,11 @@ public class SpaceParameterUpdateModel
         }
         else
         {
-            // When edit permission is denied, the reason returned in FOPerr is appended to the
+            // When edit permission is denied, the reason returned in denialReason is appended to the
             // reserved message.
-            if (!s.Document.PermissionToEditElement(s.Id, out var FOPerr))
+            if (!s.Document.PermissionToEditElement(s.Id, out var denialReason))
             {
-                errors.Add(Localizations.Error_SpaceReserved + ": " + FOPerr);
+                errors.Add(Localizations.Error_SpaceReserved + ": " + denialReason);
             }
             (string number, string name) = _spaceService.GetNumberAndName(s);
             if (number != r.number || name != r.name)

@@ -633,20 +633,20 @@ public class ImportRisersService : IImportRisersService
         // combos.
         List<MepCurveSerieData> revitCircSeries = null;
         List<MepCurveSerieData> revitRectSeries = null;
-        Dictionary<string, string> mcToRevitCircsJson = null;
+        Dictionary<string, string> savedRoundTypesBySeries = null;
 
         if (_disciplineId == DisciplineId.Ventilation)
         {
             // Ventilation gets separate round and rectangular duct series, matched later by
             // service.Size.IsRound.
             _revitMepCurveService.GetRevitDuctSeries(document, out revitCircSeries, out revitRectSeries);
-            mcToRevitCircsJson = _revitProjectInfo.CircDuctTypes;
+            savedRoundTypesBySeries = _revitProjectInfo.CircDuctTypes;
         }
         else
         {
             // Only round pipe series exist, so the rectangular list is not filled.
             _revitMepCurveService.GetRevitPipeSeries(document, out revitCircSeries);
-            mcToRevitCircsJson = _revitProjectInfo.PipeTypes;
+            savedRoundTypesBySeries = _revitProjectInfo.PipeTypes;
         }
 
         List<HeaderAndComboVM> seriesCombos = new List<HeaderAndComboVM>();
@@ -658,7 +658,7 @@ public class ImportRisersService : IImportRisersService
             string selectedCircType = string.Empty;
             // When no saved mapping exists, TryGetValue sets selectedCircType to null, so no round
             // item is preselected.
-            mcToRevitCircsJson.TryGetValue(seriesName, out selectedCircType);
+            savedRoundTypesBySeries.TryGetValue(seriesName, out selectedCircType);
 
             var circTypeItems = revitCircSeries.Select(x => new SimpleItemVM(x.Name, x.Id) { IsSelected = x.UniqueId.Equals(selectedCircType) }).ToList();
             circTypeItems.Sort();
@@ -697,18 +697,18 @@ public class ImportRisersService : IImportRisersService
         mcInsuSeries.Sort(new NaturalStringComparer());
 
         List<ElementType> insuSeries = null;
-        Dictionary<string, string> mcToRevitInsusJson = null;
+        Dictionary<string, string> savedInsulationTypesBySeries = null;
 
         if (_disciplineId == DisciplineId.Ventilation)
         {
             // The Revit insulation types of the matching discipline fill every insulation combo.
             insuSeries = _revitMepCurveService.GetRevitDuctInsulationSeries(document).Cast<ElementType>().ToList();
-            mcToRevitInsusJson = _revitProjectInfo.DuctInsulationTypes;
+            savedInsulationTypesBySeries = _revitProjectInfo.DuctInsulationTypes;
         }
         else
         {
             insuSeries = _revitMepCurveService.GetRevitPipeInsulationSeries(document).Cast<ElementType>().ToList();
-            mcToRevitInsusJson = _revitProjectInfo.PipeInsulationTypes;
+            savedInsulationTypesBySeries = _revitProjectInfo.PipeInsulationTypes;
         }
 
         List<HeaderAndComboVM> insulationCombos = new List<HeaderAndComboVM>();
@@ -720,7 +720,7 @@ public class ImportRisersService : IImportRisersService
             // Unlike the series rows, an unsaved insulation name falls back to a Revit insulation
             // type with exactly the same name. For example, server name "X" with no saved choice
             // and a Revit type named "X" preselects that type.
-            if (!mcToRevitInsusJson.TryGetValue(seriesName, out selectedInsuType))
+            if (!savedInsulationTypesBySeries.TryGetValue(seriesName, out selectedInsuType))
             {
                 // FirstOrDefault gives null when no name matches, and then nothing is preselected.
                 var matchingInsu = insuSeries.Where(x => x.Name.Equals(seriesName)).Select(x => x.UniqueId).FirstOrDefault();
@@ -761,11 +761,11 @@ public class ImportRisersService : IImportRisersService
 
 
         List<MepCurveSerieData> revitSeries = null;
-        Dictionary<string, string> mcToRevitTypesJson = null;
+        Dictionary<string, string> savedCableTrayTypesBySeries = null;
 
         // Loads every Revit cable tray series, offered in each row's combo.
         _revitMepCurveService.GetRevitCableTraySeries(document, out revitSeries);
-        mcToRevitTypesJson = _revitProjectInfo.CableTrayTypes;
+        savedCableTrayTypesBySeries = _revitProjectInfo.CableTrayTypes;
 
 
         List<HeaderAndComboVM> seriesCombos = new List<HeaderAndComboVM>();
@@ -775,7 +775,7 @@ public class ImportRisersService : IImportRisersService
             string selectedType = string.Empty;
             // A series name without a saved choice leaves selectedType null, so nothing is
             // preselected.
-            mcToRevitTypesJson.TryGetValue(seriesName, out selectedType);
+            savedCableTrayTypesBySeries.TryGetValue(seriesName, out selectedType);
 
             // Preselects the Revit type whose UniqueId was saved for this server series name.
             var typeItems = revitSeries.Select(x => new SimpleItemVM(x.Name, x.Id) { IsSelected = x.UniqueId.Equals(selectedType) }).ToList();

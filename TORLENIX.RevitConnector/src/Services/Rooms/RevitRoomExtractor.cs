@@ -36,7 +36,7 @@ public class RevitRoomExtractor : IRevitRoomExtractor
     /// </summary>
     public SpaceData CheckRoom(Room room)
     {
-        var mCroom = new McSpace
+        var mcSpace = new McSpace
         {
             EntityId = GlobalId.Format(ExportUtils.GetExportId(
                 room.Document,
@@ -47,7 +47,7 @@ public class RevitRoomExtractor : IRevitRoomExtractor
             LevelOffsetMm = RevitUnitUtils.ConvertFromInternalUnitsLengthMm(room.BaseOffset, 2)
         };
 
-        return new SpaceData(mCroom, GetRoomState(room), room);
+        return new SpaceData(mcSpace, GetRoomState(room), room);
     }
 
     public SpaceData ExtractRoom(Room room, List<RoomTag> roomTags)
@@ -66,7 +66,7 @@ public class RevitRoomExtractor : IRevitRoomExtractor
                              throw new InvalidOperationException(
                                  $"No storey found for room with id {room.Id.Value}");
 
-        var mCroom = new McSpace
+        var mcSpace = new McSpace
         {
             BorderPts = innerBoundary?.ToList() ?? [],
             EntityId = RevitUtils.GetElementExportId(room),
@@ -79,7 +79,7 @@ public class RevitRoomExtractor : IRevitRoomExtractor
             HeightMm = roomDimensions.HeightM * 1000
         };
 
-        return new SpaceData(mCroom, GetRoomState(room), room);
+        return new SpaceData(mcSpace, GetRoomState(room), room);
     }
 
     /// <summary>

@@ -273,14 +273,14 @@ namespace TORLENIX.RevitConnector.UI.ProgressBar {
             if ((sender == null) || (pArgs == null)) {
                 return;
             }
-            bool st = true;
+            bool shouldContinue = true;
             if (String.IsNullOrEmpty(pArgs.message)) {
-                st = step();
+                shouldContinue = step();
             }
             else {
-                st = step(pArgs.message);
+                shouldContinue = step(pArgs.message);
             }
-            if (st == false) {
+            if (shouldContinue == false) {
                 // Cancellation is sent back through the event arguments for the raiser to read;
                 // the dialog has already been closed by step.
                 pArgs.cancelled = true;

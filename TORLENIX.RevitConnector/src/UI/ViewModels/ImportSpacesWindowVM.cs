@@ -54,7 +54,7 @@ public class ImportSpacesWindowVM : WindowVM
   /// Master table built by InitData and filled by DataToTable. Most displayed views sit over sorted
   /// copies of it, so a change here only shows after SetDataTableToUI runs again.
   /// </summary>
-  private DataTable elemDataVar = default!;
+  private DataTable spaceTable = default!;
   /// <summary>
   /// Change flags from the model's GetChangedColumns, stored by InitColumns.
   /// </summary>
@@ -145,17 +145,17 @@ public class ImportSpacesWindowVM : WindowVM
   }
 
   /// <summary>
-  /// Creates the five views over elemDataVar with their row filters and computes the count labels
+  /// Creates the five views over spaceTable with their row filters and computes the count labels
   /// from those unsorted filtered views. It then swaps four of the views for sorted copies made by
   /// ApplySort with the same filter.
   /// </summary>
   private void SetDataTableToUI()
   {
-    ChangedElemDataView = new DataView(elemDataVar);
-    ErrorDataView = new DataView(elemDataVar);
-    ErrorMapRoomDataView = new DataView(elemDataVar);
-    ErrorMapSpaceDataView = new DataView(elemDataVar);
-    AllElemDataView = new DataView(elemDataVar);
+    ChangedElemDataView = new DataView(spaceTable);
+    ErrorDataView = new DataView(spaceTable);
+    ErrorMapRoomDataView = new DataView(spaceTable);
+    ErrorMapSpaceDataView = new DataView(spaceTable);
+    AllElemDataView = new DataView(spaceTable);
 
     // A row counts as changed only if changes is true and it has no error. Isnull maps a DBNull
     // error to a marker string so the comparison still works. Rows without room information never
@@ -186,13 +186,13 @@ public class ImportSpacesWindowVM : WindowVM
     MappingTabVisible = "Visible";
     ErrorTabVisible = "Visible";
 
-    // ErrorDataView stays unsorted on elemDataVar. The other four become views over new tables, so
-    // they no longer share rows with elemDataVar or with each other. AllElemDataView has an empty
+    // ErrorDataView stays unsorted on spaceTable. The other four become views over new tables, so
+    // they no longer share rows with spaceTable or with each other. AllElemDataView has an empty
     // filter and keeps every row.
-    ChangedElemDataView = ApplySort(elemDataVar, ChangedSpacesSortColumn, ChangedElemDataView.RowFilter);
-    ErrorMapSpaceDataView = ApplySort(elemDataVar, MapSpaceSortColumn, ErrorMapSpaceDataView.RowFilter);
-    ErrorMapRoomDataView = ApplySort(elemDataVar, MapRoomSortColumn, ErrorMapRoomDataView.RowFilter);
-    AllElemDataView = ApplySort(elemDataVar, AllSpacesSortColumn, AllElemDataView.RowFilter);
+    ChangedElemDataView = ApplySort(spaceTable, ChangedSpacesSortColumn, ChangedElemDataView.RowFilter);
+    ErrorMapSpaceDataView = ApplySort(spaceTable, MapSpaceSortColumn, ErrorMapSpaceDataView.RowFilter);
+    ErrorMapRoomDataView = ApplySort(spaceTable, MapRoomSortColumn, ErrorMapRoomDataView.RowFilter);
+    AllElemDataView = ApplySort(spaceTable, AllSpacesSortColumn, AllElemDataView.RowFilter);
   }
 
   #region Bindings
@@ -340,18 +340,18 @@ public class ImportSpacesWindowVM : WindowVM
   /// </summary>
   public static DataView ApplySort(DataTable table, string column, string filter)
   {
-    DataTable temp = null;
+    DataTable sortedTable = null;
 
     if (column.Contains("DESC"))
     {
-      temp = table.AsEnumerable()
+      sortedTable = table.AsEnumerable()
         .OrderByDescending(row => row.Field<string>( column.Replace(" DESC", "")),
         new NaturalStringComparer())
         .CopyToDataTable();
     }
     else
     {
-      temp = table.AsEnumerable()
+      sortedTable = table.AsEnumerable()
         .OrderBy(row => row.Field<string>(column), 
         new NaturalStringComparer())
         .CopyToDataTable();
@@ -359,9 +359,9 @@ public class ImportSpacesWindowVM : WindowVM
 
     // The filter is set on the copy's DefaultView, so the copy keeps every row while the view
     // shows only the matching ones.
-    temp.DefaultView.RowFilter = filter;
+    sortedTable.DefaultView.RowFilter = filter;
 
-    return temp.DefaultView;
+    return sortedTable.DefaultView;
   }
 
   /// <summary>
@@ -404,7 +404,7 @@ public class ImportSpacesWindowVM : WindowVM
         }
         // The current RowFilter is carried over because ApplySort returns a fresh view with no
         // filter of its own.
-        ChangedElemDataView = ApplySort(elemDataVar, ChangedSpacesSortColumn, ChangedElemDataView.RowFilter);
+        ChangedElemDataView = ApplySort(spaceTable, ChangedSpacesSortColumn, ChangedElemDataView.RowFilter);
       }
     }
     else if(lv.Name.Equals("AllSpacesView"))
@@ -419,7 +419,7 @@ public class ImportSpacesWindowVM : WindowVM
         {
           AllSpacesSortColumn = header;
         }
-        AllElemDataView = ApplySort(elemDataVar, AllSpacesSortColumn, AllElemDataView.RowFilter);
+        AllElemDataView = ApplySort(spaceTable, AllSpacesSortColumn, AllElemDataView.RowFilter);
       }
     }
     else
@@ -436,7 +436,7 @@ public class ImportSpacesWindowVM : WindowVM
         {
           MapSpaceSortColumn = header;
         }
-        ErrorMapSpaceDataView = ApplySort(elemDataVar, MapSpaceSortColumn, ErrorMapSpaceDataView.RowFilter);
+        ErrorMapSpaceDataView = ApplySort(spaceTable, MapSpaceSortColumn, ErrorMapSpaceDataView.RowFilter);
       }
       else if ((header == "roomName") || (header == "roomNumber"))
       {
@@ -448,7 +448,7 @@ public class ImportSpacesWindowVM : WindowVM
         {
           MapRoomSortColumn = header;
         }
-        ErrorMapRoomDataView = ApplySort(elemDataVar, MapRoomSortColumn, ErrorMapRoomDataView.RowFilter);
+        ErrorMapRoomDataView = ApplySort(spaceTable, MapRoomSortColumn, ErrorMapRoomDataView.RowFilter);
       }
     }
 
@@ -505,60 +505,60 @@ public class ImportSpacesWindowVM : WindowVM
   /// </summary>
   private void InitData()
   {
-    elemDataVar = new DataTable();
-    elemDataVar.Columns.Add("elem", typeof(Element));
-    elemDataVar.Columns.Add("elemIndex", typeof(int));
-    elemDataVar.Columns.Add("spaceName", typeof(string));
-    elemDataVar.Columns.Add("spaceNumber", typeof(string));
-    elemDataVar.Columns.Add("spaceAreaOriginal", typeof(string));
-    elemDataVar.Columns.Add("spaceAreaNew", typeof(string));
-    elemDataVar.Columns.Add("commentsOriginal", typeof(string));
-    elemDataVar.Columns.Add("commentsNew", typeof(string));
-    elemDataVar.Columns.Add("supplyFlowOriginal", typeof(string));
-    elemDataVar.Columns.Add("supplyFlowNew", typeof(string));
-    elemDataVar.Columns.Add("returnFlowOriginal", typeof(string));
-    elemDataVar.Columns.Add("returnFlowNew", typeof(string));
-    elemDataVar.Columns.Add("heatingPowerOriginal", typeof(string));
-    elemDataVar.Columns.Add("heatingPowerNew", typeof(string));
-    elemDataVar.Columns.Add("coolingPowerOriginal", typeof(string));
-    elemDataVar.Columns.Add("coolingPowerNew", typeof(string));
-    elemDataVar.Columns.Add("supplyServiceAreaOriginal", typeof(string));
-    elemDataVar.Columns.Add("supplyServiceAreaNew", typeof(string));
-    elemDataVar.Columns.Add("returnServiceAreaOriginal", typeof(string));
-    elemDataVar.Columns.Add("returnServiceAreaNew", typeof(string));
-    elemDataVar.Columns.Add("heatingServiceAreaOriginal", typeof(string));
-    elemDataVar.Columns.Add("heatingServiceAreaNew", typeof(string));
-    elemDataVar.Columns.Add("coolingServiceAreaOriginal", typeof(string));
-    elemDataVar.Columns.Add("coolingServiceAreaNew", typeof(string));
-    elemDataVar.Columns.Add("estimatedLoadOriginal", typeof(string));
-    elemDataVar.Columns.Add("estimatedLoadNew", typeof(string));
-    elemDataVar.Columns.Add("estimatedLoadStandbyOriginal", typeof(string));
-    elemDataVar.Columns.Add("estimatedLoadStandbyNew", typeof(string));
-    elemDataVar.Columns.Add("estimatedLoadUpsOriginal", typeof(string));
-    elemDataVar.Columns.Add("estimatedLoadUpsNew", typeof(string));
-    elemDataVar.Columns.Add("mainServiceAreaOriginal", typeof(string));
-    elemDataVar.Columns.Add("mainServiceAreaNew", typeof(string));
-    elemDataVar.Columns.Add("standbyServiceAreaOriginal", typeof(string));
-    elemDataVar.Columns.Add("standbyServiceAreaNew", typeof(string));
-    elemDataVar.Columns.Add("upsServiceAreaOriginal", typeof(string));
-    elemDataVar.Columns.Add("upsServiceAreaNew", typeof(string));
-    elemDataVar.Columns.Add("numberOfPeopleOriginal", typeof(string));
-    elemDataVar.Columns.Add("numberOfPeopleNew", typeof(string));
-    elemDataVar.Columns.Add("heatingTemperatureOriginal", typeof(string));
-    elemDataVar.Columns.Add("heatingTemperatureNew", typeof(string));
-    elemDataVar.Columns.Add("coolingTemperatureOriginal", typeof(string));
-    elemDataVar.Columns.Add("coolingTemperatureNew", typeof(string));
-    elemDataVar.Columns.Add("spaceTypeOriginal", typeof(string));
-    elemDataVar.Columns.Add("spaceTypeNew", typeof(string));
-    elemDataVar.Columns.Add("note", typeof(string));
-    elemDataVar.Columns.Add("changes", typeof(bool));
-    elemDataVar.Columns.Add("error", typeof(string));
+    spaceTable = new DataTable();
+    spaceTable.Columns.Add("elem", typeof(Element));
+    spaceTable.Columns.Add("elemIndex", typeof(int));
+    spaceTable.Columns.Add("spaceName", typeof(string));
+    spaceTable.Columns.Add("spaceNumber", typeof(string));
+    spaceTable.Columns.Add("spaceAreaOriginal", typeof(string));
+    spaceTable.Columns.Add("spaceAreaNew", typeof(string));
+    spaceTable.Columns.Add("commentsOriginal", typeof(string));
+    spaceTable.Columns.Add("commentsNew", typeof(string));
+    spaceTable.Columns.Add("supplyFlowOriginal", typeof(string));
+    spaceTable.Columns.Add("supplyFlowNew", typeof(string));
+    spaceTable.Columns.Add("returnFlowOriginal", typeof(string));
+    spaceTable.Columns.Add("returnFlowNew", typeof(string));
+    spaceTable.Columns.Add("heatingPowerOriginal", typeof(string));
+    spaceTable.Columns.Add("heatingPowerNew", typeof(string));
+    spaceTable.Columns.Add("coolingPowerOriginal", typeof(string));
+    spaceTable.Columns.Add("coolingPowerNew", typeof(string));
+    spaceTable.Columns.Add("supplyServiceAreaOriginal", typeof(string));
+    spaceTable.Columns.Add("supplyServiceAreaNew", typeof(string));
+    spaceTable.Columns.Add("returnServiceAreaOriginal", typeof(string));
+    spaceTable.Columns.Add("returnServiceAreaNew", typeof(string));
+    spaceTable.Columns.Add("heatingServiceAreaOriginal", typeof(string));
+    spaceTable.Columns.Add("heatingServiceAreaNew", typeof(string));
+    spaceTable.Columns.Add("coolingServiceAreaOriginal", typeof(string));
+    spaceTable.Columns.Add("coolingServiceAreaNew", typeof(string));
+    spaceTable.Columns.Add("estimatedLoadOriginal", typeof(string));
+    spaceTable.Columns.Add("estimatedLoadNew", typeof(string));
+    spaceTable.Columns.Add("estimatedLoadStandbyOriginal", typeof(string));
+    spaceTable.Columns.Add("estimatedLoadStandbyNew", typeof(string));
+    spaceTable.Columns.Add("estimatedLoadUpsOriginal", typeof(string));
+    spaceTable.Columns.Add("estimatedLoadUpsNew", typeof(string));
+    spaceTable.Columns.Add("mainServiceAreaOriginal", typeof(string));
+    spaceTable.Columns.Add("mainServiceAreaNew", typeof(string));
+    spaceTable.Columns.Add("standbyServiceAreaOriginal", typeof(string));
+    spaceTable.Columns.Add("standbyServiceAreaNew", typeof(string));
+    spaceTable.Columns.Add("upsServiceAreaOriginal", typeof(string));
+    spaceTable.Columns.Add("upsServiceAreaNew", typeof(string));
+    spaceTable.Columns.Add("numberOfPeopleOriginal", typeof(string));
+    spaceTable.Columns.Add("numberOfPeopleNew", typeof(string));
+    spaceTable.Columns.Add("heatingTemperatureOriginal", typeof(string));
+    spaceTable.Columns.Add("heatingTemperatureNew", typeof(string));
+    spaceTable.Columns.Add("coolingTemperatureOriginal", typeof(string));
+    spaceTable.Columns.Add("coolingTemperatureNew", typeof(string));
+    spaceTable.Columns.Add("spaceTypeOriginal", typeof(string));
+    spaceTable.Columns.Add("spaceTypeNew", typeof(string));
+    spaceTable.Columns.Add("note", typeof(string));
+    spaceTable.Columns.Add("changes", typeof(bool));
+    spaceTable.Columns.Add("error", typeof(string));
     // DataToTable always writes false to this column.
-    elemDataVar.Columns.Add("synch_param_isSchematicObject", typeof(bool));
-    elemDataVar.Columns.Add("roomNumber", typeof(string));
-    elemDataVar.Columns.Add("roomName", typeof(string));
-    elemDataVar.Columns.Add("roomMapStatus", typeof(string));
-    elemDataVar.Columns.Add("spaceRoomMapIndex", typeof(int));
+    spaceTable.Columns.Add("synch_param_isSchematicObject", typeof(bool));
+    spaceTable.Columns.Add("roomNumber", typeof(string));
+    spaceTable.Columns.Add("roomName", typeof(string));
+    spaceTable.Columns.Add("roomMapStatus", typeof(string));
+    spaceTable.Columns.Add("spaceRoomMapIndex", typeof(int));
   }
 
   /// <summary>
@@ -568,195 +568,195 @@ public class ImportSpacesWindowVM : WindowVM
   /// </summary>
   private void InitColumns()
   {
-    ObservableCollection<SpaceGridColumnVM> tempList = new ObservableCollection<SpaceGridColumnVM>();
-    tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Number, "spaceNumber"));
-    tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Name, "spaceName"));
+    ObservableCollection<SpaceGridColumnVM> changedColumns = new ObservableCollection<SpaceGridColumnVM>();
+    changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Number, "spaceNumber"));
+    changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Name, "spaceName"));
 
     // Index of the column about to be added, starting after number and name, so the colors land on
     // the pair just added. If only people and supply flow changed, they sit at 2 and 3, and note
     // follows at 4.
-    int rowIndex = 2;
+    int columnIndex = 2;
     SpaceChangeColumns columns = model.GetChangedColumns();
 
     if (columns.ChangedSpaceType)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SpaceType,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SpaceType,
         "spaceTypeOriginal", "spaceTypeNew",
         SpaceColumnType.eColSpaceType, columns.ChangedSpaceType));
       // Every pair gets the same Cornsilk and NavajoWhite colors; number, name and note keep the
       // SpaceGridColumnVM defaults.
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedNumberOfPeople)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_NumberOfPeople,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_NumberOfPeople,
         "numberOfPeopleOriginal", "numberOfPeopleNew",
         SpaceColumnType.eColPeople, columns.ChangedNumberOfPeople));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedComments)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Comments,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Comments,
         "commentsOriginal", "commentsNew",
         SpaceColumnType.eColComments, columns.ChangedComments));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedSupplyServiceArea)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SupplyServiceArea,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SupplyServiceArea,
         "supplyServiceAreaOriginal", "supplyServiceAreaNew",
         SpaceColumnType.eColSupplyServiceArea, columns.ChangedSupplyServiceArea));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedReturnServiceArea)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_ReturnServiceArea,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_ReturnServiceArea,
         "returnServiceAreaOriginal", "returnServiceAreaNew",
         SpaceColumnType.eColReturnServiceArea, columns.ChangedReturnServiceArea));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedHeatingServiceArea)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingServiceArea,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingServiceArea,
         "heatingServiceAreaOriginal", "heatingServiceAreaNew",
         SpaceColumnType.eColHeatingServiceArea, columns.ChangedHeatingServiceArea));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedCoolingServiceArea)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingServiceArea,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingServiceArea,
         "coolingServiceAreaOriginal", "coolingServiceAreaNew",
         SpaceColumnType.eColCoolingServiceArea, columns.ChangedCoolingServiceArea));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedMainServiceArea)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_MainServiceArea,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_MainServiceArea,
         "mainServiceAreaOriginal", "mainServiceAreaNew",
         SpaceColumnType.eColMainServiceArea, columns.ChangedMainServiceArea));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedStandbyServiceArea)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_StandbyServiceArea,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_StandbyServiceArea,
         "standbyServiceAreaOriginal", "standbyServiceAreaNew",
         SpaceColumnType.eColStandbyServiceArea, columns.ChangedStandbyServiceArea));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedUpsServiceArea)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_UpsServiceArea,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_UpsServiceArea,
         "upsServiceAreaOriginal", "upsServiceAreaNew",
         SpaceColumnType.eColUpsServiceArea, columns.ChangedUpsServiceArea));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedSupplyFlow)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SupplyAirFlow,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SupplyAirFlow,
         "supplyFlowOriginal", "supplyFlowNew",
         SpaceColumnType.eColSupplyFlow, columns.ChangedSupplyFlow));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedReturnFlow)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_ReturnAirFlow,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_ReturnAirFlow,
         "returnFlowOriginal", "returnFlowNew",
         SpaceColumnType.eColReturnFlow, columns.ChangedReturnFlow));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedHeatingPower)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingPower,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingPower,
         "heatingPowerOriginal", "heatingPowerNew",
         SpaceColumnType.eColHeatingPower, columns.ChangedHeatingPower));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedHeatingTemperature)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingTemperature,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingTemperature,
         "heatingTemperatureOriginal", "heatingTemperatureNew",
         SpaceColumnType.eColHeatingTemperature, columns.ChangedHeatingTemperature));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedCoolingPower)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingPower,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingPower,
         "coolingPowerOriginal", "coolingPowerNew",
         SpaceColumnType.eColCoolingPower, columns.ChangedCoolingPower));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedCoolingTemperature)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingTemperature,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingTemperature,
         "coolingTemperatureOriginal", "coolingTemperatureNew",
         SpaceColumnType.eColCoolingTemperature, columns.ChangedCoolingTemperature));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedEstimatedLoad)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoad,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoad,
         "estimatedLoadOriginal", "estimatedLoadNew",
         SpaceColumnType.eColEstimatedLoad, columns.ChangedEstimatedLoad));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedEstimatedLoadStandby)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoadStandby,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoadStandby,
         "estimatedLoadStandbyOriginal", "estimatedLoadStandbyNew",
         SpaceColumnType.eColEstimatedLoadStandby, columns.ChangedEstimatedLoadStandby));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
     if (columns.ChangedEstimatedLoadUps)
     {
-      tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoadUps,
+      changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoadUps,
         "estimatedLoadUpsOriginal", "estimatedLoadUpsNew",
         SpaceColumnType.eColEstimatedLoadUps, columns.ChangedEstimatedLoadUps));
-      tempList[rowIndex].CellColor1 = Colors.Cornsilk;
-      tempList[rowIndex].CellColor2 = Colors.NavajoWhite;
-      rowIndex++;
+      changedColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+      changedColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+      columnIndex++;
     }
 
-    tempList.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Note, "note"));
+    changedColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Note, "note"));
 
     // Replaced wholesale on each call, so after MapField's rebuild the IsChecked values are those
     // of new objects, not what CheckAll or UnCheckAll set.
-    ChangedColumnDefinitions = tempList;
+    ChangedColumnDefinitions = changedColumns;
     neededColumns = columns;
 
     ErrorColumnDefinitions = new ObservableCollection<SpaceGridColumnVM>();
@@ -772,147 +772,147 @@ public class ImportSpacesWindowVM : WindowVM
     ErrorMapRoomColumnDefinitions.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Number, "roomNumber"));
     ErrorMapRoomColumnDefinitions.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Name, "roomName"));
 
-    ObservableCollection<SpaceGridColumnVM> allcols = new ObservableCollection<SpaceGridColumnVM>();
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Number, "spaceNumber"));
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Name, "spaceName"));
-    rowIndex = 2;
+    ObservableCollection<SpaceGridColumnVM> allColumns = new ObservableCollection<SpaceGridColumnVM>();
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Number, "spaceNumber"));
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Name, "spaceName"));
+    columnIndex = 2;
 
     // Every pair is added here with true as the last argument, so this list doesn't depend on the
     // change flags.
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SpaceType,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SpaceType,
         "spaceTypeOriginal", "spaceTypeNew",
         SpaceColumnType.eColSpaceType, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_NumberOfPeople,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_NumberOfPeople,
       "numberOfPeopleOriginal", "numberOfPeopleNew",
       SpaceColumnType.eColPeople, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Comments,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_Comments,
       "commentsOriginal", "commentsNew",
       SpaceColumnType.eColComments, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SupplyServiceArea,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SupplyServiceArea,
       "supplyServiceAreaOriginal", "supplyServiceAreaNew",
       SpaceColumnType.eColSupplyServiceArea, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_ReturnServiceArea,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_ReturnServiceArea,
       "returnServiceAreaOriginal", "returnServiceAreaNew",
       SpaceColumnType.eColReturnServiceArea, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingServiceArea,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingServiceArea,
       "heatingServiceAreaOriginal", "heatingServiceAreaNew",
       SpaceColumnType.eColHeatingServiceArea, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingServiceArea,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingServiceArea,
       "coolingServiceAreaOriginal", "coolingServiceAreaNew",
       SpaceColumnType.eColCoolingServiceArea, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_MainServiceArea,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_MainServiceArea,
       "mainServiceAreaOriginal", "mainServiceAreaNew",
       SpaceColumnType.eColMainServiceArea, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_StandbyServiceArea,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_StandbyServiceArea,
       "standbyServiceAreaOriginal", "standbyServiceAreaNew",
       SpaceColumnType.eColStandbyServiceArea, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_UpsServiceArea,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_UpsServiceArea,
       "upsServiceAreaOriginal", "upsServiceAreaNew",
       SpaceColumnType.eColUpsServiceArea, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SupplyAirFlow,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_SupplyAirFlow,
       "supplyFlowOriginal", "supplyFlowNew",
       SpaceColumnType.eColSupplyFlow, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_ReturnAirFlow,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_ReturnAirFlow,
       "returnFlowOriginal", "returnFlowNew",
       SpaceColumnType.eColReturnFlow, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingPower,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingPower,
       "heatingPowerOriginal", "heatingPowerNew",
       SpaceColumnType.eColHeatingPower, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingTemperature,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_HeatingTemperature,
       "heatingTemperatureOriginal", "heatingTemperatureNew",
       SpaceColumnType.eColHeatingTemperature, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingPower,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingPower,
       "coolingPowerOriginal", "coolingPowerNew",
       SpaceColumnType.eColCoolingPower, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingTemperature,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_CoolingTemperature,
       "coolingTemperatureOriginal", "coolingTemperatureNew",
       SpaceColumnType.eColCoolingTemperature, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoad,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoad,
       "estimatedLoadOriginal", "estimatedLoadNew",
       SpaceColumnType.eColEstimatedLoad, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoadStandby,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoadStandby,
       "estimatedLoadStandbyOriginal", "estimatedLoadStandbyNew",
       SpaceColumnType.eColEstimatedLoadStandby, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    allcols.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoadUps,
+    allColumns.Add(new SpaceGridColumnVM(Localizations.SpaceDialog_EstimatedLoadUps,
       "estimatedLoadUpsOriginal", "estimatedLoadUpsNew",
       SpaceColumnType.eColEstimatedLoadUps, true));
-    allcols[rowIndex].CellColor1 = Colors.Cornsilk;
-    allcols[rowIndex].CellColor2 = Colors.NavajoWhite;
-    rowIndex++;
+    allColumns[columnIndex].CellColor1 = Colors.Cornsilk;
+    allColumns[columnIndex].CellColor2 = Colors.NavajoWhite;
+    columnIndex++;
 
-    ColumnDefinitionsAll = allcols;
+    ColumnDefinitionsAll = allColumns;
   }
 
   /// <summary>
@@ -935,7 +935,7 @@ public class ImportSpacesWindowVM : WindowVM
       SpaceChangeColumns? sc = modelSpace[i].Sc;
       bool newSpace = modelSpace[i].NewSpace;
 
-      DataRow row = elemDataVar.NewRow();
+      DataRow row = spaceTable.NewRow();
       row["synch_param_isSchematicObject"] = false;
       // Both indexes equal i, the key back into AllSpaces used by FindMatchingSpace and MapField.
       row["spaceRoomMapIndex"] = i;
@@ -1057,7 +1057,7 @@ public class ImportSpacesWindowVM : WindowVM
         row["note"] = modelSpace[i].Note;
       }
 
-      elemDataVar.Rows.Add(row);
+      spaceTable.Rows.Add(row);
     }
   }
 
@@ -1075,9 +1075,9 @@ public class ImportSpacesWindowVM : WindowVM
     isShowRowEnabled = false;
     try
     {
-      int spaceRooMapIndex = (int)selectedSpace["spaceRoomMapIndex"];
+      int spaceIndex = (int)selectedSpace["spaceRoomMapIndex"];
 
-      int matchIndex = model.FindMathcingRoom(spaceRooMapIndex);
+      int matchIndex = model.FindMathcingRoom(spaceIndex);
       if (matchIndex == -1)
       {
         System.Windows.Forms.MessageBox.Show(Localizations.Error_NoMatchingSpace);
@@ -1129,7 +1129,7 @@ public class ImportSpacesWindowVM : WindowVM
 
     // Clear removes rows but keeps the schema, so InitData isn't rerun. InitColumns runs again
     // because the change flags may differ after pairing.
-    elemDataVar.Clear();
+    spaceTable.Clear();
     InitColumns();
     DataToTable();
     // SetDataTableToUI also resets both tab visibility strings to Visible.

@@ -24,35 +24,35 @@ namespace TORLENIX.RevitConnector.Utils.Comparers
 
         public int Compare(object a, object b)
         {
-            var a2 = a as SimpleItemVM;
-            var b2 = b as SimpleItemVM;
-            return Compare(a2, b2);
+            var x = a as SimpleItemVM;
+            var y = b as SimpleItemVM;
+            return Compare(x, y);
         }
 
         /// <summary>
         /// The three null checks run before the invert check, so null placement never flips with
         /// the sort direction.
         /// </summary>
-        public int Compare(SimpleItemVM? a2, SimpleItemVM? b2)
+        public int Compare(SimpleItemVM? x, SimpleItemVM? y)
         {
-            if (a2?.Text1 != null && b2?.Text1 == null)
+            if (x?.Text1 != null && y?.Text1 == null)
             {
                 return 1;
             }
-            if (a2?.Text1 == null && b2?.Text1 != null)
+            if (x?.Text1 == null && y?.Text1 != null)
             {
                 return -1;
             }
-            if (a2?.Text1 == null && b2?.Text1 == null)
+            if (x?.Text1 == null && y?.Text1 == null)
             {
                 return 0;
             }
 
             if (invert)
             {
-                return SafeNativeMethods.StrCmpLogicalW(b2?.Text1, a2?.Text1);
+                return SafeNativeMethods.StrCmpLogicalW(y?.Text1, x?.Text1);
             }
-            return SafeNativeMethods.StrCmpLogicalW(a2?.Text1, b2?.Text1);
+            return SafeNativeMethods.StrCmpLogicalW(x?.Text1, y?.Text1);
         }
     }
 }

@@ -219,8 +219,8 @@ namespace TORLENIX.RevitConnector.Services.Export.Structure
         {
             if (familyInstance.Symbol.Category.BuiltInCategory == BuiltInCategory.OST_Doors)
             {
-                Wall? wallOrFalse = familyInstance.Host as Wall;
-                if (wallOrFalse != null && wallOrFalse.CurtainGrid != null)
+                Wall? hostWall = familyInstance.Host as Wall;
+                if (hostWall != null && hostWall.CurtainGrid != null)
                 {
                     return true;
                 }

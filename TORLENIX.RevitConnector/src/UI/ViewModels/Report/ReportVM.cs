@@ -254,19 +254,19 @@ namespace TORLENIX.RevitConnector.UI.ViewModels.Report
         private bool PrimaryListFilter(object item)
         {
             if (item == null) return false;
-            if (item is ReportItemVM rivm)
+            if (item is ReportItemVM reportItem)
             {
-                if (!ElementListShown && rivm.Role != 0)
+                if (!ElementListShown && reportItem.Role != 0)
                     return false;
-                if (ElementListShown && rivm.Role != 1)
+                if (ElementListShown && reportItem.Role != 1)
                     return false;
-                if (!rivm.IsActive)
+                if (!reportItem.IsActive)
                     return false;
-                if (ShowErrors && rivm.IsError)
+                if (ShowErrors && reportItem.IsError)
                     return true;
-                if (ShowWarnings && rivm.IsWarning)
+                if (ShowWarnings && reportItem.IsWarning)
                     return true;
-                if (ShowInfos && rivm.IsInfo)
+                if (ShowInfos && reportItem.IsInfo)
                     return true;
             }
             return false;
@@ -278,22 +278,22 @@ namespace TORLENIX.RevitConnector.UI.ViewModels.Report
         private bool SecondaryListFilter(object item)
         {
             bool res = false;
-            ReportItemVM rivm = null, rivmPL = null;
+            ReportItemVM reportItem = null, primaryItem = null;
             try
             {
                 if (item == null) return false;
                 if (PrimaryList?.CurrentItem == null) return false;
-                rivm = item as ReportItemVM;
-                rivmPL = PrimaryList.CurrentItem as ReportItemVM;
-                if (rivm == null || rivmPL == null) return false;
+                reportItem = item as ReportItemVM;
+                primaryItem = PrimaryList.CurrentItem as ReportItemVM;
+                if (reportItem == null || primaryItem == null) return false;
                 // Element mode: message rows about the same element, matched by ElementReference;
                 // messages with no element (0) never match.
                 if (ElementListShown)
                 {
-                    if (rivm.Role != 0) return false;
-                    if (rivm.ElementReference != 0)
+                    if (reportItem.Role != 0) return false;
+                    if (reportItem.ElementReference != 0)
                     {
-                        res = rivm.ElementReference == rivmPL.ElementReference;
+                        res = reportItem.ElementReference == primaryItem.ElementReference;
                         return res;
                     }
                     return false;
@@ -302,8 +302,8 @@ namespace TORLENIX.RevitConnector.UI.ViewModels.Report
                 // Message mode: element rows created for the same message id, since an element row
                 // carries the message ident as its Id. Unlike the primary filter, inactive rows
                 // are not excluded here.
-                if (rivm.Role != 1) return false;
-                res = rivm.Id == rivmPL.Id;
+                if (reportItem.Role != 1) return false;
+                res = reportItem.Id == primaryItem.Id;
                 return res;
             }
             finally
@@ -311,8 +311,8 @@ namespace TORLENIX.RevitConnector.UI.ViewModels.Report
                 // Runs on every exit, including early returns; a selected row that is filtered out
                 // and does not share the primary row's Id is deselected so no selection lingers on
                 // a hidden row.
-                if (!res && rivm != null && rivm.IsSelected && rivmPL?.Id != rivm.Id)
-                    rivm.IsSelected = false;
+                if (!res && reportItem != null && reportItem.IsSelected && primaryItem?.Id != reportItem.Id)
+                    reportItem.IsSelected = false;
             }
         }
 
@@ -320,7 +320,7 @@ namespace TORLENIX.RevitConnector.UI.ViewModels.Report
         /// ShowElement is true only while handlers of ShowElementRequested run, so they can tell a
         /// show request apart; ShowElementId holds the target chosen by selection.
         /// </summary>
-        private void ShowElementCmdExecute(object dmy)
+        private void ShowElementCmdExecute(object parameter)
         {
             ShowElement = true;
             ShowElementRequested?.Invoke(this, EventArgs.Empty);
@@ -360,28 +360,28 @@ namespace TORLENIX.RevitConnector.UI.ViewModels.Report
                 {
                     bool newElementDict = false;
                     msgElemRef = elem.Id.Value;
-                    string newke = msgElemRef.ToString();
-                    newke += "-";
-                    newke += ident.ToString();
-                    ElementReportItemVM eivmd;
-                    if (itemsDict.ContainsKey(newke))
+                    string elementMessageKey = msgElemRef.ToString();
+                    elementMessageKey += "-";
+                    elementMessageKey += ident.ToString();
+                    ElementReportItemVM elementItem;
+                    if (itemsDict.ContainsKey(elementMessageKey))
                     {
-                        eivmd = itemsDict[newke];
+                        elementItem = itemsDict[elementMessageKey];
                         // Severity only escalates: info can become warning, info or warning can
                         // become error, never the reverse.
-                        if (msg.IsWarning && eivmd.IsInfo)
+                        if (msg.IsWarning && elementItem.IsInfo)
                         {
-                            eivmd.IsWarning = true;
+                            elementItem.IsWarning = true;
                         }
-                        else if (msg.IsError && (eivmd.IsInfo || eivmd.IsWarning))
+                        else if (msg.IsError && (elementItem.IsInfo || elementItem.IsWarning))
                         {
-                            eivmd.IsError = true;
+                            elementItem.IsError = true;
                         }
                     }
                     else
                     {
-                        string elt1 = elem.Name;
-                        string elt3 = null;
+                        string label = elem.Name;
+                        string panelName = null;
                         // For an ElectricalSystem in this category the label gets the panel name
                         // in parentheses, e.g. name "A" with panel "P1" gives "A (P1)", and the
                         // panel name also goes to Text3; with no panel name it reads "A ()".
@@ -394,33 +394,33 @@ namespace TORLENIX.RevitConnector.UI.ViewModels.Report
                                 stb.Append(" (");
                                 if (es.PanelName != null)
                                 {
-                                    elt3 = es.PanelName;
+                                    panelName = es.PanelName;
                                     stb.Append(es.PanelName);
                                 }
                                 stb.Append(")");
-                                elt1 = stb.ToString();
+                                label = stb.ToString();
                             }
                         }
 
                         // Id is the message ident and ElementReference the element id, which is
                         // what SecondaryListFilter matches on in each mode.
-                        eivmd = new ElementReportItemVM(elt1, ident, elem);
-                        eivmd.Role = 1;
+                        elementItem = new ElementReportItemVM(label, ident, elem);
+                        elementItem.Role = 1;
                         if (elem.Category != null)
-                            eivmd.Text2 = elem.Category.Name;
-                        if (elt3 != null)
-                            eivmd.Text3 = elt3;
+                            elementItem.Text2 = elem.Category.Name;
+                        if (panelName != null)
+                            elementItem.Text3 = panelName;
                         if (msg.IsError)
                         {
-                            eivmd.IsError = true;
+                            elementItem.IsError = true;
                         }
                         else if (msg.IsWarning)
                         {
-                            eivmd.IsWarning = true;
+                            elementItem.IsWarning = true;
                         }
 
-                        items.Add(eivmd);
-                        itemsDict.Add(newke, eivmd);
+                        items.Add(elementItem);
+                        itemsDict.Add(elementMessageKey, elementItem);
                         newElementDict = true;
                     }
 
@@ -431,48 +431,48 @@ namespace TORLENIX.RevitConnector.UI.ViewModels.Report
                     // warning row active.
                     if (newElementDict && _nonDuplicateElements.ContainsKey(msgElemRef))
                     {
-                        ElementReportItemVM eivm = _nonDuplicateElements[msgElemRef];
-                        if (eivmd.IsWarning && eivm.IsInfo || eivmd.IsError && (eivm.IsInfo || eivm.IsWarning))
+                        ElementReportItemVM existingElementItem = _nonDuplicateElements[msgElemRef];
+                        if (elementItem.IsWarning && existingElementItem.IsInfo || elementItem.IsError && (existingElementItem.IsInfo || existingElementItem.IsWarning))
                         {
                             _nonDuplicateElements.Remove(msgElemRef);
-                            eivm.IsActive = false;
-                            _nonDuplicateElements.Add(msgElemRef, eivmd);
+                            existingElementItem.IsActive = false;
+                            _nonDuplicateElements.Add(msgElemRef, elementItem);
                         }
                         else
                         {
-                            eivmd.IsActive = false;
+                            elementItem.IsActive = false;
                         }
                     }
                     else if (newElementDict)
-                        _nonDuplicateElements.Add(msgElemRef, eivmd);
+                        _nonDuplicateElements.Add(msgElemRef, elementItem);
                 }
 
                 // Every message gets a row, duplicates included, and counts include duplicates
                 // too; messages that are neither error nor warning stay info.
-                ReportItemVM mivmd = new ReportItemVM(msg.Message, ident, msgElemRef);
-                mivmd.Role = 0;
+                ReportItemVM messageItem = new ReportItemVM(msg.Message, ident, msgElemRef);
+                messageItem.Role = 0;
                 if (msg.IsError)
                 {
-                    mivmd.IsError = true;
+                    messageItem.IsError = true;
                     ErrorCount++;
                 }
                 else if (msg.IsWarning)
                 {
-                    mivmd.IsWarning = true;
+                    messageItem.IsWarning = true;
                     WarningCount++;
                 }
                 else
                     InfoCount++;
 
-                items.Add(mivmd);
+                items.Add(messageItem);
 
                 // The duplicate test uses text plus ident, so the same text with a different code
                 // is kept as a separate row.
-                string ke = mivmd.ToString();
-                if (!_nonDuplicateMessages.ContainsKey(ke))
-                    _nonDuplicateMessages.Add(ke, mivmd);
+                string messageKey = messageItem.ToString();
+                if (!_nonDuplicateMessages.ContainsKey(messageKey))
+                    _nonDuplicateMessages.Add(messageKey, messageItem);
                 else
-                    mivmd.IsActive = false;
+                    messageItem.IsActive = false;
             }
 
             // Both views wrap the same list. The primary view sorts itself by Role then Text1; the
