@@ -537,26 +537,26 @@ public class RevitConnector : IExternalApplication
     // are Settings, About and Help.
     IList<RibbonItem> stackedItems = ribbonPanelMain.AddStackedItems(settingsButtonData, aboutButtonData, helpButtonData);
     ((PushButton) stackedItems[0]).Image =
-      (ImageSource) ConvertToBitmapSource(RibbonImages.settings_16x16);
+      ConvertToBitmapSource(RibbonImages.settings_16x16);
     ((PushButton) stackedItems[1]).Image =
-      (ImageSource) ConvertToBitmapSource(RibbonImages.about_16x16);
+      ConvertToBitmapSource(RibbonImages.about_16x16);
     ((PushButton) stackedItems[2]).Image =
-      (ImageSource) ConvertToBitmapSource(RibbonImages.help_16x16);
+      ConvertToBitmapSource(RibbonImages.help_16x16);
     ExportPanel = application.CreateRibbonPanel(tabName, Localizations.Ribbon_PanelExport);
     ExportPanel.Visible = false;
     ExportStructuresButton = CreatePushButton(Localizations.Ribbon_ButtonExportStructures,
       Localizations.Ribbon_TooltipExportStructures,
       GetCommandType("TORLENIX.RevitConnector.Commands.ExportStructuralCommand"),
       ExportPanel,
-      (ImageSource) ConvertToBitmapSource(RibbonImages.export_arc_16x16),
-      (ImageSource) ConvertToBitmapSource(RibbonImages.export_arc_32x32),
+      ConvertToBitmapSource(RibbonImages.export_arc_16x16),
+      ConvertToBitmapSource(RibbonImages.export_arc_32x32),
       false);
     ExportMEPButton = CreatePushButton(Localizations.Ribbon_ButtonExportMEP,
       Localizations.Ribbon_TooltipExportMEP,
       GetCommandType("TORLENIX.RevitConnector.Commands.ExportMEPCommand"),
       ExportPanel,
-      (ImageSource) ConvertToBitmapSource(RibbonImages.export_mep_16x16),
-      (ImageSource) ConvertToBitmapSource(RibbonImages.export_mep_32x32),
+      ConvertToBitmapSource(RibbonImages.export_mep_16x16),
+      ConvertToBitmapSource(RibbonImages.export_mep_32x32),
       false);
     ImportPanel = application.CreateRibbonPanel(tabName, Localizations.Ribbon_PanelImport);
     ImportPanel.Visible = false;
@@ -564,51 +564,51 @@ public class RevitConnector : IExternalApplication
       Localizations.Ribbon_TooltipImportRooms,
       GetCommandType("TORLENIX.RevitConnector.Commands.ImportRoomsCommand"),
       ImportPanel,
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_rooms_16x16),
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_rooms_32x32),
+      ConvertToBitmapSource(RibbonImages.import_rooms_16x16),
+      ConvertToBitmapSource(RibbonImages.import_rooms_32x32),
       false);
     ImportPanel.AddSeparator();
     ImportSpacesButton = CreatePushButton(Localizations.Ribbon_ButtonImportSpaces,
       Localizations.Ribbon_TooltipImportSpaces,
       GetCommandType("TORLENIX.RevitConnector.Commands.ImportSpacesCommand"),
       ImportPanel,
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_spaces_16x16),
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_spaces_32x32),
+      ConvertToBitmapSource(RibbonImages.import_spaces_16x16),
+      ConvertToBitmapSource(RibbonImages.import_spaces_32x32),
       false);
     ImportAhusButton = CreatePushButton(Localizations.Ribbon_ButtonImportAhus,
       Localizations.Ribbon_TooltipImportAhus,
       GetCommandType("TORLENIX.RevitConnector.Commands.ImportAhusCommand"),
       ImportPanel,
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_ahus_16x16),
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_ahus_32x32),
+      ConvertToBitmapSource(RibbonImages.import_ahus_16x16),
+      ConvertToBitmapSource(RibbonImages.import_ahus_32x32),
       false);
     ImportComponentsButton = CreatePushButton(Localizations.Ribbon_ButtonImportComponents,
       Localizations.Ribbon_TooltipImportComponents,
       GetCommandType("TORLENIX.RevitConnector.Commands.ImportComponentsCommand"),
       ImportPanel,
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_components_16x16),
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_components_32x32),
+      ConvertToBitmapSource(RibbonImages.import_components_16x16),
+      ConvertToBitmapSource(RibbonImages.import_components_32x32),
       false);
     ImportRoutesButton = CreatePushButton(Localizations.Ribbon_ButtonImportRoutes,
       Localizations.Ribbon_TooltipImportRoutes,
       GetCommandType("TORLENIX.RevitConnector.Commands.ImportServiceRoutesCommand"),
       ImportPanel,
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_routes_16x16),
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_routes_32x32),
+      ConvertToBitmapSource(RibbonImages.import_routes_16x16),
+      ConvertToBitmapSource(RibbonImages.import_routes_32x32),
       false);
     ImportDuctRisersButton = CreatePushButton(Localizations.Ribbon_ButtonImportDuctRisers,
       Localizations.Ribbon_TooltipImportDuctRisers,
       GetCommandType("TORLENIX.RevitConnector.Commands.ImportDuctRisersCommand"),
       ImportPanel,
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_duct_risers_16x16),
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_duct_risers_32x32),
+      ConvertToBitmapSource(RibbonImages.import_duct_risers_16x16),
+      ConvertToBitmapSource(RibbonImages.import_duct_risers_32x32),
       false);
     ImportPipeRisersButton = CreatePushButton(Localizations.Ribbon_ButtonImportPipeRisers,
       Localizations.Ribbon_TooltipImportPipeRisers,
       GetCommandType("TORLENIX.RevitConnector.Commands.ImportPipeRisersCommand"),
       ImportPanel,
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_pipe_risers_16x16),
-      (ImageSource) ConvertToBitmapSource(RibbonImages.import_pipe_risers_32x32),
+      ConvertToBitmapSource(RibbonImages.import_pipe_risers_16x16),
+      ConvertToBitmapSource(RibbonImages.import_pipe_risers_32x32),
       false);
   }
 
@@ -623,7 +623,7 @@ public class RevitConnector : IExternalApplication
     if (commandClass == null)
       throw new ArgumentNullException("Command class null for button with text " + text);
     PushButtonData data = new PushButtonData(text, text, commandClass.Assembly.Location, commandClass.FullName);
-    PushButton     obj  = ribbonPanel.AddItem((RibbonItemData) data) as PushButton;
+    PushButton     obj  = ribbonPanel.AddItem(data) as PushButton;
     if (obj == null)
       throw new InvalidOperationException("Could not create button with text " + text);
     obj.ToolTip = tooltip;

@@ -165,7 +165,6 @@ namespace BelviLix.Authentication.Internal.Services
                 // throws, so the platform-specific paths below are the real route there.
                 Process.Start(url);
             }
-            // hack because of this: https://github.com/dotnet/corefx/issues/10361
             catch (Exception ex)
             {
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))

@@ -72,7 +72,7 @@ namespace TORLENIX.RevitConnector.Models.MEP
 
             sizes = new List<double>();
 
-            if ((BuiltInCategory)curveType.Category.BuiltInCategory==BuiltInCategory.OST_DuctCurves)
+            if (curveType.Category.BuiltInCategory==BuiltInCategory.OST_DuctCurves)
             {
                 var ductSizeSettings = DuctSizeSettings.GetDuctSizeSettings(curveType.Document);
                 if (ductSizeSettings == null)
@@ -100,7 +100,7 @@ namespace TORLENIX.RevitConnector.Models.MEP
                     }
                 }
             }
-            else if ((BuiltInCategory)curveType.Category.BuiltInCategory == BuiltInCategory.OST_PipeCurves)
+            else if (curveType.Category.BuiltInCategory == BuiltInCategory.OST_PipeCurves)
             {
                 // A pipe type without a routing preference manager falls through with an empty
                 // list, so every size check on it fails.
@@ -157,7 +157,7 @@ namespace TORLENIX.RevitConnector.Models.MEP
                     return;
                 }
             }
-            else if ((BuiltInCategory)curveType.Category.BuiltInCategory == BuiltInCategory.OST_CableTray)
+            else if (curveType.Category.BuiltInCategory == BuiltInCategory.OST_CableTray)
             {
                 // Cable tray sizes form one flat list with no shape filter and no duplicate check,
                 // rounded to millimetres like the other branches.

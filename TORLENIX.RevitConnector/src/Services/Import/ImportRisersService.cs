@@ -2672,7 +2672,7 @@ public class ImportRisersService : IImportRisersService
         {
             // An invalid size is reported with the discipline's message, the series name and the
             // size, and the curve type is attached to the report.
-            _reportService.AddMessage(ResultType.Error, (isCableTray ? Resources.Localizations.Error_RiserInvalidCableTraySize : _disciplineId == DisciplineId.Ventilation ? Resources.Localizations.Error_RiserInvalidDuctSize : Resources.Localizations.Error_RiserInvalidPipeSize) + ": " + mepCurveSerieData.Name + " / " + ((object)curveData.Size).ToString(), mepCurveSerieData.CurveType);
+            _reportService.AddMessage(ResultType.Error, (isCableTray ? Resources.Localizations.Error_RiserInvalidCableTraySize : _disciplineId == DisciplineId.Ventilation ? Resources.Localizations.Error_RiserInvalidDuctSize : Resources.Localizations.Error_RiserInvalidPipeSize) + ": " + mepCurveSerieData.Name + " / " + curveData.Size.ToString(), mepCurveSerieData.CurveType);
 
             return false;
         }

@@ -101,9 +101,9 @@ namespace TORLENIX.RevitConnector.Services.Revit
             if (color is not null)
                 return new Rgb()
                 {
-                    R = (int)color.Red,
-                    G = (int)color.Green,
-                    B = (int)color.Blue,
+                    R = color.Red,
+                    G = color.Green,
+                    B = color.Blue,
                     A = (100.0 - mat.Transparency) / 100.0
                 };
             else

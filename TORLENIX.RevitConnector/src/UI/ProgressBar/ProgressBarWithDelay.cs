@@ -325,7 +325,7 @@ namespace TORLENIX.RevitConnector.UI.ProgressBar {
             int current = m_currentValue - m_startValue;
             int total = m_endValue - m_startValue;
             // The result is truncated, not rounded: 2 of 3 gives 66.
-            return (int)(((double)current / (double)total) * 100);
+            return (int)(((double)current / total) * 100);
         }
     }
 }

@@ -56,7 +56,7 @@ public class ColumnExtractorService : IColumnExtractorService
         // The collector is disposable and owned here. The using declaration releases it when the
         // method returns.
         using var collector = _filteredElementCollectorFactory
-            .CreateElementCollector(document, true, (BuiltInParameter)(-1012100));
+            .CreateElementCollector(document, true, BuiltInParameter.PHASE_CREATED);
 
         // FamilyInstance is the only class kept, so the Cast below cannot fail on any element that
         // passes this filter.

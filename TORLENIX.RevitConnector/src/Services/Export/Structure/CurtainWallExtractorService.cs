@@ -51,7 +51,7 @@ public class CurtainWallExtractorService : ICurtainWallExtractorService
     public List<McCurtainWall> ExtractCurtainWallGeometries(Document document)
     {
         using var collector = _filteredElementCollectorFactory
-            .CreateElementCollector(document, true, (BuiltInParameter)(-1012100));
+            .CreateElementCollector(document, true, BuiltInParameter.PHASE_CREATED);
 
         // Only walls with a curtain grid count as curtain walls. Basic and stacked walls have no
         // grid and are left out.

@@ -46,7 +46,7 @@ namespace TORLENIX.RevitConnector.Services.Extract.MEP
             // The BuiltInParameter value is cast from a raw integer and passed straight to the
             // collector factory; keep it in step with the same call in
             // MultiSystemDeviceExtractorService.
-            using (var collector = _filteredElementCollectorFactory.CreateElementCollector(document, true, (BuiltInParameter)(-1012100)))
+            using (var collector = _filteredElementCollectorFactory.CreateElementCollector(document, true, BuiltInParameter.PHASE_CREATED))
             {
                 // Air handling units may be modelled in either category, so both are collected
                 // before the part type check.

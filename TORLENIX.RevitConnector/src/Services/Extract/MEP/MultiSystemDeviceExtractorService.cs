@@ -48,7 +48,7 @@ namespace TORLENIX.RevitConnector.Services.Extract.MEP
         /// </summary>
         public List<McMultiSystemDeviceBase> ExtractDevices(Document document, int partClassId)
         {
-            using (var collector = _filteredElementCollectorFactory.CreateElementCollector(document, true, (BuiltInParameter)(-1012100)))
+            using (var collector = _filteredElementCollectorFactory.CreateElementCollector(document, true, BuiltInParameter.PHASE_CREATED))
             {
                 var elementsResult = collector
                         .OfCategory(BuiltInCategory.OST_MechanicalEquipment)

@@ -385,7 +385,7 @@ namespace TORLENIX.RevitConnector.UI.ViewModels.Report
                         // For an ElectricalSystem in this category the label gets the panel name
                         // in parentheses, e.g. name "A" with panel "P1" gives "A (P1)", and the
                         // panel name also goes to Text3; with no panel name it reads "A ()".
-                        if (elem.Category is {Id.Value: -2008037})
+                        if (elem.Category is {Id.Value: (long)BuiltInCategory.OST_ElectricalCircuit})
                         {
                             if (elem is ElectricalSystem es)
                             {
