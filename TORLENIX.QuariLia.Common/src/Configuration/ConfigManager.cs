@@ -206,8 +206,7 @@ namespace TORLENIX.QuariLia.Common.Configuration
             {
                 // Any exception from the request, including a timeout or an HttpRespException,
                 // becomes a false result.
-                bool result = AsyncHelpers.RunSync<bool>(() => FetchConfigurationAsync());
-                return result;
+                return AsyncHelpers.RunSync<bool>(() => FetchConfigurationAsync());
             }
             catch (Exception)
             {

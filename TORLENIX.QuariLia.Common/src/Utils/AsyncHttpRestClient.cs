@@ -54,8 +54,7 @@ namespace TORLENIX.QuariLia.Common.Utils
                         var jsonString = await response.Content.ReadAsStringAsync();
                         if (response.IsSuccessStatusCode)
                         {
-                            T result = JsonConvert.DeserializeObject<T>(jsonString);
-                            return result;
+                            return JsonConvert.DeserializeObject<T>(jsonString);
                         }
                         else
                         {

@@ -28,8 +28,7 @@ namespace TORLENIX.RevitConnector.Diagnostics
                                             now.Year.ToString("D4"), now.Month.ToString("D2"), now.Day.ToString("D2"), 
                                             now.Hour.ToString("D2"), now.Minute.ToString("D2"), now.Second.ToString("D2") 
                                         ]);
-            string? name = Path.Combine(traceDir, traceFileName);
-            return name;
+            return Path.Combine(traceDir, traceFileName);
         }
 
         /// <summary>

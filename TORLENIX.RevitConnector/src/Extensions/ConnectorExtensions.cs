@@ -207,8 +207,8 @@ public static class ConnectorExtensions
 
             // The port gives a diameter, so it is halved before conversion. For example, a
             // diameter of 100 millimetres becomes a radius of 50 mm, about 0.164 internal units.
-            var diameterInIntUntis = UnitUtils.ConvertToInternalUnits((double)portSize.Diameter.Value / 2, unitTypeId);
-            var result = Math.Abs(connector.Radius - diameterInIntUntis) < 0.001d;
+            var radiusInInternalUnits = UnitUtils.ConvertToInternalUnits((double)portSize.Diameter.Value / 2, unitTypeId);
+            var result = Math.Abs(connector.Radius - radiusInInternalUnits) < 0.001d;
 
             return result;
         }

@@ -16,8 +16,7 @@ namespace TORLENIX.RevitConnector.Utils
 
         public static nint RevitMainWindowHandle(Autodesk.Revit.UI.UIApplication uiAPP)
         {
-            nint parentHandle = uiAPP.MainWindowHandle;
-            return parentHandle;
+            return uiAPP.MainWindowHandle;
         }
 
         public nint Handle

@@ -104,8 +104,7 @@ namespace BrivoLin.Views.Utils
             {
                 serializer.Serialize(xmlWriter, placement);
                 byte[] xmlBytes = memoryStream.ToArray();
-                string s = encoding.GetString(xmlBytes);
-                return s;
+                return encoding.GetString(xmlBytes);
             }
         }
 

@@ -38,7 +38,7 @@ public class MepCurveSerieData
     {
         if (sizes == null)
         {
-            GetSizes_mm();
+            LoadSizes_mm();
         }
 
         if (portSize.IsRound)
@@ -51,7 +51,7 @@ public class MepCurveSerieData
         return sizes.Contains(portSize.Width.Value) && sizes.Contains(portSize.Height.Value);
     }
 
-    private void GetSizes_mm()
+    private void LoadSizes_mm()
     {
         if (sizes != null)
         {

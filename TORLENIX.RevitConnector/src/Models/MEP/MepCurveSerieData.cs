@@ -1,7 +1,7 @@
 /*
  * Builds and caches the sizes, in whole millimetres, that a duct, pipe or cable tray type offers
  * in its size lists, and checks port sizes against them. IsValidSize fills the cache on first use
- * through GetSizes_mm, which picks its source by the type's category. Ducts use the document's
+ * through LoadSizes_mm, which picks its source by the type's category. Ducts use the document's
  * duct size settings filtered by shape, pipes use the segment rules of the routing preferences,
  * and cable trays use the document's cable tray sizes. The cache is never refreshed for an
  * existing instance.
@@ -21,7 +21,7 @@ namespace TORLENIX.RevitConnector.Models.MEP
     {
         MEPCurveType curveType;
         /// <summary>
-        /// Null until the first IsValidSize call; once GetSizes_mm has run it is never null again,
+        /// Null until the first IsValidSize call; once LoadSizes_mm has run it is never null again,
         /// even when no source matched and the list stayed empty.
         /// </summary>
         List<double> sizes;
@@ -50,7 +50,7 @@ namespace TORLENIX.RevitConnector.Models.MEP
         public bool IsValidSize(PortSize portSize)
         {
             if (sizes == null)
-                GetSizes_mm();
+                LoadSizes_mm();
 
             if (portSize.IsRound)
                 return sizes.Contains(portSize.Diameter.Value);
@@ -65,7 +65,7 @@ namespace TORLENIX.RevitConnector.Models.MEP
         /// Runs at most once per instance: the list is created before any source is read, so every
         /// early return below still leaves an empty list cached.
         /// </summary>
-        private void GetSizes_mm()
+        private void LoadSizes_mm()
         {
             if (sizes != null)
                 return;

@@ -71,8 +71,7 @@ namespace TORLENIX.RevitConnector.Services.MEP
             // This uses the same cache as the symbol overload, so the symbol box is used, not a
             // per-instance one.
             if (_cachedSymbolGeometry.ContainsKey(instance.Symbol.Id)) return _cachedSymbolGeometry[instance.Symbol.Id];
-            VolumeGeometryDefinition geometry = null;
-            geometry = GetBBGeometry(instance.Symbol, null);
+            VolumeGeometryDefinition geometry = GetBBGeometry(instance.Symbol, null);
             _cachedSymbolGeometry.Add(instance.Symbol.Id, geometry);
 
             return geometry;

@@ -33,8 +33,7 @@ namespace TORLENIX.RevitConnector.Utils.ExtensibleStorage
              .Where(e => name.Equals(e.Name))
              .FirstOrDefault();
 
-         var result = elem as DataStorage;
-         return result;
+         return elem as DataStorage;
       }
 
       /// <summary>

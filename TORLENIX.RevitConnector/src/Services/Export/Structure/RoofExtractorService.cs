@@ -122,7 +122,7 @@ public class RoofExtractorService : IRoofExtractorService
     /// The storey is looked up from the family level parameter first, falling back to position. The
     /// third value is the storey's Z position.
     /// </summary>
-    private (string storeyId, double storeyOffset, double buildingStorey)? GetCeilingStorey(Element ceiling)
+    private (string storeyId, double referenceOffset, double storeyZ)? GetCeilingStorey(Element ceiling)
     {
         var storeyData = _levelService.GetBuildingStoryByElementParametersOrPosition(
             ceiling, [BuiltInParameter.FAMILY_LEVEL_PARAM]);
