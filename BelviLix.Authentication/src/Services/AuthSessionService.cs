@@ -420,8 +420,7 @@ namespace BelviLix.Authentication.Services
             DisposeTimer();
 
             // These locals are captured by this timer's callback alone, so each new countdown
-            // starts with its own flag; the lock object is shared with DisposeTimer.
-            object lockObj = _timerLock;
+            // starts with its own flag.
             bool expirationHandled = false;
             Timer timer = null;
 
@@ -451,7 +450,7 @@ namespace BelviLix.Authentication.Services
                     Log.Debug<AuthSessionService>("timeToExpire < expireThreshold");
 
                     bool refresh = false, expired = false, expiring = false;
-                    lock (lockObj)
+                    lock (_timerLock)
                     {
                         // A tick of a replaced or disposed timer leaves the session alone.
                         if (!ReferenceEquals(_timer, timer))

@@ -102,6 +102,7 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
         public void Dispose() { }
+        // A family document stays with its family here (EditFamily hands the same one back), so closing frees nothing.
         public bool Close(bool saveModified) => true;
 
         internal readonly List<(ElementId LevelId, BuiltInCategory Category, List<ModelCurve> Curves)> SeparationLoops = new();
