@@ -204,5 +204,14 @@ namespace TORLENIX.RevitConnector.Tests.Common
             Assert.True(api.DownloadFile(projectId, import.EntityId, out var downloaded, result));
             Assert.Equal(data, downloaded);
         }
+
+        [Fact]
+        public void RiserServiceWithASubIdIsListedUnderItWithoutChangingTheRiser()
+        {
+            var riser = new McRiser { Services = [new Service { ServiceId = "S1", Position = new ServicePosition { SubId = "a" } }] };
+            Assert.Equal("S1a", riser.GetServicesAsList().Single().ServiceId);
+            Assert.Equal("S1a", riser.GetServicesAsList().Single().ServiceId);
+            Assert.Equal("S1", riser.Services.Single().ServiceId);
+        }
     }
 }

@@ -29,13 +29,22 @@ namespace TORLENIX.QuariLia.Common.Extensions.MEP
         // if there's no splits, toss in the global one
         if (service.PositionArray == null || service.PositionArray.Count == 0)
         {
-          if (!string.IsNullOrEmpty(service.Position?.SubId))
+          // A copy carries the sub-id, so the riser's own service keeps its id.
+          outList.Add(string.IsNullOrEmpty(service.Position?.SubId) ? service : new Service
           {
-            // Changes the riser's own service object in place; that same object is then added to
-            // the result.
-            service.ServiceId += service.Position.SubId;
-          }
-          outList.Add(service);
+            ServiceId = service.ServiceId + service.Position.SubId,
+            HostUnitId = service.HostUnitId,
+            SizeSeriesId = service.SizeSeriesId,
+            SizeId = service.SizeId,
+            InsulationSeriesId = service.InsulationSeriesId,
+            Size = service.Size,
+            Position = service.Position,
+            PositionArray = service.PositionArray,
+            SumProperties = service.SumProperties,
+            ServiceProperties = service.ServiceProperties,
+            ServiceProps = service.ServiceProps,
+            SumProp = service.SumProp
+          });
           continue;
         }
         // split into multiple services
