@@ -155,6 +155,28 @@ namespace TORLENIX.RevitConnector.Tests.Jobs
             Assert.Empty(Cloud.Statistics);
         }
 
+        // The cloud service as a server that refuses to mark the container ready answers it.
+        public class ReadyRefused : DispatchProxy
+        {
+            public IMC3ApiService Api;
+            protected override object Invoke(MethodInfo method, object[] args) =>
+                method.Name == nameof(IMC3ApiService.MarkAsReady) ? false : method.Invoke(Api, args);
+        }
+
+        [Fact]
+        public void ExportStructuresFailsWhenTheContainerIsNotMarkedReady()
+        {
+            var document = House();
+            connector.Link(document);
+            var services = Scope();
+            var data = services.GetRequiredService<IExtractDataForMC3Service>().ExtractExportData(document, new ExportToMC3Options());
+            var api = DispatchProxy.Create<IMC3ApiService, ReadyRefused>();
+            ((ReadyRefused)api).Api = services.GetRequiredService<IMC3ApiService>();
+
+            Assert.Null(new Services.Export.Structure.ExportToMC3Service(api, connector.Report).ExportToTORLENIX(data));
+            Assert.True(connector.Report.Has(Localizations.Error_UploadStructures));
+        }
+
         // ExportMEPCommand's Export for ventilation, with the design model of the project info and the window's description.
         private Document Vent(bool duct, out RevitProjectInfo project, params string[] disciplines)
         {

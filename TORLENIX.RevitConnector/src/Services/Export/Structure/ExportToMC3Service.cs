@@ -90,10 +90,13 @@ public class ExportToMC3Service : IExportToMC3Service
             StoreyCount = storeys.Count,
         };
 
-        // The result of marking ready is not checked; the export is reported as finished whatever
-        // it returns.
-        _MC3Service.MarkAsReady(exportParameters.RevitProjectInfo.ProjectId, container.EntityId,
-            exportParameters.RevitFileName, exportParameters.RevitFileSaveTime, entityTypeSummary);
+        if (!_MC3Service.MarkAsReady(exportParameters.RevitProjectInfo.ProjectId, container.EntityId,
+            exportParameters.RevitFileName, exportParameters.RevitFileSaveTime, entityTypeSummary, operationResult))
+        {
+            _reportService.AddMessage(ResultType.Error, Localizations.Error_UploadStructures);
+            _reportService.Append(operationResult);
+            return null;
+        }
 
         // Prepare return information
         uploadResult["mcSpace"] = new EntityUploadInformation()
