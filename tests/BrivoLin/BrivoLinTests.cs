@@ -89,6 +89,15 @@ namespace TORLENIX.RevitConnector.Tests.BrivoLin
         }
 
         [Fact]
+        public void NullTextIsLeftOutOfTheConfigAndTheRestIsWritten()
+        {
+            var saved = new ConfigVM { Day = DayOfWeek.Friday };
+            var config = saved.GetRestorableState().ValuesForConfig(saved, new RestorableStringValueBuilder());
+            Assert.False(config.ContainsKey(nameof(ConfigVM.Text)));
+            Assert.Equal("Friday", config[nameof(ConfigVM.Day)]);
+        }
+
+        [Fact]
         public void StateOfALaterVersionIsNotApplied()
         {
             var saved = new ProbeVM { Mask = 7 }.GetRestorableState();

@@ -44,6 +44,9 @@ namespace BrivoLin.ViewModels.Utils
 			}
 			else
 			{
+				// A null value is not written, so the property keeps its value on restore.
+				if (vmValue == null)
+					return false;
 				if (!ConvertToString(vmValue, out value))
 				{
 					throw new InvalidOperationException("Property type not supported");
