@@ -79,17 +79,17 @@ public class DataGridColumnsBehavior
         obj.SetValue(ColumnDefsProperty, value);
     }
 
-    public static void SetColumnDefsSpace(DependencyObject obj, ObservableCollection<GridColumnVM> value)
+    public static void SetColumnDefsSpace(DependencyObject obj, ObservableCollection<SpaceGridColumnVM> value)
     {
         obj.SetValue(ColumnDefsSpaceProperty, value);
     }
 
-    public static void SetColumnDefsSpaceNote(DependencyObject obj, ObservableCollection<GridColumnVM> value)
+    public static void SetColumnDefsSpaceNote(DependencyObject obj, ObservableCollection<SpaceGridColumnVM> value)
     {
         obj.SetValue(ColumnDefsSpaceNoteProperty, value);
     }
 
-    public static void SetColumnDefsError(DependencyObject obj, ObservableCollection<GridColumnVM> value)
+    public static void SetColumnDefsError(DependencyObject obj, ObservableCollection<SpaceGridColumnVM> value)
     {
         obj.SetValue(ColumnDefsErrorProperty, value);
     }
@@ -104,19 +104,19 @@ public class DataGridColumnsBehavior
         return (ObservableCollection<GridColumnVM>)obj.GetValue(ColumnDefsProperty);
     }
 
-    public static ObservableCollection<GridColumnVM> GetColumnDefsSpace(DependencyObject obj)
+    public static ObservableCollection<SpaceGridColumnVM> GetColumnDefsSpace(DependencyObject obj)
     {
-        return (ObservableCollection<GridColumnVM>)obj.GetValue(ColumnDefsSpaceProperty);
+        return (ObservableCollection<SpaceGridColumnVM>)obj.GetValue(ColumnDefsSpaceProperty);
     }
 
-    public static ObservableCollection<GridColumnVM> GetColumnDefsSpaceNote(DependencyObject obj)
+    public static ObservableCollection<SpaceGridColumnVM> GetColumnDefsSpaceNote(DependencyObject obj)
     {
-        return (ObservableCollection<GridColumnVM>)obj.GetValue(ColumnDefsSpaceNoteProperty);
+        return (ObservableCollection<SpaceGridColumnVM>)obj.GetValue(ColumnDefsSpaceNoteProperty);
     }
 
-    public static ObservableCollection<GridColumnVM> GetColumnDefsError(DependencyObject obj)
+    public static ObservableCollection<SpaceGridColumnVM> GetColumnDefsError(DependencyObject obj)
     {
-        return (ObservableCollection<GridColumnVM>)obj.GetValue(ColumnDefsErrorProperty);
+        return (ObservableCollection<SpaceGridColumnVM>)obj.GetValue(ColumnDefsErrorProperty);
     }
 
     #region BindableColumns
