@@ -324,8 +324,8 @@ public class ProjectOptionsCommand: BaseCommand
     private void ConnectToMC3Project()
     {
         var info = revitProjectService.GetProjectInfo(ActiveDocument) ?? new RevitProjectInfo();
-        // The Early role maps to the Cloud id and every other role to the Early id, mirroring
-        // UpdateApplicationInfo.
+        // ProjectSourceId.Cloud and .Early carry the numbers of MCApplicationId.BelviLixEarly and
+        // .BelviLixCloud, so the stored id is the application of the project's role.
         info.ApplicationId = mainVM.SelectedProject.Role == (int)MCApplicationId.BelviLixEarly ? (int)ProjectSourceId.Cloud : (int)ProjectSourceId.Early;
         info.ProjectId = mainVM.SelectedProject?.Text2 ?? string.Empty;
         info.ProjectName = mainVM.SelectedProject?.Text1 ?? string.Empty;
